@@ -1,0 +1,30 @@
+using CysaLia.NoticeForm;
+using System;
+using Utility;
+
+namespace CysaLia
+{
+    public class CysaLiaMessageBoxSuspension : CysaLiaMessageBox
+    {
+        /// <summary>
+        /// Notices are dropped without a tray icon. They are marshalled to the UI thread because
+        /// FormSuspension is a form.
+        /// </summary>
+        public override void DoShowAsync(CysaLiaMessage message, ResultReceiver resultReceiver, params object[] stringFormatParams)
+        {
+            if (notifyIcon == null)
+            {
+                return;
+            }
+            invokerControl.BeginInvoke((Action)(() =>
+            {
+                int notifyType = 1;
+                // A subType that fails to parse leaves notifyType at 0, not at its initial value
+                // of 1, because TryParse always assigns its out argument.
+                Int32.TryParse(message.subType, out notifyType);
+                NotifyItem newItem = new NotifyItem(notifyType, string.Format(message.content, stringFormatParams), string.Format(message.subContent, stringFormatParams));
+                FormSuspension.newNotify(newItem);
+            }));
+        }
+    }
+}

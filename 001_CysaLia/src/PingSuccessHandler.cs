@@ -1,0 +1,4 @@
+namespace CysaLia
+{
+    delegate void PingSuccessHandler();
+}

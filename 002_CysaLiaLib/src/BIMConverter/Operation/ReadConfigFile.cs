@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+
+namespace BIMConverter.Operation
+{
+    public class ReadConfigFile<T>
+    {
+        /// <summary>
+        /// Any read or parse error is logged and yields default(T), null for reference types, so
+        /// callers must handle a missing config.
+        /// </summary>
+        public static T ReadConfigJson()
+        {
+            CysaLiaLib.Utility.Log.GetDefaultLog().Debug("[Read config]: " + typeof(T));
+
+            try
+            {
+                using (StreamReader reader = new StreamReader(CysaLiaLib.Utility.GlobalResources.ConfigFilePath))
+                {
+                    string json_config = reader.ReadToEnd();
+                    T config_info = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json_config);
+
+                    return config_info;
+                }
+            }
+            catch (Exception ex)
+            {
+                CysaLiaLib.Utility.Log.GetDefaultLog().Debug("[Read config failed]: " + ex.Message);
+                return default(T);
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CysaLiaLib.Sync.FileTransfer
+{
+	public enum TransferOperationType
+	{
+		UploadNew,
+		UpdateCloud,
+		DownloadNew,
+		UpdateLocal
+	}
+}

@@ -1,0 +1,8 @@
+namespace CysaLiaLib.Sync.FileTransfer
+{
+	public enum TransferTaskType
+	{
+		Up,
+		Down
+	}
+}

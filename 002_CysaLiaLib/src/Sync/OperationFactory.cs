@@ -1,0 +1,62 @@
+namespace CysaLiaLib.Sync
+{
+    using CysaLiaLib.RALRETOWatcher;
+    using CysaLiaLib.Utility;
+    using System.Collections.Concurrent;
+
+    /// <summary>
+    /// Looks up operation creators by type; a single node selects the unitary table, two nodes the
+    /// binary table.
+    /// </summary>
+    internal class OperationFactory
+    {
+        private static readonly ConcurrentDictionary<OperationType, UnitaryCreator> unitaryOpeartionCreator;
+        private static readonly ConcurrentDictionary<OperationType, BinaryCreator> binaryOpeartionCreator;
+
+        /// <summary>
+        /// Both tables are filled once, before first use, by the static constructor.
+        /// </summary>
+        static OperationFactory()
+        {
+            OperationCreatorGenerator generator = new OperationCreatorGenerator();
+            unitaryOpeartionCreator = generator.GenerateUnitaryCreators();
+            binaryOpeartionCreator = generator.GenerateBinaryCreators();
+        }
+
+        /// <summary>
+        /// Returns null and logs a warning when no creator is registered for the type; callers must
+        /// handle null.
+        /// </summary>
+        public static ISyncOperation GetOperation(OperationType operType, INEFSLocalWatcher fsWatcher, INEFSNode node1, INEFSNode node2 = null)
+        {
+            if (node2 == null)
+            {
+                if (!unitaryOpeartionCreator.ContainsKey(operType))
+                {
+                    Log.GetDefaultLog().WarnFormat("Invalid operation type: {0}.", operType);
+                    return null;
+                }
+                UnitaryCreator creator = unitaryOpeartionCreator[operType];
+                return creator.Create(node1, fsWatcher);
+            }
+            if (!binaryOpeartionCreator.ContainsKey(operType))
+            {
+                Log.GetDefaultLog().WarnFormat("Invalid operation type: {0}.", operType);
+                return null;
+            }
+            BinaryCreator creator2 = binaryOpeartionCreator[operType];
+            return creator2.Create(node1, node2, fsWatcher);
+        }
+
+        /// <summary>
+        /// Accepts null so a failed GetOperation result can be passed straight through.
+        /// </summary>
+        public static void RunOperation(ISyncOperation oper)
+        {
+            if (oper != null)
+            {
+                oper.Run();
+            }
+        }
+    }
+}

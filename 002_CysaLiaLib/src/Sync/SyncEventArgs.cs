@@ -1,0 +1,64 @@
+using System;
+
+namespace CysaLiaLib.Sync
+{
+    /// <summary>
+    /// Carries no data; raised where only the fact of an event matters.
+    /// </summary>
+    class SyncEventArgs : EventArgs
+    {
+    }
+    /// <summary>
+    /// Reports a sync failure; Exception stays null when the two-argument constructor is used.
+    /// </summary>
+    class SyncErrorEventArgs : EventArgs
+    {
+        public Exception Exception{ get; private set; }
+        public SyncError SyncError { get; private set; }
+        /// <summary>
+        /// True when the synchronizer was shut down because of this error, false when it keeps
+        /// running.
+        /// </summary>
+        public bool Stoped { get; private set; }
+
+        /// <summary>
+        /// 同步错误事件参数
+        /// </summary>
+        /// <param name="syncError">错误类型</param>
+        /// <param name="stoped">同步器是否被关闭</param>
+        public SyncErrorEventArgs(SyncError syncError,bool stoped):this(syncError,stoped,null)
+        {
+        }
+        /// <summary>
+        /// 同步错误事件参数
+        /// </summary>
+        /// <param name="syncError">错误类型</param>
+        /// <param name="stoped">同步器是否被关闭</param>
+        /// <param name="exception">错误信息</param>
+        public SyncErrorEventArgs(SyncError syncError, bool stoped, Exception exception)
+        {
+            SyncError = syncError;
+            Stoped = stoped;
+            Exception = exception;
+        }
+    }
+    /// <summary>
+    /// Reports a change in whether the tree is fully synchronized.
+    /// </summary>
+    class SynchronizedChangedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// 同步完成事件参数
+        /// </summary>
+        /// <param name="synchronized">同步是否完成</param>
+        public SynchronizedChangedEventArgs(bool synchronized)
+        {
+            Synchronized = synchronized;
+        }
+
+        /// <summary>
+        /// 同步是否完成
+        /// </summary>
+        public bool Synchronized { get; private set; }
+    }
+}

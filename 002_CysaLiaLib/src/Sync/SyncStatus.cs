@@ -1,0 +1,12 @@
+using System;
+
+namespace CysaLiaLib.Sync
+{
+	[Flags]
+	public enum SyncStatus
+	{
+		FinishSync = 0,
+		ToUpload = 1,
+		ToDownload = 2
+	}
+}
