@@ -1,4 +1,4 @@
-using CysaLia.Utility;
+using Utility;
 using CysaLiaLib.Connection;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Controller;
@@ -195,9 +195,9 @@ namespace CysaLia.Update
 
         public static void updateDealer(IWin32Window owner, int updateFlag = CHECKUPDATE_VERSIONFLAG1)
         {
-            String liveupdatePath =string.Format( @"{0}\live_temp\unzipfile\LiveUpdate.exe", Application.StartupPath);
+            String liveupdatePath = Path.Combine(Application.StartupPath, "live_temp", "unzipfile", "LiveUpdate.exe");
             if (System.IO.File.Exists(liveupdatePath)) {
-                FileDirectoryUtils.moveFile(liveupdatePath, String.Format(@"{0}\LiveUpdate.exe",Application.StartupPath), true);
+                FileDirectoryUtils.moveFile(liveupdatePath, Path.Combine(Application.StartupPath, "LiveUpdate.exe"), true);
             }
            
             var task = dealer();
@@ -260,7 +260,7 @@ namespace CysaLia.Update
           
             
             ProcessStartInfo pinfo = new ProcessStartInfo();
-            pinfo.FileName = string.Format( @"{0}\LiveUpdate.exe",Application.StartupPath);
+            pinfo.FileName = Path.Combine(Application.StartupPath, "LiveUpdate.exe");
 
             if (File.Exists(pinfo.FileName))
             {

@@ -128,7 +128,7 @@ namespace LiveUpdate.Engine
                     notifyMessage(messageItem, MESSAGE_PROGRESS);
 
                     //解压目录
-                    string tempAppDir = string.Format("{0}\\{1}", tempDir, "unzipfile");
+                    string tempAppDir = Path.Combine(tempDir, "unzipfile");
                     if (Directory.Exists(tempAppDir))
                     {
                         Directory.Delete(tempAppDir, true);
@@ -348,8 +348,6 @@ namespace LiveUpdate.Engine
 
         [DllImport("User32.dll", EntryPoint = "SendMessageA", CharSet = CharSet.Auto)]
         public static extern IntPtr SendMessage(IntPtr hWnd, int Msg, int wParam, int lParam);
-        [DllImport("User32.dll", CharSet = CharSet.Ansi)]
-        private static extern IntPtr PostMessage(IntPtr hwnd, int wMsg, IntPtr wParam, IntPtr lParam);
         /// <summary>
         /// 通知消息
         /// </summary>
@@ -357,17 +355,9 @@ namespace LiveUpdate.Engine
         /// <param name="msg"></param>
         public void notifyMessage(Object item, int msg)
         {
-            IntPtr handle = this.mainHandle;
-            int wPara = 10;
-
-            var ip = GCHandle.Alloc(item);
-            IntPtr lPara = (IntPtr)ip;
-            if (handle == IntPtr.Zero)
-            {
-                handle = Process.GetCurrentProcess().MainWindowHandle;
-            }
-            PostMessage(handle, msg, new IntPtr((int)wPara), lPara);
-
+            // The same item goes to the progress window on the window's own thread.
+            FormUpdate form = (FormUpdate)Control.FromHandle(this.mainHandle);
+            form.BeginInvoke(new Action<MessageItem>(form.showMessage), item);
         }
 
         void dealFunUp(int infoType, long totalSizeInfo, string speedInfo, long downSize)
@@ -393,8 +383,7 @@ namespace LiveUpdate.Engine
             String[] fileList = Directory.GetFileSystemEntries(srcPath);
             foreach (string file in fileList)
             {
-                int idx = file.LastIndexOf("\\");
-                string fileName = file.Substring(idx + 1);
+                string fileName = Path.GetFileName(file);
 
 
                 if (fileName.ToLower() == Path.GetFileName(Application.ExecutablePath).ToLower())

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
-namespace LiveUpdate.CommonControl
+namespace OverrideControl
 {
     public class UserPictureBox  :PictureBox
     {
@@ -128,9 +128,11 @@ namespace LiveUpdate.CommonControl
         {
             //绘制父类的部分
             base.OnPaint(e);
-            SizeF sizeText = e.Graphics.MeasureString(this.ImageText, this.TextFont);
+            // Menu rows set Text and leave ImageText empty.
+            string text = string.IsNullOrEmpty(this.ImageText) ? this.Text : this.ImageText;
+            SizeF sizeText = e.Graphics.MeasureString(text, this.TextFont);
             //在控件中央输出文字
-            e.Graphics.DrawString(this.ImageText, this.TextFont, new System.Drawing.SolidBrush(this.TextColor), new System.Drawing.PointF((this.Width - sizeText.Width) / 2, (this.Height - sizeText.Height) / 2));
+            e.Graphics.DrawString(text, this.TextFont, new System.Drawing.SolidBrush(this.TextColor), new System.Drawing.PointF((this.Width - sizeText.Width) / 2, (this.Height - sizeText.Height) / 2));
 		}
 
 		protected override void Dispose(bool disposing)

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using InterProcessContact.NamedPipe;
+using Xunit;
+
+namespace CysaLia.Tests
+{
+    public class NamedPipeTests
+    {
+        class LineServer : NamedPipeServer
+        {
+            public LineServer(string name) : base(name, 1) { }
+
+            public void Send(string line)
+            {
+                lock (locker4MessageStringBuilder)
+                {
+                    messageStringBuilder.AppendLine(line);
+                }
+            }
+        }
+
+        class LineClient : NamedPipeClient
+        {
+            public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+
+            protected override void ProcessCommands(string line)
+            {
+                Lines.Add(line);
+            }
+        }
+
+        [Fact]
+        public void QueuedLineReachesClient()
+        {
+            string pipeName = "cysaliaTest" + Guid.NewGuid().ToString("N");
+            var server = new LineServer(pipeName);
+            server.Send("0");
+            var client = new LineClient();
+            // The client connects only while a listed process runs: this one.
+            client.Init(pipeName, Process.GetCurrentProcess().ProcessName);
+
+            string line;
+            Assert.True(client.Lines.TryTake(out line, 15000));
+            Assert.Equal("0", line);
+            server.Quit();
+        }
+    }
+}
