@@ -583,7 +583,7 @@ namespace CysaLia
 
         private async void userPicBoxVisitWeb_Click(object sender, EventArgs e)
         {
-            String cysaliaWebHome = await GlobalResources.GetWebURLAutoLogin(GlobalResources.URLType.APIFIRSTPAGE);
+            String cysaliaWebHome = await GlobalResources.GetWebURLAutoLogin(GlobalResources.URLType.home);
             Process.Start(cysaliaWebHome);
         }
 

@@ -104,7 +104,7 @@ namespace CysaLia
 
         private void userPicBoxVisitWeb_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start(GlobalResources.GetWebURL(GlobalResources.URLType.TESTVERSION));
+            System.Diagnostics.Process.Start(GlobalResources.GetWebURL(GlobalResources.URLType.login));
         }
 
         private void userPicBoxExit_Click(object sender, EventArgs e)

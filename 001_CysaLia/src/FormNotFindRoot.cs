@@ -37,7 +37,7 @@ namespace CysaLia
             // This also succeeds when the folder exists and creates missing parents.
             Directory.CreateDirectory(rootPath);
             GlobalResources.RootPath = rootPath;
-            IconOperation.ChangeFolderIcon(rootPath, BIMObjectType.NONE);
+            IconOperation.ChangeFolderIcon(rootPath, BIMObjectType.Null);
             Process.Start(rootPath);
             Initializer.FirstTimeLogin(rootPath);
         }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.Linq.Expressions;
-using CysaLia.Component;
 using Utility;
 using System.IO;
 

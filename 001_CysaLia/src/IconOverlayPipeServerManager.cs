@@ -98,7 +98,7 @@ namespace CysaLia
                 List<IconOverlayPipeServer> discardList = new List<IconOverlayPipeServer>();
                 foreach (var item in pipeServers)
                 {
-                    if (item.Status != IconOverlayPipeServer.PipeServerStatus.Connected)
+                    if (item.Status != IconOverlayPipeServer.PipeServerStatus.connected)
                     {
                         discardList.Add(item);
                     }

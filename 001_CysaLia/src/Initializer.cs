@@ -1,4 +1,4 @@
-using CysaLia.MidContext;
+using static CysaLia.MidContext;
 using CysaLiaLib.Connection;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Db;
@@ -17,6 +17,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Management.Automation;
 using Utility;
+using UserInfo = CysaLiaLib.Db.UserInfo;
 
 namespace CysaLia
 {

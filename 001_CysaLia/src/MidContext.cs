@@ -20,8 +20,7 @@ using CysaLiaLib.Utility;
 using CysaLiaLib.Connection;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Entity;
-using CysaLiaLib.Api;
-using CysaLiaLib.ClientModel;
+using UserInfo = CysaLiaLib.Db.UserInfo;
 
 namespace CysaLia
 {
@@ -202,7 +201,7 @@ namespace CysaLia
                 // Success is treated as an expired account.
                 UserInfoBox userInfoBox = UIComponentFactory.Instance.GetUserInfoBox();
                 userInfoBox.Refresh();
-                if (userInfoBox.InfoStatus == UserInfoBox.GetUserInfoStatus.Success)
+                if (userInfoBox.InfoStatus == UserInfoStatus.OK)
                 {
                     autoLogin(loginUser, userInfoBox);
                 }
@@ -257,7 +256,7 @@ namespace CysaLia
             }
         }
 
-        private void autoLogin(UserInfo loginUser, UserInfoBox userInfoBox)
+        internal void autoLogin(UserInfo loginUser, UserInfoBox userInfoBox)
         {
             Context.Log.Info("Auto Login.");
             {
@@ -266,6 +265,9 @@ namespace CysaLia
             }
             
             GlobalResources.CurrentUser = loginUser;
+            // Tokens the server renews are kept for the next start.
+            GlobalResources.TokenChanged -= OnTokenChanged;
+            GlobalResources.TokenChanged += OnTokenChanged;
 
             FormMain main = UIComponentFactory.Instance.GetFormCollection().MainForm;
             main.UserInfo = userInfoBox;
@@ -311,12 +313,17 @@ namespace CysaLia
 
         }
 
+        private void OnTokenChanged(object sender, EventArgs e)
+        {
+            UIComponentFactory.Instance.GetUserInfoBox().UpdateTokenToDB(GlobalResources.CurrentToken, GlobalResources.RefreshToken);
+        }
+
         static void setLoginedTrayStatus()
         {
             UIComponentFactory.Instance.GetFormCollection().MainForm.OnConnect();
             if (Directory.Exists(GlobalResources.NoSyncFolderPath))
             {
-                CysaLiaLib.Utility.IconOperation.ChangeFolderIcon(GlobalResources.NoSyncFolderPath, BIMObjectType.NoSyncType);
+                CysaLiaLib.Utility.IconOperation.ChangeFolderIcon(GlobalResources.NoSyncFolderPath, BIMObjectType.NoSync);
             }
         }
 

@@ -10,9 +10,9 @@ namespace CysaLia
     class SignToolParameters
     {
         [PasswordPropertyText]
-        static string Key => "KEY_PLCH";
+        static string Key => "KEY_HERE";
         [PasswordPropertyText]
-        static string IV => "IV_PLACE";
+        static string IV => "IV__HERE";
         public string CurrentToken { get; set; }
         public string RefreshToken { get; set; }
         public string UserId { get; set; }

@@ -278,7 +278,7 @@ namespace CysaLia
                 {
                     // The server's response code becomes the status, so callers can tell a
                     // rejected session from an unreachable service (NOT_GET).
-                    InfoStatus = inner.ResponseCode;
+                    InfoStatus = (UserInfoStatus)inner.ResponseCode;
                 }
                 else
                 {

@@ -40,8 +40,8 @@ namespace BIMSignTool
         static string Undes(string str)
         {
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
-            DES.Key = UTF8Encoding.ASCII.GetBytes("KEY2HERE");
-            DES.IV = UTF8Encoding.ASCII.GetBytes("IV_2HERE");
+            DES.Key = UTF8Encoding.ASCII.GetBytes("<DESKEY>");
+            DES.IV = UTF8Encoding.ASCII.GetBytes("<DES_IV>");
             ICryptoTransform desDecrypt = DES.CreateDecryptor();
             byte[] buffer = Convert.FromBase64String(str);
             return Encoding.UTF8.GetString(desDecrypt.TransformFinalBlock(buffer, 0, buffer.Length));

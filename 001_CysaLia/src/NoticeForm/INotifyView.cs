@@ -1,5 +1,3 @@
-using CysaLiaLib.RemoteObject;
-using CysaLiaLib.RemoteObject.ClientObject.Msg;
 using System;
 namespace CysaLia.NoticeForm
 {

@@ -22,6 +22,7 @@ namespace CysaLiaLib.Controller
     public enum ErrorType
     {
         NotEnoughSpace,
+        NOT_ENOUGH_SPACE_EXCEPTION = NotEnoughSpace,
     }
     /// <summary>
     /// 在处理本地任务时发生

@@ -46,6 +46,11 @@ namespace CysaLiaLib.Operation
             }
         }
 
+        /// <summary>
+        /// Operations whose task has not finished yet.
+        /// </summary>
+        internal readonly System.Collections.Concurrent.ConcurrentDictionary<ServerOperation, byte> Operations = new System.Collections.Concurrent.ConcurrentDictionary<ServerOperation, byte>();
+
         static log4net.ILog log = Log.GetDefaultLog();
         static Semaphore semaForOperations = new Semaphore(1, 1);
         static IComponentFactory factory = CysaLiaLib.Entity.FactorySet.ComFactory;

@@ -382,8 +382,9 @@ namespace CysaLiaLib.ResourcesStatus
             // starts with the root name does not match. With root C:\Disk, C:\Disk2\a becomes
             // C:\Disk2\a\ and fails the prefix test, while C:\Disk itself becomes C:\Disk\ and
             // matches.
-            if (!root.EndsWith(@"\")) root = $@"{root}\";
-            if (!path.EndsWith(@"\")) path = $@"{path}\";
+            var separator = System.IO.Path.DirectorySeparatorChar.ToString();
+            if (!root.EndsWith(separator)) root = root + separator;
+            if (!path.EndsWith(separator)) path = path + separator;
             return path.StartsWith(root);
         }
 

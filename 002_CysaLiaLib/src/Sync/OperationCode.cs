@@ -49,6 +49,16 @@ namespace CysaLiaLib.Sync
 		/// <summary>
 		/// 冲突已被提示(在上面五个操作的基础上表示是冲突操作）
 		/// </summary>
-		ConflictBeenNoticed = 128
+		ConflictBeenNoticed = 128,
+
+		/// <summary>
+		/// 等待上传
+		/// </summary>
+		WaitUpload = 256,
+
+		/// <summary>
+		/// 冲突副本待上传
+		/// </summary>
+		ConflictSync = 512
 	}
 }

@@ -55,6 +55,7 @@ namespace CysaLiaLib.Sync
         {
             if (oper != null)
             {
+                oper.OnFail += (sender, e) => CysaLiaLib.PublicInformModules.SyncInfoContainer.Instance.AddFailedInfo(new FailedOperationInfo(e.Node, oper, e.Exception, e.Reason));
                 oper.Run();
             }
         }

@@ -10,7 +10,6 @@ namespace CysaLiaLib.Sync
     using CysaLiaLib.Connection.BIM;
     using CysaLiaLib.Db;
     using CysaLiaLib.RALRETOWatcher;
-    using CysaLiaLib.ObjectWatch;
     using CysaLiaLib.PublicInformModules;
     using CysaLiaLib.Sync.FileTransfer;
     using CysaLiaLib.ThreadMgr;
@@ -1674,6 +1673,15 @@ namespace CysaLiaLib.Sync
                             newPathNode.OperationCode = OperationCode.None;
                             this.LogInfo("新建文件夹_本地存在同名节点，且未关联到云端，合并之，本地标识：{0}，本地路径：{1}", newPathNode.Id, newPathNode.Path);
                         }
+                        else if (string.IsNullOrEmpty(newPathNode.CloudId))
+                        {
+                            // An unlinked local file of that name is kept: under a conflict name,
+                            // or in the unsynced folder when it may not be uploaded here.
+                            this.LogInfo("新建文件夹_本地存在未关联的同名文件，改名或移到未同步后再创建文件夹，本地路径：{0}", newPathNode.Path);
+                            result &= cloudFolderNode.Parent.AllowUpload ? LocalRenameConflict(newPathNode) : LocalMoveToNoSync(newPathNode, MoveToNoSyncReason.NoCreatePermission);
+                            if (result)
+                                result &= this.LocalNewFolder(cloudFolderNode);
+                        }
                         else if (newPathNode.CloudNode == null || newPathNode.CloudNode.OperationCode.HasFlag(OperationCode.Deleted))
                         {
                             this.LogInfo("新建文件夹_本地存在同名文件或文件夹，且已关联到云端，但云端已删除，先删除本地文件夹，再创建新文件夹，云端标识：{0}，本地路径：{1}，云端路径：{2}", newPathNode.CloudId, newPathNode.Path, cloudFolderNode.Path);
@@ -2040,7 +2048,7 @@ namespace CysaLiaLib.Sync
                     var children = (localNode as INEFSLocalFolderNode).ToArray();
                     foreach (var child in children)
                     {
-                        newNode.Add(child);
+                        ((ICollection<INEFSLocalNode>)newNode).Add(child);
                     }
                     //在本地进行状态重置
                     parent.Remove(localNode);
@@ -2695,6 +2703,12 @@ namespace CysaLiaLib.Sync
                 this.Controller.Synchronize -= ControllerSynchronize;
             }
             FileTransferMgr.Instance.OnRemoveTask -= FileTransferMgr_OnRemoveTask;
+            // Callers still waiting for the synchronize thread are released.
+            SyncInvokeAction invokeAction;
+            while (this._syncInvoke.TryDequeue(out invokeAction))
+            {
+                invokeAction.Cancel();
+            }
             this.NodeChanged = null;
             if (this._handleEventTask != null)
             {

@@ -4,14 +4,11 @@ using System.Collections.Concurrent;
 using System.Linq;
 using CysaLiaLib.Entity;
 using CysaLiaLib.Connection.BIM;
-using CysaLiaLib.Log;
 using CysaLiaLib.Common;
 using CysaLiaLib.Utility;
 using CysaLiaLib.RALRETOWatcher;
-using CErrorCode = CysaLiaLib.Connection.BIM.ErrorCode;
 using CException = CysaLiaLib.Connection.BIM.BIMException;
-using CResult = CysaLiaLib.Connection.BIM.BIMResult;
-using CysaLiaLib.Entity.FactorySet;
+using static CysaLiaLib.Entity.FactorySet;
 
 namespace CysaLiaLib.Sync
 {
@@ -188,6 +185,7 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
 		{
 			Callback(null, FileAnalyzeResult.直接上传, string.Empty, 0);
 		}
+		else Callback(null, FileAnalyzeResult.暂不处理, string.Empty, 0);
 	}
 	else if (string.IsNullOrEmpty(cloudNodeByName.LocalId))
 	{
@@ -257,7 +255,7 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
         {
             IBIMSession session = ComFactory.CreateSession();
             List<FileVersionInfo> lisHistory = session.GetFileHistory(cloudFileNode.Tree.Id, cloudFileNode.Id);
-            return lisHistory.FirstOrDefault(p => p.md5 == md5 && p.size == length);
+            return lisHistory?.FirstOrDefault(p => p.md5 == md5 && p.size == length);
         }
 
 		private void Callback(INEFSCloudFileNode cloudNode, FileAnalyzeResult result, string md5, long version, Exception exception = null)

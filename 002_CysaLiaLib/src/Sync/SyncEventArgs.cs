@@ -61,4 +61,33 @@ namespace CysaLiaLib.Sync
         /// </summary>
         public bool Synchronized { get; private set; }
     }
+
+    /// <summary>
+    /// Arguments of a create or synchronize pass: the token that stops it, and whether every tree
+    /// has finished its work (each tree clears it when it has not).
+    /// </summary>
+    internal class CancelSyncEventArgs : EventArgs
+    {
+        public CancelSyncEventArgs(System.Threading.CancellationToken token)
+        {
+            Token = token;
+        }
+
+        public System.Threading.CancellationToken Token { get; private set; }
+
+        public bool Synchronized { get; set; }
+    }
+
+    /// <summary>
+    /// Names the file a tree is analysing.
+    /// </summary>
+    internal class FileAnalyzingEventArgs : EventArgs
+    {
+        public FileAnalyzingEventArgs(string fileName)
+        {
+            FileName = fileName;
+        }
+
+        public string FileName { get; private set; }
+    }
 }

@@ -6,6 +6,7 @@ namespace CysaLiaLib.Sync
 	public enum SyncStatus
 	{
 		FinishSync = 0,
+		Sync = FinishSync,
 		ToUpload = 1,
 		ToDownload = 2
 	}

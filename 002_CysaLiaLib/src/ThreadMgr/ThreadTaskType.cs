@@ -7,6 +7,7 @@ namespace CysaLiaLib.ThreadMgr
 	{
 		临时任务,
 		主动重复任务,
+		TIMER = 主动重复任务,
 		被动重复任务
 	}
 }

@@ -11,7 +11,6 @@ using CysaLiaLib.Controller;
 using CysaLiaLib.Entity;
 using System.Drawing;
 using System.Threading.Tasks;
-using NimUtility;
 using System.Runtime.InteropServices;
 using CysaLiaLib.Connection;
 using BIMConverter.Operation;
@@ -174,9 +173,11 @@ namespace CysaLiaLib.Utility
             set
             {
                 // Write-once: after the first non-null value, later assignments are ignored and
-                // logged. The lock with a double check stops two concurrent first writes from both
-                // succeeding.
-                if (userDataBaseOperator == null)
+                // logged, until null (logout) resets it. The lock with a double check stops two
+                // concurrent first writes from both succeeding.
+                if (value == null)
+                    userDataBaseOperator = null;
+                else if (userDataBaseOperator == null)
                 {
                     lock (userDBOperatorLockOb)
                     {

@@ -1,7 +1,6 @@
 using CysaLiaLib.Connection;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Entity;
-using CysaLiaLib.Entity.FactorySet;
 using CysaLiaLib.Sync.FileTransfer;
 using log4net;
 using log4net.Appender;
@@ -171,11 +170,13 @@ namespace CysaLiaLib.Utility
 
         }
 
-        private static string GetUrl()
+        internal static string GetUrl()
         {
             string url;
 
-            url = "http://nosup-eastchina1.126.net";
+            url = System.Configuration.ConfigurationManager.AppSettings["NosUploadUrl"];
+            if (string.IsNullOrEmpty(url))
+                url = "http://nosup-eastchina1.126.net";
             return Uri.EscapeUriString(url);
         }
     }

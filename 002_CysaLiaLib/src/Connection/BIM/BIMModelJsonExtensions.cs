@@ -1,4 +1,3 @@
-using NimUtility;
 using System;
 using System.Reflection;
 using Newtonsoft.Json;

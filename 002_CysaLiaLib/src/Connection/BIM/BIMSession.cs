@@ -1,7 +1,4 @@
-using IO.Swagger.Model;
-using IO.Swagger.Api;
 using IO.Swagger.Client;
-using IO.Swagger.Model;
 using RestSharp;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using NimUtility;
 using RestSharp;
 using System;
 

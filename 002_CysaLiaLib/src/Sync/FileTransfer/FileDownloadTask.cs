@@ -1,5 +1,5 @@
 using CysaLiaLib.Common;
-using CysaLiaLib.Entity.FactorySet;
+using static CysaLiaLib.Entity.FactorySet;
 using CysaLiaLib.Sync.FileTransfer;
 using CysaLiaLib.Utility;
 using Microsoft.VisualBasic.FileIO;
@@ -38,7 +38,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         {
             // The temp name is a fresh GUID with the cloud file's extension, so each task has its
             // own file, with no clash between tasks.
-            this.TempFileName = Path.Combine(PathHelper.TempDownloadPath, Guid.NewGuid().ToString() + new FileInfo(fileNode.Name).Extension);
+            this.TempFileName = Path.Combine(Common.PathHelper.TempDownloadPath, Guid.NewGuid().ToString() + new FileInfo(fileNode.Name).Extension);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace CysaLiaLib.Sync.FileTransfer
                 {
                     foreach (var node in nodes)
                     {
-                        string tempFileName = Path.Combine(PathHelper.TempDownloadPath, Guid.NewGuid().ToString() + FileSystem.GetFileInfo(fileName).Extension);
+                        string tempFileName = Path.Combine(Common.PathHelper.TempDownloadPath, Guid.NewGuid().ToString() + FileSystem.GetFileInfo(fileName).Extension);
                         FileSystem.CopyFile(node.Path, tempFileName, true);
 
                         string newMd5 = UtilityHelper.GetFileMD5(tempFileName);
@@ -107,7 +107,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         {
             try
             {
-                string downloadIndexPath = Path.Combine(PathHelper.TempDownloadPath, "Index");
+                string downloadIndexPath = Path.Combine(Common.PathHelper.TempDownloadPath, "Index");
                 if (!Directory.Exists(downloadIndexPath))
                 {
                     return false;
@@ -141,7 +141,7 @@ namespace CysaLiaLib.Sync.FileTransfer
                     if (lengthIndex != length)
                         continue;
 
-                    FileInfo tmpFinfo = new FileInfo(Path.Combine(PathHelper.TempDownloadPath, indexFileNames[2]));
+                    FileInfo tmpFinfo = new FileInfo(Path.Combine(Common.PathHelper.TempDownloadPath, indexFileNames[2]));
                     if (!tmpFinfo.Exists)
                         continue;
 

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using CysaLiaLib.ThreadMgr;
 using CysaLiaLib.Utility;
-using NimCore;
 using CysaLiaLib.Common;
 using System.IO;
 using Microsoft.VisualBasic.FileIO;
-using CysaLiaLib.Sync.RALRETO;
 using System.Collections.Concurrent;
 
 namespace CysaLiaLib.Sync.FileTransfer
@@ -125,11 +123,14 @@ namespace CysaLiaLib.Sync.FileTransfer
             {
                 // Deletes whole directories. Any failure, including a missing folder or a locked
                 // file, is ignored so startup continues.
-                FileSystem.DeleteDirectory(PathHelper.TempDownloadPath, DeleteDirectoryOption.DeleteAllContents);
-                FileSystem.DeleteDirectory(PathHelper.TempUploadPath, DeleteDirectoryOption.DeleteAllContents);
+                FileSystem.DeleteDirectory(Common.PathHelper.TempDownloadPath, DeleteDirectoryOption.DeleteAllContents);
+                FileSystem.DeleteDirectory(Common.PathHelper.TempUploadPath, DeleteDirectoryOption.DeleteAllContents);
             }
             catch { }
             //临时文件夹里有文件占用且无法删除，暂不处理
+            // The paths are created once per process, so the emptied folders are made again here.
+            Directory.CreateDirectory(Common.PathHelper.TempDownloadPath);
+            Directory.CreateDirectory(Common.PathHelper.TempUploadPath);
         }
 
         private void Init()

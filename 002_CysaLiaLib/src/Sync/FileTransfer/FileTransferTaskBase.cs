@@ -1,6 +1,6 @@
 using CysaLiaLib.Common;
 using CysaLiaLib.Connection.BIM;
-using CysaLiaLib.Entity.FactorySet;
+using static CysaLiaLib.Entity.FactorySet;
 using CysaLiaLib.ThreadMgr;
 using CysaLiaLib.Utility;
 using Microsoft.VisualBasic.FileIO;
@@ -374,6 +374,8 @@ namespace CysaLiaLib.Sync.FileTransfer
                         // complete.
                         if (!_runContext.NeedStop)
                         {
+                            this.State = TransferState.完成;
+                            _task.NotifyStop();
                             LogInfo("Complete {0}，云端标识：{1}，传输文件：{2}，临时文件：{3}", TaskType, FileNode.Id, FileNode.Path, TempFileName);
                             CallEvent(this.OnComplete, this, EventArgs.Empty);
                         }

@@ -40,4 +40,14 @@ namespace CysaLiaLib.Sync.FileTransfer
             Exception = exception;
         }
     }
+
+    /// <summary>
+    /// 文件传输任务失败事件参数
+    /// </summary>
+    internal class FileTransferTaskFailEventArgs : FileTransferTaskEventArgs
+    {
+        public FileTransferTaskFailEventArgs(IFileTransferTask task, Exception exception)
+            : base(task, exception)
+        { }
+    }
 }

@@ -5,6 +5,8 @@ namespace CysaLiaLib.Sync.FileTransfer
 		UploadNew,
 		UpdateCloud,
 		DownloadNew,
-		UpdateLocal
+		UpdateLocal,
+		任务新建 = DownloadNew,
+		用户发起 = UpdateLocal
 	}
 }

@@ -1,4 +1,0 @@
-namespace CysaLia
-{
-    delegate void PingSuccessHandler();
-}

@@ -1,0 +1,219 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using BimServer;
+using CysaLiaLib.Connection.BIM;
+using CysaLiaLib.Db;
+using CysaLiaLib.Utility;
+using Xunit;
+using DbUserInfo = CysaLiaLib.Db.UserInfo;
+
+namespace CysaLia.Tests
+{
+    /// <summary>
+    /// 002's core outside the sync engine: databases, the 0.6 migration, the server session with
+    /// its token renewal, the log upload and the reachability check.
+    /// </summary>
+    [CollectionDefinition("CysaLiaLib global state", DisableParallelization = true)]
+    public class LibCoreCollection { }
+
+    [Collection("CysaLiaLib global state")]
+    public class LibCoreTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "LibCoreTests-" + Guid.NewGuid().ToString("N"));
+
+        public LibCoreTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void DatabaseHelper_KeepsUsersSettingsAndResourcesInSqliteFile()
+        {
+            string configDb = Path.Combine(dir, "config.db");
+            var op = new global::Utility.DatabaseOperator(configDb, false);
+            op.ConnectDB();
+            op.CreateTable<DbUserInfo>();
+            op.CloseConnection();
+            using (var helper = new BIMDatabaseHelper(op))
+            {
+                helper.InsertUserInfo(new DbUserInfo { user_id = "u1", true_name = "A", user_tel = "1", token = "t", rtoken = "r", folder_path = "/root" });
+                // A sign-in writes id, name and phone only: tokens and root folder stay.
+                helper.UpdateUserInfo(new DbUserInfo { user_id = "u1", true_name = "B", user_tel = "2" });
+            }
+            // Another operator of the file, after all were closed, reads what was stored.
+            var stored = new BIMDatabaseHelper(new global::Utility.DatabaseOperator(configDb, false)).GetAllUserInfo().Single();
+            Assert.Equal(new[] { "B", "2", "t", "r", "/root" }, new[] { stored.true_name, stored.user_tel, stored.token, stored.rtoken, stored.folder_path });
+
+            var userOp = new global::Utility.DatabaseOperator(Path.Combine(dir, "user.db"), false);
+            userOp.CreateTable<ResourceInfo>();
+            userOp.CreateTable<CloudResourceInfo>();
+            userOp.CreateTable<Settings>();
+            string file = Path.Combine(dir, "P", "a.txt");
+            using (var helper = new BIMDatabaseHelper(userOp))
+            {
+                Assert.True(helper.NotificationWindowEnabled());
+                helper.proxyPort = 8080;
+                helper.InsertOrUpdateResourceInfo(new ResourceInfo { id = "l1", cloudId = "c1", path = file, type = 4, projID = "p", mtimeLocal = 5 });
+                helper.InsertOrUpdateResourceInfo(new ResourceInfo { id = "l1", cloudId = "c1", path = file, type = 4, projID = "p", mtimeLocal = 6 });
+                helper.InsertOrUpdateCloudResourceInfo(new CloudResourceInfo { id = "c1", projID = "p", type = 4 });
+                helper.InsertOrUpdateCloudResourceInfo(new CloudResourceInfo { id = "c2", projID = "p", type = 4 });
+                helper.DeleteCloudResourceByID("c2");
+                // A rolled back transaction leaves nothing behind.
+                helper.BeginTransaction();
+                helper.InsertOrUpdateCloudResourceInfo(new CloudResourceInfo { id = "c3", projID = "p", type = 4 });
+                helper.EndTransaction(false);
+
+                Assert.Equal(8080, helper.proxyPort);
+                Assert.Equal(6, helper.GetFileResourceInfo(file).mtimeLocal);
+                Assert.Equal("l1", helper.GetAllResourcesOfProject("p").Single().id);
+                Assert.Equal("c1", helper.GetAllCloudResourcesOfProject("p").Single().id);
+            }
+        }
+
+        [Fact]
+        public void UpdateDatabase_MigratesA06DatabaseToLocalIds()
+        {
+            string oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+            try
+            {
+                GlobalResources.ProductVersion = "1.0.0.0";
+                Directory.CreateDirectory(PathHelper.GetAppDataPath());
+                var config = new global::Utility.DatabaseOperator(PathHelper.GetConfigDBPath(), false);
+                config.CreateTable<DbUserInfo>();
+                new BIMDatabaseHelper(config).InsertUserInfo(new DbUserInfo { user_id = "u1", user_tel = "138" });
+                string userDb = PathHelper.GetSpecificUserDBPath(new DbUserInfo { user_id = "u1" });
+                Directory.CreateDirectory(Path.GetDirectoryName(userDb));
+                var old = new global::Utility.DatabaseOperator(userDb, false);
+                old.Execute("CREATE TABLE ProjectInfo (id varchar primary key not null, name varchar, path varchar, hosterName varchar, roleCode integer)");
+                old.Execute("CREATE TABLE ResourceInfo (id varchar primary key not null, name varchar, path varchar, projID varchar, version integer, type integer, ctimeLocal integer, mtimeLocal integer, MD5 varchar)");
+                string prj = Path.Combine(dir, "root", "P");
+                old.Execute("INSERT INTO ProjectInfo VALUES (?, ?, ?, ?, ?)", "p1", "P", prj, "h", 1);
+                old.Execute("INSERT INTO ResourceInfo VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", "r1", "A", Path.Combine(prj, "A"), "p1", 0, 1, 0, 0, "");
+                old.Execute("INSERT INTO ResourceInfo VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", "r2", "b.txt", Path.Combine(prj, "A", "b.txt"), "p1", 2, 4, 0, 0, "m");
+                old.CloseConnection();
+                config.CloseConnection();
+
+                Assert.True(CysaLiaLib.Db.DatabaseUpdate.UpdateDatabase());
+
+                var migrated = new global::Utility.DatabaseOperator(userDb, false);
+                var project = migrated.QueryAll<ProjectInfo>(p => true).Single();
+                var folder = migrated.QueryFirst<ResourceInfo>(r => r.cloudId == "r1");
+                var file = migrated.QueryFirst<ResourceInfo>(r => r.cloudId == "r2");
+                migrated.CloseConnection();
+                Assert.Equal("p1", project.cloudId);
+                Assert.NotEqual("p1", project.id);
+                Assert.Equal(3, folder.type);
+                Assert.Equal(project.id, folder.parentId);
+                Assert.Equal(folder.id, file.parentId);
+                Assert.Equal(2, file.version);
+                Assert.Equal("0.6", File.ReadAllLines(Path.Combine(PathHelper.GetAppDataPath(), PathHelper.DatabaseVersionFileName))[0]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldXdg);
+            }
+        }
+
+        [Fact]
+        public void BIMSession_GetsUserAndRenewsExpiredTokenThrough15012()
+        {
+            var s = TestServer.Server;
+            GlobalResources.ProductVersion = "1.0.0.0";
+            string oldToken = GlobalResources.CurrentToken, oldRefresh = GlobalResources.RefreshToken;
+            s.Store.AddUser("session-user", "张三", "13800000000", "a1", "r1");
+            GlobalResources.SetToken("a1", "r1");
+            int changes = 0;
+            EventHandler<EventArgs> onChange = (o, e) => changes++;
+            GlobalResources.TokenChanged += onChange;
+            try
+            {
+                var session = new BIMSession();
+                Assert.Equal("13800000000", session.GetUser().Result.userTel);
+                Assert.Equal(0, changes);
+
+                s.Store.ExpireAccessToken("session-user");
+                Assert.Equal("session-user", session.GetUser().Result.userID);
+                Assert.Equal(1, changes);
+                var user = s.Store.FindUser("session-user");
+                Assert.Equal(new[] { user.AccessToken, user.RefreshToken }, new[] { GlobalResources.CurrentToken, GlobalResources.RefreshToken });
+                Assert.NotEqual("a1", GlobalResources.CurrentToken);
+
+                // Without a valid refresh token the second 15012 is the caller's error.
+                s.Store.Logout("session-user");
+                var ex = Assert.Throws<AggregateException>(() => session.GetUser().Result);
+                Assert.Equal(BIMResponseCode.SYS_AUTH_LOGIN_EXPIRE, Assert.IsType<BIMException>(ex.InnerException).ResponseCode);
+            }
+            finally
+            {
+                GlobalResources.TokenChanged -= onChange;
+                GlobalResources.SetToken(oldToken, oldRefresh);
+            }
+        }
+
+        [Fact]
+        public void UploadLogFile_StoresZipAndCreatesLogRecord()
+        {
+            var s = TestServer.Server;
+            GlobalResources.ProductVersion = "1.0.0.0";
+            SetAppSetting("NosUploadUrl", s.BaseUrl + "/nos");
+            string source = Path.Combine(dir, "log");
+            Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "app.log"), "log line");
+            string zip = Path.Combine(dir, "user_mac_20240101-000000-000.zip");
+            ZipFile.CreateFromDirectory(source, zip);
+            long size = new FileInfo(zip).Length;
+
+            string id = Log.UploadLogFile(null, zip, size, UploadLogParameter.LogType.用户反馈, "反馈");
+
+            var record = s.Store.Logs.Single(l => l.Id == id);
+            Assert.Equal(new[] { Path.GetFileName(zip), "反馈", "2", "1.0.0.0" }, new[] { record.FileName, record.Content, record.Type, record.Version });
+            Assert.Equal(size, record.FileSize);
+            Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(s.Store.ObjectPath(record.NosName)));
+        }
+
+        [Fact]
+        public void Ping_HostPort_TrueWhenListeningFalseOtherwise()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            try
+            {
+                Assert.True(global::Utility.CommonFunction.Ping("127.0.0.1:" + port));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+            Assert.False(global::Utility.CommonFunction.Ping("127.0.0.1:" + port));
+        }
+
+        /// <summary>
+        /// The client reads NosUploadUrl from the appSettings of its config file (here the test
+        /// assembly's).
+        /// </summary>
+        private static void SetAppSetting(string key, string value)
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove(key);
+            config.AppSettings.Settings.Add(key, value);
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
+            // Mono 6.8 keeps the file it has loaded through RefreshSection: drop it.
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+            system?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(system, null);
+        }
+    }
+}

@@ -1,0 +1,202 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using BimServer;
+using CysaLiaLib.Controller;
+using CysaLiaLib.Utility;
+using Xunit;
+using Status = CysaLiaLib.ResourcesStatus.ResourcesStatus;
+
+namespace CysaLia.Tests
+{
+    /// <summary>
+    /// Cloud to disk, through SyncController as the client drives it, against the replacement server.
+    /// </summary>
+    [Collection("Engine")]
+    public class SyncDownTests : IDisposable
+    {
+        private readonly ServerStore store;
+        private readonly string root;
+
+        public SyncDownTests()
+        {
+            TestServer.SignIn();
+            store = TestServer.Server.Store;
+            root = Path.Combine(Path.GetTempPath(), "cysalia-down-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            GlobalResources.RootPath = root;
+            // As the client starts: the engine first, then the overlay status subscribes to it.
+            SyncController.Instance.ToString();
+            Status.Instance.Init();
+        }
+
+        public void Dispose()
+        {
+            SyncController.Instance.StopSync();
+        }
+
+        private string NewProject(string title)
+        {
+            string prjId = "down-" + Guid.NewGuid().ToString("N");
+            store.AddUser("other", "Other", "13800000008", "a0000000000000000000000000000008", "r0000000000000000000000000000008");
+            store.AddProject(prjId, title, TestServer.UserId, "other");
+            return prjId;
+        }
+
+        private static byte[] Bytes(string text)
+        {
+            return Encoding.UTF8.GetBytes(text);
+        }
+
+        private static string Md5(string path)
+        {
+            using (var md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds = 40)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                try
+                {
+                    if (condition())
+                        return true;
+                }
+                catch (IOException)
+                {
+                }
+                Thread.Sleep(200);
+            }
+            return condition();
+        }
+
+        private static bool Same(string path, ServerResource res)
+        {
+            return File.Exists(path) && new FileInfo(path).Length == res.Size && Md5(path) == res.Md5;
+        }
+
+        [Fact]
+        public void FirstDownload_BringsProjectWithNestedFoldersUnderRoot()
+        {
+            string prjId = NewProject("Nested");
+            var a = store.CreateFolder(prjId, prjId, "A", TestServer.UserId);
+            var b = store.CreateFolder(prjId, a.ResId, "B", TestServer.UserId);
+            var f1 = store.PutFile(prjId, prjId, "top.txt", Bytes("top"), TestServer.UserId);
+            var f2 = store.PutFile(prjId, a.ResId, "mid.txt", Bytes("middle file"), TestServer.UserId);
+            var f3 = store.PutFile(prjId, b.ResId, "deep.bin", Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray(), TestServer.UserId);
+            store.CreateFolder(prjId, b.ResId, "empty", TestServer.UserId);
+
+            SyncController.Instance.DownloadAllResources();
+
+            string prj = Path.Combine(root, "Nested");
+            Assert.True(WaitFor(() => Same(Path.Combine(prj, "top.txt"), f1) && Same(Path.Combine(prj, "A", "mid.txt"), f2)
+                && Same(Path.Combine(prj, "A", "B", "deep.bin"), f3)));
+            Assert.True(Directory.Exists(Path.Combine(prj, "A", "B", "empty")));
+            Assert.True(SyncController.Instance.SyncRunning);
+            Assert.True(WaitFor(() => Status.Instance.GetResourceRawStatus(Path.Combine(prj, "A", "B", "deep.bin")) == Status.ResStatus.synced));
+        }
+
+        [Fact]
+        public void CloudChanges_AreAppliedOnDisk_OnlyWhileRunning()
+        {
+            string prjId = NewProject("Changes");
+            var d = store.CreateFolder(prjId, prjId, "D", TestServer.UserId);
+            var mod = store.PutFile(prjId, prjId, "mod.txt", Bytes("v1"), TestServer.UserId);
+            var ren = store.PutFile(prjId, prjId, "ren.txt", Bytes("rename me"), TestServer.UserId);
+            var mov = store.PutFile(prjId, prjId, "mov.txt", Bytes("move me"), TestServer.UserId);
+            var del = store.PutFile(prjId, d.ResId, "del.txt", Bytes("delete me"), TestServer.UserId);
+            SyncController.Instance.DownloadAllResources();
+            string prj = Path.Combine(root, "Changes");
+            Assert.True(WaitFor(() => Same(Path.Combine(prj, "mod.txt"), mod) && Same(Path.Combine(prj, "D", "del.txt"), del)
+                && File.Exists(Path.Combine(prj, "ren.txt")) && File.Exists(Path.Combine(prj, "mov.txt"))));
+
+            // Stopped: the cloud changes wait.
+            SyncController.Instance.StopSync();
+            Assert.False(SyncController.Instance.SyncRunning);
+            mod = store.PutFile(prjId, prjId, "mod.txt", Bytes("version two"), "other");
+            store.Rename(prjId, ren.ResId, "renamed.txt", "other");
+            store.Move(prjId, d.ResId, new[] { mov.ResId }, "other");
+            store.Delete(prjId, new[] { del.ResId }, "other");
+            var added = store.PutFile(prjId, d.ResId, "new.txt", Bytes("new"), "other");
+            Thread.Sleep(4000);
+            Assert.True(File.Exists(Path.Combine(prj, "ren.txt")));
+            Assert.True(File.Exists(Path.Combine(prj, "D", "del.txt")));
+
+            SyncController.Instance.RecoverSync();
+            Assert.True(WaitFor(() => Same(Path.Combine(prj, "mod.txt"), mod)
+                && File.Exists(Path.Combine(prj, "renamed.txt")) && !File.Exists(Path.Combine(prj, "ren.txt"))
+                && File.Exists(Path.Combine(prj, "D", "mov.txt")) && !File.Exists(Path.Combine(prj, "mov.txt"))
+                && !File.Exists(Path.Combine(prj, "D", "del.txt"))
+                && Same(Path.Combine(prj, "D", "new.txt"), added)));
+
+            // A project renamed in the cloud renames its folder when the projects are read again.
+            store.FindProject(prjId).Title = "Changes renamed";
+            SyncController.Instance.InitAllProjectsUpdate(root);
+            Assert.False(Directory.Exists(prj));
+            Assert.True(Same(Path.Combine(root, "Changes renamed", "D", "new.txt"), added));
+        }
+
+        [Fact]
+        public void Restart_LoadsTreesFromDatabase_AndKeepsFollowingTheCloud()
+        {
+            string prjId = NewProject("Restart");
+            var keep = store.PutFile(prjId, prjId, "keep.txt", Bytes("keep"), TestServer.UserId);
+            SyncController.Instance.DownloadAllResources();
+            string path = Path.Combine(root, "Restart", "keep.txt");
+            Assert.True(WaitFor(() => Same(path, keep)));
+            Thread.Sleep(1000);
+            var written = File.GetLastWriteTimeUtc(path);
+
+            // Another root and back: the controllers of this root are built again from the database.
+            SyncController.Instance.StopSync();
+            SyncController.Instance.InitAllProjectsUpdate(Path.Combine(Path.GetTempPath(), "cysalia-other-" + Guid.NewGuid().ToString("N")));
+            SyncController.Instance.InitAllProjectsUpdate(root);
+            SyncController.Instance.RecoverSync();
+            keep = store.PutFile(prjId, prjId, "keep.txt", Bytes("keep, version two"), "other");
+            Assert.True(WaitFor(() => Same(path, keep)));
+            Assert.Single(Directory.GetFiles(Path.Combine(root, "Restart")));
+            Assert.NotEqual(written, File.GetLastWriteTimeUtc(path));
+        }
+
+        [Fact]
+        public void FileLockedInCloud_IsReadOnlyUntilUnlocked()
+        {
+            string prjId = NewProject("Locks");
+            var file = store.PutFile(prjId, prjId, "plan.rvt", Bytes("plan"), TestServer.UserId);
+            SyncController.Instance.DownloadAllResources();
+            string path = Path.Combine(root, "Locks", "plan.rvt");
+            Assert.True(WaitFor(() => Same(path, file)));
+            Assert.False(new FileInfo(path).IsReadOnly);
+
+            store.Lock(prjId, file.ResId, "other", "00-11-22-33-44-55");
+            Assert.True(WaitFor(() => new FileInfo(path).IsReadOnly));
+            store.Unlock(prjId, file.ResId, "other", "00-11-22-33-44-55");
+            Assert.True(WaitFor(() => !new FileInfo(path).IsReadOnly));
+        }
+
+        [Fact]
+        public void DownloadFailingItsMd5Check_IsNotKept()
+        {
+            string prjId = NewProject("Broken");
+            var good = store.PutFile(prjId, prjId, "good.txt", Bytes("good"), TestServer.UserId);
+            var bad = store.PutFile(prjId, prjId, "bad.txt", Bytes("original content"), TestServer.UserId);
+            string obj = Path.Combine(TestServer.DataFolder, "objects", store.FileVersion(bad, 0).ObjectName);
+            File.WriteAllBytes(obj, Bytes("damaged content!"));
+
+            SyncController.Instance.DownloadAllResources();
+            string prj = Path.Combine(root, "Broken");
+            Assert.True(WaitFor(() => Same(Path.Combine(prj, "good.txt"), good)));
+            Thread.Sleep(3000);
+            Assert.False(File.Exists(Path.Combine(prj, "bad.txt")));
+
+            // Once the server holds the right bytes, the retried download is kept.
+            File.WriteAllBytes(obj, Bytes("original content"));
+            Assert.True(WaitFor(() => Same(Path.Combine(prj, "bad.txt"), bad)));
+        }
+    }
+}

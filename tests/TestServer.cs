@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using BimServer;
+using CysaLiaLib.Db;
+using CysaLiaLib.Utility;
+using Utility;
+
+namespace CysaLia.Tests
+{
+    /// <summary>
+    /// Test helper: one replacement server and one signed-in user for the whole test run, since the
+    /// client reads the server address, the user and its database once per process.
+    /// </summary>
+    public static class TestServer
+    {
+        public const string UserId = "tester";
+        private static readonly object Lock = new object();
+        private static ReplacementServer server;
+        private static bool signedIn;
+
+        public static string DataFolder { get; private set; }
+
+        public static ReplacementServer Server
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    if (server == null)
+                    {
+                        int port = ReplacementServer.FreePort();
+                        DataFolder = Path.Combine(Path.GetTempPath(), "cysalia-server-" + port);
+                        server = new ReplacementServer(port, DataFolder);
+                        server.Start();
+                        File.WriteAllText(GlobalResources.ConfigFilePath, "{\"ServerAddress\":{\"IsUsed\":\"myTest\",\"URLVirtualPath\":\"/c/#\",\"ServerType\":{\"myTest\":\"" + server.BaseUrl + "\"}}}");
+                    }
+                    return server;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Signs the test user in and opens its database, as the client does after sign-in.
+        /// </summary>
+        public static void SignIn()
+        {
+            lock (Lock)
+            {
+                var s = Server;
+                if (signedIn)
+                    return;
+                s.Store.AddUser(UserId, "Tester", "13800000009", "a0000000000000000000000000000009", "r0000000000000000000000000000009");
+                GlobalResources.ProductVersion = "1.0.0.0";
+                GlobalResources.SetToken("a0000000000000000000000000000009", "r0000000000000000000000000000009");
+                GlobalResources.CurrentUser = new UserInfo { user_id = UserId, true_name = "Tester" };
+                var db = new DatabaseOperator(Path.Combine(Path.GetTempPath(), "cysalia-user-" + Guid.NewGuid().ToString("N") + ".db"), false);
+                db.ConnectDB();
+                db.CreateTable<ProjectInfo>();
+                db.CreateTable<ResourceInfo>();
+                db.CreateTable<CloudProjectInfo>();
+                db.CreateTable<CloudResourceInfo>();
+                db.CreateTable<LockedFiles>();
+                db.CreateTable<Settings>();
+                db.CreateTable<OperationNotificationItem>();
+                db.CloseConnection();
+                GlobalResources.UserDataBaseOperator = db;
+                signedIn = true;
+            }
+        }
+    }
+}
