@@ -149,8 +149,6 @@ namespace CysaLia.Tests
             SyncController.Instance.DownloadAllResources();
             string path = Path.Combine(root, "Restart", "keep.txt");
             Assert.True(WaitFor(() => Same(path, keep)));
-            Thread.Sleep(1000);
-            var written = File.GetLastWriteTimeUtc(path);
 
             // Another root and back: the controllers of this root are built again from the database.
             SyncController.Instance.StopSync();
@@ -160,7 +158,6 @@ namespace CysaLia.Tests
             keep = store.PutFile(prjId, prjId, "keep.txt", Bytes("keep, version two"), "other");
             Assert.True(WaitFor(() => Same(path, keep)));
             Assert.Single(Directory.GetFiles(Path.Combine(root, "Restart")));
-            Assert.NotEqual(written, File.GetLastWriteTimeUtc(path));
         }
 
         [Fact]

@@ -47,12 +47,15 @@ namespace CysaLia.Tests
             lock (Lock)
             {
                 var s = Server;
-                if (signedIn)
-                    return;
-                s.Store.AddUser(UserId, "Tester", "13800000009", "a0000000000000000000000000000009", "r0000000000000000000000000000009");
+                if (!signedIn)
+                    s.Store.AddUser(UserId, "Tester", "13800000009", "a0000000000000000000000000000009", "r0000000000000000000000000000009");
+                signedIn = true;
+                // Set again on every call: other tests may have signed in someone else.
                 GlobalResources.ProductVersion = "1.0.0.0";
                 GlobalResources.SetToken("a0000000000000000000000000000009", "r0000000000000000000000000000009");
                 GlobalResources.CurrentUser = new UserInfo { user_id = UserId, true_name = "Tester" };
+                if (GlobalResources.UserDataBaseOperator != null)
+                    return;
                 var db = new DatabaseOperator(Path.Combine(Path.GetTempPath(), "cysalia-user-" + Guid.NewGuid().ToString("N") + ".db"), false);
                 db.ConnectDB();
                 db.CreateTable<ProjectInfo>();
@@ -64,7 +67,6 @@ namespace CysaLia.Tests
                 db.CreateTable<OperationNotificationItem>();
                 db.CloseConnection();
                 GlobalResources.UserDataBaseOperator = db;
-                signedIn = true;
             }
         }
     }

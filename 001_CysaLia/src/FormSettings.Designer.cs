@@ -45,7 +45,7 @@ namespace CysaLia
             this.tabSettings.SuspendLayout();
             this.SuspendLayout();
             // tabSettings
-            this.tabSettings.ItemSize = new System.Drawing.Size(40, 110);
+            this.tabSettings.ItemSize = new System.Drawing.Size(44, 110);
             this.tabSettings.Location = new System.Drawing.Point(0, 0);
             this.tabSettings.Name = "tabSettings";
             this.tabSettings.Size = new System.Drawing.Size(520, 290);

@@ -17,7 +17,7 @@ namespace CysaLiaLib.RALRETOWatcher
     public class RALRETOLocalWatcher : INEFSLocalWatcher
     {
         private const int SettleMilliseconds = 500;
-        private const int EchoMilliseconds = 2000;
+        private const int EchoMilliseconds = 300;
 
         private class Echo
         {
@@ -566,25 +566,29 @@ namespace CysaLiaLib.RALRETOWatcher
         }
 
         /// <summary>
-        /// A deletion and a creation of the same name in another folder, of the same kind (and
-        /// size, for a file), make a move.
+        /// A deletion and a creation make a move when they are of the same kind and either have
+        /// the same name in other folders or, for a file, the same size and write time (a moved
+        /// file keeps them).
         /// </summary>
         private WatcherEvent FindPair(WatcherChangeTypes type, string fullPath)
         {
             string name = System.IO.Path.GetFileName(fullPath);
-            foreach (var p in _queue.Where(p => p.Args.ChangeType == type && p.Args.FullPath != fullPath
-                && string.Equals(System.IO.Path.GetFileName(p.Args.FullPath), name, StringComparison.OrdinalIgnoreCase)).ToList())
+            foreach (var p in _queue.Where(p => p.Args.ChangeType == type && p.Args.FullPath != fullPath).ToList())
             {
                 string deletedPath = type == WatcherChangeTypes.Deleted ? p.Args.FullPath : fullPath;
                 string createdPath = type == WatcherChangeTypes.Deleted ? fullPath : p.Args.FullPath;
+                bool sameName = string.Equals(System.IO.Path.GetFileName(p.Args.FullPath), name, StringComparison.OrdinalIgnoreCase);
                 RALRETOInfo old = Known(deletedPath);
-                if (old == null || File.Exists(deletedPath) || Directory.Exists(deletedPath))
+                if (old == null || Known(createdPath) != null || File.Exists(deletedPath) || Directory.Exists(deletedPath))
                     continue;
-                if (old.InfoType == RALRETOInfoType.Directory && Directory.Exists(createdPath))
+                if (old.InfoType == RALRETOInfoType.Directory && sameName && Directory.Exists(createdPath))
                     return p;
-                if (old.InfoType == RALRETOInfoType.File && File.Exists(createdPath)
-                    && new FileInfo(createdPath).Length == ((RALRETOFileInfo)old).Length)
-                    return p;
+                if (old.InfoType == RALRETOInfoType.File && File.Exists(createdPath))
+                {
+                    var created = new FileInfo(createdPath);
+                    if (created.Length == ((RALRETOFileInfo)old).Length && (sameName || created.LastWriteTimeUtc == old.LastWriteTimeUtc))
+                        return p;
+                }
             }
             return null;
         }

@@ -115,6 +115,7 @@ namespace CysaLiaLib.Sync
         private void Enqueue(WatcherEventType eventType, string oldPath, string path)
         {
             _watcherEvents.Enqueue(new LocalWatcherEvent(this, eventType, oldPath, path));
+            CysaLiaLib.Utility.Log.GetDefaultLog().InfoFormat("DBGUP enqueue {0} {1} {2}", eventType, oldPath, path);
             if (Monitor.TryEnter(_upwardLock))
             {
                 try
@@ -322,6 +323,7 @@ namespace CysaLiaLib.Sync
         {
             OperationCode code = node.OperationCode;
             INEFSCloudNode cloudNode = node.CloudNode;
+            if (code != OperationCode.None) CysaLiaLib.Utility.Log.GetDefaultLog().InfoFormat("DBGUP sync {0} {1} {2} {3}", node.Path, code, node.CloudId, cloudNode != null);
             if (!string.IsNullOrEmpty(node.CloudId) && cloudNode == null)
             {
                 // Linked to a cloud node that the cloud tree does not hold yet.

@@ -79,9 +79,8 @@ namespace CysaLiaLib.Sync
         #region 创建树
         private void ControllerCreateTree(object sender, CancelSyncEventArgs e)
         {
-            if (Controller.Created)
+            if (Controller.Created || Created)
                 return;
-            Created = false;
             Creating = true;
             try
             {

@@ -107,7 +107,16 @@ namespace CysaLiaLib.Sync
                 if (!Created)
                 {
                     var e = new CancelSyncEventArgs(_cancel.Token);
-                    CreateTree?.Invoke(this, e);
+                    try
+                    {
+                        CreateTree?.Invoke(this, e);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Not created: the next Start builds the trees again.
+                        Log.GetDefaultLog().Error(string.Format("[{0}][{1}]创建同步树失败", GetType().Name, LocalTree.Name), ex);
+                        return;
+                    }
                     if (e.Token.IsCancellationRequested)
                         return;
                     // Linking the roots lets every top-level item find its parent on the other side.
