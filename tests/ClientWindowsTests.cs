@@ -57,6 +57,29 @@ namespace CysaLia.Tests
         }
 
         [Fact]
+        public void TokensFromTheSignInPageSignInAsASavedLoginDoes()
+        {
+            FormCollection forms = UIComponentFactory.Instance.GetFormCollection();
+            string root = ClientHost.NewFolder("root");
+            Directory.CreateDirectory(root);
+            ClientHost.SaveUser(root, false, false);
+            BimServer.User signedIn = ClientHost.Server.Store.SignIn(ClientHost.UserId);
+            bool ok = true;
+
+            ClientHost.OnUi(() => { forms.LoginForm.ShowTop(); ok = forms.LoginForm.Login("unknown", "unknown"); });
+            Assert.False(ok);
+            Assert.True(forms.LoginForm.Visible);
+
+            ClientHost.OnUi(() => ok = forms.LoginForm.Login(signedIn.AccessToken, signedIn.RefreshToken));
+            Assert.True(ok);
+            Assert.False(forms.LoginForm.Visible);
+            Assert.False(MidContext.Context.IsLogout);
+            Assert.Equal(root, GlobalResources.RootPath);
+            Assert.Equal(new object[] { signedIn.AccessToken, signedIn.RefreshToken, true },
+                new object[] { ClientHost.StoredUser().token, ClientHost.StoredUser().rtoken, ClientHost.StoredUser().isLastLogin });
+        }
+
+        [Fact]
         public void SettingsAreStoredAndReadBackAtTheNextSignIn()
         {
             UserInfoBox box = SignIn();
@@ -230,6 +253,25 @@ namespace CysaLia.Tests
                 Assert.False(FormSuspension.haveNewNotify());
                 GlobalResources.EnableNotifyWindow = true;
             });
+        }
+
+        [Fact]
+        public void LostAndRestoredNetworkShowsAndClosesItsNotice()
+        {
+            SignIn();
+            GlobalResources.EnableNotifyWindow = true;
+            Func<List<NotifyItem>> shown = () =>
+            {
+                List<NotifyItem> items = null;
+                ClientHost.OnUi(() => items = Application.OpenForms.OfType<FormSuspension>().Where(f => f.Visible).SelectMany(Errors).ToList());
+                return items;
+            };
+
+            CysaLiaLib.Connection.NimHelper.Instance.Logout();
+            Assert.Equal(2, Assert.Single(shown()).type);
+
+            CysaLiaLib.Connection.NimHelper.Instance.Login(ClientHost.UserId);
+            Assert.Empty(shown());
         }
 
         private static List<NotifyItem> Errors(Form bubble)

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using BimServer;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Db;
@@ -59,7 +58,8 @@ namespace CysaLia.Tests
             userOp.CreateTable<ResourceInfo>();
             userOp.CreateTable<CloudResourceInfo>();
             userOp.CreateTable<Settings>();
-            string file = Path.Combine(dir, "P", "a.txt");
+            // Resource paths are kept relative to the root folder, when one is set.
+            string file = Path.Combine(string.IsNullOrEmpty(GlobalResources.RootPath) ? dir : GlobalResources.RootPath, "P", "a.txt");
             using (var helper = new BIMDatabaseHelper(userOp))
             {
                 Assert.True(helper.NotificationWindowEnabled());
@@ -85,6 +85,7 @@ namespace CysaLia.Tests
         public void UpdateDatabase_MigratesA06DatabaseToLocalIds()
         {
             string oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            var oldConfigOperator = GlobalResources.ConfigDataBaseOperator;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
             try
             {
@@ -122,6 +123,9 @@ namespace CysaLia.Tests
             }
             finally
             {
+                // The upgrade installs its config.db operator globally: give back the run's one.
+                GlobalResources.ConfigDataBaseOperator?.CloseConnection();
+                GlobalResources.ConfigDataBaseOperator = oldConfigOperator;
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldXdg);
             }
         }
@@ -158,6 +162,35 @@ namespace CysaLia.Tests
             finally
             {
                 GlobalResources.TokenChanged -= onChange;
+                GlobalResources.SetToken(oldToken, oldRefresh);
+            }
+        }
+
+        [Fact]
+        public void GetSResources_ReadsQuotedNamesAndLocksThenReportsUnchanged()
+        {
+            var s = TestServer.Server;
+            GlobalResources.ProductVersion = "1.0.0.0";
+            string oldToken = GlobalResources.CurrentToken, oldRefresh = GlobalResources.RefreshToken;
+            s.Store.AddUser("csv-user", "李四", "13800000001", "a2", "r2");
+            s.Store.AddProject("csv-prj", "P", "csv-user");
+            var file = s.Store.PutFile("csv-prj", "", "a, b.txt", new byte[] { 1, 2 }, "csv-user");
+            s.Store.Lock("csv-prj", file.ResId, "csv-user", "MAC1");
+            GlobalResources.SetToken("a2", "r2");
+            try
+            {
+                var session = new BIMSession();
+                string version = "0";
+                Assert.True(session.GetSResources("csv-prj", out var list, ref version));
+                var res = list.Single();
+                Assert.Equal(new[] { "a, b.txt", "csv-prj", "csv-user", "MAC1", "PC" }, new[] { res.resName, res.pResId, res.locker, res.lockerMac, res.lockedOperator.platform });
+                Assert.Equal(2, res.size);
+
+                Assert.False(session.GetSResources("csv-prj", out list, ref version));
+                Assert.Empty(list);
+            }
+            finally
+            {
                 GlobalResources.SetToken(oldToken, oldRefresh);
             }
         }
@@ -202,7 +235,7 @@ namespace CysaLia.Tests
 
         /// <summary>
         /// The client reads NosUploadUrl from the appSettings of its config file (here the test
-        /// assembly's).
+        /// assembly's, CysaLia.Tests.dll.config).
         /// </summary>
         private static void SetAppSetting(string key, string value)
         {
@@ -211,9 +244,6 @@ namespace CysaLia.Tests
             config.AppSettings.Settings.Add(key, value);
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
-            // Mono 6.8 keeps the file it has loaded through RefreshSection: drop it.
-            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-            system?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(system, null);
         }
     }
 }

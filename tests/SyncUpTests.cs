@@ -26,7 +26,6 @@ namespace CysaLia.Tests
 
         public SyncUpTests()
         {
-            ScratchUpDebug.Init();
             TestServer.SignIn();
             store = TestServer.Server.Store;
             // The test host's appSettings are read-only; uploads read the object store's address there.

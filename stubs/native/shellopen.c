@@ -27,14 +27,16 @@ static int (*real_access)(const char *, int);
 static int (*real_stat)(const char *, struct stat *);
 static int (*real_execve)(const char *, char *const[], char *const[]);
 
+/* Also called from the wrappers: other libraries' constructors may run before this one. */
 __attribute__((constructor)) static void init(void)
 {
     char exe[PATH_MAX];
-    ssize_t n = readlink("/proc/self/exe", exe, sizeof exe - 1);
     Dl_info info;
+    if (real_execve) return;
     real_access = dlsym(RTLD_NEXT, "access");
     real_stat = dlsym(RTLD_NEXT, "stat");
     real_execve = dlsym(RTLD_NEXT, "execve");
+    ssize_t n = readlink("/proc/self/exe", exe, sizeof exe - 1);
     if (n <= 0) return;
     exe[n] = 0;
     const char *name = strrchr(exe, '/');
@@ -95,6 +97,7 @@ static int from_mono(void *caller)
 
 int access(const char *path, int mode)
 {
+    init();
     if (!active || strlen(path) >= PATH_MAX) return real_access(path, mode);
     if (mode == R_OK)
     {
@@ -119,6 +122,7 @@ int access(const char *path, int mode)
 
 int stat(const char *path, struct stat *st)
 {
+    init();
     if (active && stats_left > 0 && strcmp(path, faked) == 0)
     {
         stats_left--;
@@ -132,6 +136,7 @@ int stat(const char *path, struct stat *st)
 /* In the child of fork (it keeps the thread's variables), the faked path runs xdg-open. */
 int execve(const char *path, char *const argv[], char *const envp[])
 {
+    init();
     if (active && faked[0] && opener[0] && strcmp(path, faked) == 0)
     {
         char *const args[] = { "xdg-open", target, NULL };

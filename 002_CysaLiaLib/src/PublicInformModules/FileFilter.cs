@@ -21,7 +21,10 @@ namespace CysaLiaLib.PublicInformModules
 
         private FileFilter()
         {
-            string setting = ConfigurationManager.AppSettings["FilteredFile"] ?? "";
+            // From the program's config file (ConfigurationManager.AppSettings loses it under Mono
+            // once System.Web is used).
+            var element = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["FilteredFile"];
+            string setting = element == null ? "" : element.Value ?? "";
             names = new HashSet<string>(setting.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(n => n.Trim()), StringComparer.OrdinalIgnoreCase);
         }
 

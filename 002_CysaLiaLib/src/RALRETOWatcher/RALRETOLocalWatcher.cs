@@ -381,7 +381,7 @@ namespace CysaLiaLib.RALRETOWatcher
         }
 
         /// <summary>
-        /// Writes under a temporary name beside the target and puts the file in place when
+        /// Writes to a temporary file outside the watched folder and puts it in place when
         /// disposed.
         /// </summary>
         private class InternalFileWriter : IInternalFileWriter
@@ -398,9 +398,7 @@ namespace CysaLiaLib.RALRETOWatcher
             {
                 _watcher = watcher;
                 FullName = fullName;
-                TempFullName = fullName + ".~tmp";
-                _watcher.AddPreEvent(new PreWatcherEvent(new FileSystemEventArgs(WatcherChangeTypes.Created,
-                    System.IO.Path.GetDirectoryName(TempFullName), System.IO.Path.GetFileName(TempFullName))));
+                TempFullName = System.IO.Path.Combine(CysaLiaLib.Common.PathHelper.TempPath, Guid.NewGuid().ToString("N") + System.IO.Path.GetExtension(fullName));
                 StreamWriter = new StreamWriter(TempFullName, false);
             }
 
@@ -417,7 +415,7 @@ namespace CysaLiaLib.RALRETOWatcher
                 StreamWriter.Dispose();
                 StreamWriter = null;
                 _watcher.FileCopy(TempFullName, FullName, _creationTimeUtc, _lastWriteTimeUtc, true);
-                _watcher.FileDelete(TempFullName);
+                File.Delete(TempFullName);
             }
         }
         #endregion

@@ -115,7 +115,6 @@ namespace CysaLiaLib.Sync
         private void Enqueue(WatcherEventType eventType, string oldPath, string path)
         {
             _watcherEvents.Enqueue(new LocalWatcherEvent(this, eventType, oldPath, path));
-            CysaLiaLib.Utility.Log.GetDefaultLog().InfoFormat("DBGUP enqueue {0} {1} {2}", eventType, oldPath, path);
             if (Monitor.TryEnter(_upwardLock))
             {
                 try
@@ -323,7 +322,6 @@ namespace CysaLiaLib.Sync
         {
             OperationCode code = node.OperationCode;
             INEFSCloudNode cloudNode = node.CloudNode;
-            if (code != OperationCode.None) CysaLiaLib.Utility.Log.GetDefaultLog().InfoFormat("DBGUP sync {0} {1} {2} {3}", node.Path, code, node.CloudId, cloudNode != null);
             if (!string.IsNullOrEmpty(node.CloudId) && cloudNode == null)
             {
                 // Linked to a cloud node that the cloud tree does not hold yet.
@@ -522,13 +520,18 @@ namespace CysaLiaLib.Sync
                 MarkDeleted(node);
                 return true;
             }
+            // A new file waits until its folder is in the cloud.
+            if (node.CloudNode == null && node.Parent.CloudNode == null)
+                return true;
             string path = node.Path;
             Controller.OnFileAnalyzing(path);
             FileAnalyzer.Instance.Add(node, (localNode, cloudNode, result, md5, version, ex) =>
             {
                 Controller.OnFileAnalyzed(path);
-                if (ex != null)
-                    LogError("文件分析：{0}，路径：{1}，{2}", result, path, ex.Message);
+                if (result == FileAnalyzeResult.失败)
+                    LogError("文件分析失败，路径：{0}，{1}", path, ex);
+                if (result == FileAnalyzeResult.暂不处理 || result == FileAnalyzeResult.失败)
+                    return;
                 InvokeToAsync(() => { lock (_upwardLock) OnAnalyzed(node, cloudNode, result, md5, version); }, error =>
                 {
                     if (error != null)
@@ -628,6 +631,7 @@ namespace CysaLiaLib.Sync
                     SyncInfoContainer.Instance.AddFailedInfo(new FailedUploadInfo(node, transferType, e.Exception));
             };
             node.OperationCode |= OperationCode.WaitUpload;
+            node.SyncStatus |= SyncStatus.ToUpload;
             FileTransferMgr.Instance.AddUploadTask(task);
         }
 
@@ -654,6 +658,7 @@ namespace CysaLiaLib.Sync
                 if (File.Exists(node.Path) && UtilityHelper.GetFileMD5(node.Path) == task.MD5)
                     done |= OperationCode.Modified;
                 node.OperationCode &= ~done;
+                node.SyncStatus &= ~SyncStatus.ToUpload;
             }
             finally
             {

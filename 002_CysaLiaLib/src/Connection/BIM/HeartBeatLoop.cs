@@ -91,6 +91,7 @@ namespace CysaLiaLib.Connection.BIM
             {
                 return;
             }
+            HeartBeatStatus previous = status;
             try
             {
                 status = HeartBeatStatus.Connecting;
@@ -108,6 +109,12 @@ namespace CysaLiaLib.Connection.BIM
 
                 Log.GetDefaultLog().Error(e);
             }
+
+            // The connection state the IM link reported: lost and back again.
+            if (previous == HeartBeatStatus.OnLine && status == HeartBeatStatus.Dropped)
+                NimHelper.Instance.Logout();
+            else if (previous == HeartBeatStatus.Dropped && status == HeartBeatStatus.OnLine)
+                NimHelper.Instance.Login(GlobalResources.CurrentUser == null ? "" : GlobalResources.CurrentUser.user_id);
         }
 
         #endregion
