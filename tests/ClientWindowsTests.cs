@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -77,6 +76,15 @@ namespace CysaLia.Tests
             Assert.Equal(root, GlobalResources.RootPath);
             Assert.Equal(new object[] { signedIn.AccessToken, signedIn.RefreshToken, true },
                 new object[] { ClientHost.StoredUser().token, ClientHost.StoredUser().rtoken, ClientHost.StoredUser().isLastLogin });
+
+            // A user without a stored root folder chooses one.
+            BimServer.User newcomer = ClientHost.Server.Store.AddUser("u9", "Nina", "13800000019", BimServer.ServerStore.NewToken(), BimServer.ServerStore.NewToken());
+            ClientHost.OnUi(() => ok = forms.LoginForm.Login(newcomer.AccessToken, newcomer.RefreshToken));
+            Assert.True(ok);
+            Assert.Equal("u9", GlobalResources.CurrentUser.user_id);
+            Assert.False(MidContext.Context.IsLogout);
+            Assert.True(forms.SelectPositionForm.Visible);
+            ClientHost.OnUi(() => forms.SelectPositionForm.Hide());
         }
 
         [Fact]
@@ -280,13 +288,14 @@ namespace CysaLia.Tests
                 .Select(v => (NotifyItem)v.getViewInfo()).ToList();
         }
 
-        /// <summary>The test host's appSettings are read-only; the client reads NosUploadUrl from them.</summary>
+        /// <summary>The client reads NosUploadUrl from the test assembly's config file.</summary>
         private static void SetAppSetting(string key, string value)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            PropertyInfo readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-            readOnly.SetValue(settings, false);
-            settings[key] = value;
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove(key);
+            config.AppSettings.Settings.Add(key, value);
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
         }
     }
 }

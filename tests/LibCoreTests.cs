@@ -50,7 +50,8 @@ namespace CysaLia.Tests
                 // A sign-in writes id, name and phone only: tokens and root folder stay.
                 helper.UpdateUserInfo(new DbUserInfo { user_id = "u1", true_name = "B", user_tel = "2" });
             }
-            // Another operator of the file, after all were closed, reads what was stored.
+            // The helper connected the operator again; once it is closed, another one opens the file.
+            op.CloseConnection();
             var stored = new BIMDatabaseHelper(new global::Utility.DatabaseOperator(configDb, false)).GetAllUserInfo().Single();
             Assert.Equal(new[] { "B", "2", "t", "r", "/root" }, new[] { stored.true_name, stored.user_tel, stored.token, stored.rtoken, stored.folder_path });
 

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -28,10 +26,11 @@ namespace CysaLia.Tests
         {
             TestServer.SignIn();
             store = TestServer.Server.Store;
-            // The test host's appSettings are read-only; uploads read the object store's address there.
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
-            settings["NosUploadUrl"] = TestServer.Server.BaseUrl + "/nos";
+            // Uploads read the object store's address from the config file (here the test assembly's).
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove("NosUploadUrl");
+            config.AppSettings.Settings.Add("NosUploadUrl", TestServer.Server.BaseUrl + "/nos");
+            config.Save(ConfigurationSaveMode.Modified);
             root = Path.Combine(Path.GetTempPath(), "cysalia-up-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             GlobalResources.RootPath = root;

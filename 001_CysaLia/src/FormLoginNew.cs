@@ -135,6 +135,8 @@ namespace CysaLia
                 HeartBeatLoop.Run();
             }
             GlobalResources.CurrentUser = loginUser;
+            GlobalResources.TokenChanged -= MidContext.Context.OnTokenChanged;
+            GlobalResources.TokenChanged += MidContext.Context.OnTokenChanged;
 
             FormCollection forms = UIComponentFactory.Instance.GetFormCollection();
             forms.MainForm.UserInfo = userInfoBox;

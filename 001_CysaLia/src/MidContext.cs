@@ -313,7 +313,7 @@ namespace CysaLia
 
         }
 
-        private void OnTokenChanged(object sender, EventArgs e)
+        internal void OnTokenChanged(object sender, EventArgs e)
         {
             UIComponentFactory.Instance.GetUserInfoBox().UpdateTokenToDB(GlobalResources.CurrentToken, GlobalResources.RefreshToken);
         }

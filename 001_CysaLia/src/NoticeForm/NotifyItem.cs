@@ -19,10 +19,6 @@ namespace CysaLia.NoticeForm
         public string errorSolution;
         public DateTime time = DateTime.Now;
 
-        public NotifyItem()
-        {
-        }
-
         public NotifyItem(int type, string errorMsg, string errorSolution)
         {
             this.type = type;

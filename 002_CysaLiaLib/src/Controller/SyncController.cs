@@ -151,7 +151,9 @@ namespace CysaLiaLib.Controller
             System.Collections.Generic.List<Project> projects;
             try
             {
-                projects = FactorySet.ComFactory.CreateSession().GetProjects(ProjectStatus.Normal).Result;
+                // Run off the caller's context: the client calls this on its UI thread, where
+                // waiting on the request's continuation would never return.
+                projects = System.Threading.Tasks.Task.Run(() => FactorySet.ComFactory.CreateSession().GetProjects(ProjectStatus.Normal)).Result;
             }
             catch (Exception ex)
             {
