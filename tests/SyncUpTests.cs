@@ -19,11 +19,13 @@ namespace CysaLia.Tests
     [Collection("Engine")]
     public class SyncUpTests : IDisposable
     {
+        // One root for the class: a new root would bring every project of the server down again.
+        private static readonly string root = Path.Combine(Path.GetTempPath(), "cysalia-up-" + Guid.NewGuid().ToString("N"));
         private readonly ServerStore store;
-        private readonly string root;
 
         public SyncUpTests()
         {
+            ScratchUpDebug.Init();
             TestServer.SignIn();
             store = TestServer.Server.Store;
             // Uploads read the object store's address from the config file (here the test assembly's).
@@ -31,7 +33,6 @@ namespace CysaLia.Tests
             config.AppSettings.Settings.Remove("NosUploadUrl");
             config.AppSettings.Settings.Add("NosUploadUrl", TestServer.Server.BaseUrl + "/nos");
             config.Save(ConfigurationSaveMode.Modified);
-            root = Path.Combine(Path.GetTempPath(), "cysalia-up-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             GlobalResources.RootPath = root;
         }
