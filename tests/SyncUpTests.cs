@@ -25,7 +25,6 @@ namespace CysaLia.Tests
 
         public SyncUpTests()
         {
-            ScratchUpDebug.Init();
             TestServer.SignIn();
             store = TestServer.Server.Store;
             // Uploads read the object store's address from the config file (here the test assembly's).
@@ -143,6 +142,9 @@ namespace CysaLia.Tests
                 && store.Find(prjId, mov.ResId).PResId == d.ResId
                 && store.Find(prjId, del.ResId) == null));
             Assert.True(File.Exists(Path.Combine(prj, "renamed.txt")));
+
+            Directory.Move(Path.Combine(prj, "D"), Path.Combine(prj, "E"));
+            Assert.True(WaitFor(() => store.Find(prjId, d.ResId).Name == "E" && store.Find(prjId, mov.ResId).PResId == d.ResId));
         }
 
         [Fact]

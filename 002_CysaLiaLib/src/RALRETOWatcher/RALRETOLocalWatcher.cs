@@ -60,7 +60,7 @@ namespace CysaLiaLib.RALRETOWatcher
 
         public RALRETOLocalWatcher(string path)
         {
-            Path = System.IO.Path.GetFullPath(path);
+            Path = System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar);
         }
 
         #region 启动、停止

@@ -55,7 +55,12 @@ namespace CysaLiaLib.Sync
         {
             if (oper != null)
             {
-                oper.OnFail += (sender, e) => CysaLiaLib.PublicInformModules.SyncInfoContainer.Instance.AddFailedInfo(new FailedOperationInfo(e.Node, oper, e.Exception, e.Reason));
+                oper.OnFail += (sender, e) =>
+                {
+                    CysaLiaLib.PublicInformModules.SyncInfoContainer.Instance.AddFailedInfo(new FailedOperationInfo(e.Node, oper, e.Exception, e.Reason));
+                    if (CysaLiaLib.Common.ExceptionHelper.GetDiskFullException(e.Exception) != null)
+                        CysaLiaLib.Controller.SyncController.Instance.OnSyncError(CysaLiaLib.Controller.ErrorType.NOT_ENOUGH_SPACE_EXCEPTION);
+                };
                 oper.Run();
             }
         }
