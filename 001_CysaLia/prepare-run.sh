@@ -8,7 +8,7 @@ PORT=${1:-8080}
 ROOT=${2:-$HOME/CYSALIA}
 SEED=${3:-stubs/BimServer/seed.json}
 printf '{"ServerAddress":{"ServerType":{"prod":"http://127.0.0.1:%s"},"IsUsed":"prod","URLVirtualPath":"/c/#"}}\n' "$PORT" > build/config.json
-sed -i "s#key=\"NosUploadUrl\" value=\"[^\"]*\"#key=\"NosUploadUrl\" value=\"http://127.0.0.1:$PORT/nos\"#" build/CysaLia.exe.config
+sed -i -e '/key="NosUploadUrl"/d' -e "s#</appSettings>#  <add key=\"NosUploadUrl\" value=\"http://127.0.0.1:$PORT/nos\" />\n  </appSettings>#" build/CysaLia.exe.config
 [ -n "$NOROOT" ] || mkdir -p "$ROOT"
 python3 - "$ROOT" "$SEED" <<'PY'
 import json, os, sqlite3, sys

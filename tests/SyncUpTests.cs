@@ -178,6 +178,9 @@ namespace CysaLia.Tests
             File.Move(Path.Combine(prj, "a.txt"), Path.Combine(prj, "taken.txt"));
             Assert.True(WaitFor(() => new SyncInfoManager().GetAllFailedInfo()
                 .Any(i => i.OperationType == CysaLiaLib.Sync.OperationType.云端节点改名 && i.Exception != null)));
+            // Retried on every pass, it stays one entry.
+            Thread.Sleep(7000);
+            Assert.Single(new SyncInfoManager().GetAllFailedInfo().Where(i => i.OperationType == CysaLiaLib.Sync.OperationType.云端节点改名 && i.ResourcePath.StartsWith(prj)));
             Assert.Equal("a.txt", store.FindByName(prjId, "a.txt", "").Name);
         }
     }

@@ -15,10 +15,15 @@ namespace CysaLiaLib.PublicInformModules
             get { return instance; }
         }
 
+        /// <summary>
+        /// One entry per failed operation: a new failure of the same operation on the same path
+        /// replaces the old one (a refused change fails again on every pass).
+        /// </summary>
         public void AddFailedInfo(SyncInfo info)
         {
             lock (failedInfos)
             {
+                failedInfos.RemoveAll(i => i.OperationType == info.OperationType && i.ResourcePath == info.ResourcePath);
                 failedInfos.Add(info);
             }
         }

@@ -48,6 +48,11 @@ namespace Utility
             { "MoveToNoSync_NoPermission", Notice("没有权限，已移到“未同步文件”：{0}", "请联系项目管理员获取权限") },
             { "MoveToNoSync_IsJunk", Notice("文件未通过审核，已移到“未同步文件”：{0}", "请检查文件内容") },
             { "NoCreatPermission", Notice("没有在此文件夹新建的权限：{0}", "请联系项目管理员获取权限") },
+            { "RecoverRename", Notice("没有重命名的权限，已恢复原名称：{0}", "请联系项目管理员获取权限") },
+            { "RecoverFileDelete", Notice("没有删除该文件的权限，已从云端恢复：{0}", "请联系项目管理员获取权限") },
+            { "RecoverFolderDelete", Notice("没有删除该文件夹的权限，已从云端恢复：{0}", "请联系项目管理员获取权限") },
+            { "RecoverFileMove", Notice("没有移动该文件的权限，已移回原位置：{0}", "请联系项目管理员获取权限") },
+            { "RecoverFolderMove", Notice("没有移动该文件夹的权限，已移回原位置：{0}", "请联系项目管理员获取权限") },
         };
     }
 

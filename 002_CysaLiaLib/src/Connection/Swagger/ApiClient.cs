@@ -1,5 +1,7 @@
+using CysaLiaLib.Utility;
 using RestSharp;
 using System.Collections.Generic;
+using System.Net;
 
 namespace IO.Swagger.Client
 {
@@ -14,6 +16,13 @@ namespace IO.Swagger.Client
         public ApiClient(string basePath)
         {
             RestClient = new RestClient(basePath);
+            // The proxy of the user's settings (GlobalResources, read from the user database).
+            if (GlobalResources.ProxyEnable)
+            {
+                RestClient.Proxy = new WebProxy(GlobalResources.ProxyAddress, GlobalResources.ProxyPort);
+                if (GlobalResources.ProxyCredentialEnable)
+                    RestClient.Proxy.Credentials = new NetworkCredential(GlobalResources.ProxyUser, GlobalResources.ProxyPwd);
+            }
         }
 
         public object CallApi(string path, Method method, Dictionary<string, string> queryParams, object postBody,
