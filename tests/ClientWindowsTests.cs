@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -167,7 +166,6 @@ namespace CysaLia.Tests
         public void FeedbackWithTheLogArrivesAtTheServer()
         {
             SignIn();
-            SetAppSetting("NosUploadUrl", ClientHost.Server.BaseUrl + "/nos");
             File.WriteAllText(Path.Combine(PathHelper.GetAppDataPath(), "feedback-test.log"), "a log line");
             string text = "feedback " + Guid.NewGuid().ToString("N");
             FormFeedback form = null;
@@ -286,16 +284,6 @@ namespace CysaLia.Tests
         {
             return bubble.Controls.OfType<UserControlNotifyView>().Where(v => v.getViewType() == UserControlNotifyView.TYPE_ERRORPC)
                 .Select(v => (NotifyItem)v.getViewInfo()).ToList();
-        }
-
-        /// <summary>The client reads NosUploadUrl from the test assembly's config file.</summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove(key);
-            config.AppSettings.Settings.Add(key, value);
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
     }
 }

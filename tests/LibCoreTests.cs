@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -201,7 +200,6 @@ namespace CysaLia.Tests
         {
             var s = TestServer.Server;
             GlobalResources.ProductVersion = "1.0.0.0";
-            SetAppSetting("NosUploadUrl", s.BaseUrl + "/nos");
             string source = Path.Combine(dir, "log");
             Directory.CreateDirectory(source);
             File.WriteAllText(Path.Combine(source, "app.log"), "log line");
@@ -232,19 +230,6 @@ namespace CysaLia.Tests
                 listener.Stop();
             }
             Assert.False(global::Utility.CommonFunction.Ping("127.0.0.1:" + port));
-        }
-
-        /// <summary>
-        /// The client reads NosUploadUrl from the appSettings of its config file (here the test
-        /// assembly's, CysaLia.Tests.dll.config).
-        /// </summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove(key);
-            config.AppSettings.Settings.Add(key, value);
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
     }
 }

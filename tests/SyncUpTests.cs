@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -27,11 +26,6 @@ namespace CysaLia.Tests
         {
             TestServer.SignIn();
             store = TestServer.Server.Store;
-            // Uploads read the object store's address from the config file (here the test assembly's).
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove("NosUploadUrl");
-            config.AppSettings.Settings.Add("NosUploadUrl", TestServer.Server.BaseUrl + "/nos");
-            config.Save(ConfigurationSaveMode.Modified);
             Directory.CreateDirectory(root);
             GlobalResources.RootPath = root;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using BimServer;
 using CysaLiaLib.Db;
@@ -33,6 +34,12 @@ namespace CysaLia.Tests
                         server = new ReplacementServer(port, DataFolder);
                         server.Start();
                         File.WriteAllText(GlobalResources.ConfigFilePath, "{\"ServerAddress\":{\"IsUsed\":\"myTest\",\"URLVirtualPath\":\"/c/#\",\"ServerType\":{\"myTest\":\"" + server.BaseUrl + "\"}}}");
+                        // Log and file uploads read the object store's address from the config file (here the test assembly's).
+                        var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                        config.AppSettings.Settings.Remove("NosUploadUrl");
+                        config.AppSettings.Settings.Add("NosUploadUrl", server.BaseUrl + "/nos");
+                        config.Save(ConfigurationSaveMode.Modified);
+                        ConfigurationManager.RefreshSection("appSettings");
                     }
                     return server;
                 }
