@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using CysaLia.NoticeForm;
 using CysaLia.Update;
@@ -11,6 +10,8 @@ using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Utility;
 using Utility;
 using Xunit;
+
+using static CysaLia.Tests.TestServer;
 
 namespace CysaLia.Tests
 {
@@ -45,13 +46,6 @@ namespace CysaLia.Tests
         private static void Click(object form, string handler)
         {
             form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
         }
 
         [Fact]

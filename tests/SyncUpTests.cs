@@ -1,14 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using BimServer;
 using CysaLiaLib.Controller;
 using CysaLiaLib.PublicInformModules;
 using CysaLiaLib.Utility;
 using Xunit;
+
+using static CysaLia.Tests.TestServer;
 
 namespace CysaLia.Tests
 {
@@ -50,35 +50,6 @@ namespace CysaLia.Tests
             Assert.True(WaitFor(() => files.All(f => File.Exists(Path.Combine(prj, f)) && File.ReadAllText(Path.Combine(prj, f)) == f)));
             Thread.Sleep(1000);
             return prj;
-        }
-
-        private static byte[] Bytes(string text)
-        {
-            return Encoding.UTF8.GetBytes(text);
-        }
-
-        private static string Md5(string path)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
-        }
-
-        private static bool WaitFor(Func<bool> condition, int seconds = 40)
-        {
-            var end = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < end)
-            {
-                try
-                {
-                    if (condition())
-                        return true;
-                }
-                catch (IOException)
-                {
-                }
-                Thread.Sleep(200);
-            }
-            return condition();
         }
 
         private static bool InCloud(ServerResource res, string path)

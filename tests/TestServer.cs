@@ -1,6 +1,10 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using BimServer;
 using CysaLiaLib.Db;
 using CysaLiaLib.Utility;
@@ -75,6 +79,35 @@ namespace CysaLia.Tests
                 db.CloseConnection();
                 GlobalResources.UserDataBaseOperator = db;
             }
+        }
+
+        public static byte[] Bytes(string text)
+        {
+            return Encoding.UTF8.GetBytes(text);
+        }
+
+        public static string Md5(string path)
+        {
+            using (var md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds = 40)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                try
+                {
+                    if (condition())
+                        return true;
+                }
+                catch (IOException)
+                {
+                }
+                Thread.Sleep(200);
+            }
+            return condition();
         }
     }
 }
