@@ -135,18 +135,54 @@ namespace CysaLia.Tests
         {
             string prjId;
             string prj = StartProject("UpFail", out prjId, "a.txt");
-            // A name the cloud holds for a junk file, which is never downloaded.
-            store.PutFile(prjId, prjId, "taken.txt", Bytes("junk"), "other").AntispamStatus = 2;
+            // Names the cloud holds for junk files, which are never downloaded.
+            var junk = store.PutFile(prjId, prjId, "taken.txt", Bytes("junk"), "other");
+            var junkUp = store.PutFile(prjId, prjId, "up.txt", Bytes("junk up"), "other");
+            junk.AntispamStatus = junkUp.AntispamStatus = 2;
             Thread.Sleep(4000);
             Assert.False(File.Exists(Path.Combine(prj, "taken.txt")));
 
             File.Move(Path.Combine(prj, "a.txt"), Path.Combine(prj, "taken.txt"));
+            File.WriteAllText(Path.Combine(prj, "up.txt"), "a new local file");
             Assert.True(WaitFor(() => new SyncInfoManager().GetAllFailedInfo()
                 .Any(i => i.OperationType == CysaLiaLib.Sync.OperationType.云端节点改名 && i.Exception != null)));
+            Assert.True(WaitFor(() => new SyncInfoManager().GetAllFailedInfo()
+                .Any(i => i.OperationType == CysaLiaLib.Sync.OperationType.云端新建节点 && i.ResourcePath == Path.Combine(prj, "up.txt"))));
             // Retried on every pass, it stays one entry.
             Thread.Sleep(7000);
             Assert.Single(new SyncInfoManager().GetAllFailedInfo().Where(i => i.OperationType == CysaLiaLib.Sync.OperationType.云端节点改名 && i.ResourcePath.StartsWith(prj)));
-            Assert.Equal("a.txt", store.FindByName(prjId, "a.txt", "").Name);
+            var res = store.FindByName(prjId, "a.txt", "");
+            Assert.NotNull(res);
+
+            // The names are free again: the rename and the upload go through and their failures leave the list.
+            store.Delete(prjId, new[] { junk.ResId, junkUp.ResId }, "other");
+            Assert.True(WaitFor(() => store.Find(prjId, res.ResId).Name == "taken.txt"
+                && InCloud(store.FindByName(prjId, "up.txt", ""), Path.Combine(prj, "up.txt"))
+                && !new SyncInfoManager().GetAllFailedInfo().Any(i => i.ResourcePath.StartsWith(prj))));
+        }
+
+        [Fact]
+        public void NewFileAndFolderMadeTogether_AreUploadedOnceEach()
+        {
+            string prjId;
+            string prj = StartProject("UpTogether", out prjId, "seed.txt");
+            for (int i = 1; i <= 6; i++)
+            {
+                File.WriteAllText(Path.Combine(prj, "f" + i + ".txt"), "x" + i);
+                Directory.CreateDirectory(Path.Combine(prj, "D" + i));
+                File.WriteAllText(Path.Combine(prj, "D" + i, "i.txt"), "in" + i);
+                Thread.Sleep(2500);
+            }
+
+            Assert.True(WaitFor(() => Enumerable.Range(1, 6).All(i =>
+            {
+                var folder = store.FindByName(prjId, "D" + i, "");
+                return InCloud(store.FindByName(prjId, "f" + i + ".txt", ""), Path.Combine(prj, "f" + i + ".txt"))
+                    && folder != null && InCloud(store.FindByName(prjId, "i.txt", folder.ResId), Path.Combine(prj, "D" + i, "i.txt"));
+            })));
+            // A second upload of a file would be refused (its name is taken) and listed.
+            Thread.Sleep(3000);
+            Assert.DoesNotContain(new SyncInfoManager().GetAllFailedInfo(), i => i.ResourcePath.StartsWith(prj));
         }
     }
 }

@@ -28,11 +28,14 @@ namespace CysaLiaLib.PublicInformModules
             }
         }
 
+        /// <summary>
+        /// The same operation on the same path succeeded: its failure is no longer listed.
+        /// </summary>
         public void RemoveFailedInfo(SyncInfo info)
         {
             lock (failedInfos)
             {
-                failedInfos.Remove(info);
+                failedInfos.RemoveAll(i => i.OperationType == info.OperationType && i.ResourcePath == info.ResourcePath);
             }
         }
 

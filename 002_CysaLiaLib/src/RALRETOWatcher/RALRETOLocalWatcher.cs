@@ -643,10 +643,17 @@ namespace CysaLiaLib.RALRETOWatcher
 
         /// <summary>
         /// A new folder's content is reported as well, since items put into it before the file
-        /// system watched it raise nothing.
+        /// system watched it raise nothing. An item reported before its new folder (as Mono does)
+        /// comes with the folder.
         /// </summary>
         private void OnCreated(string fullPath)
         {
+            string parent = System.IO.Path.GetDirectoryName(fullPath);
+            if (!string.Equals(parent, Path, StringComparison.OrdinalIgnoreCase) && Known(parent) == null && Directory.Exists(parent))
+            {
+                OnCreated(parent);
+                return;
+            }
             if (Directory.Exists(fullPath))
             {
                 if (Known(fullPath) == null)

@@ -61,6 +61,8 @@ namespace CysaLiaLib.Sync
                     if (CysaLiaLib.Common.ExceptionHelper.GetDiskFullException(e.Exception) != null)
                         CysaLiaLib.Controller.SyncController.Instance.OnSyncError(CysaLiaLib.Controller.ErrorType.NOT_ENOUGH_SPACE_EXCEPTION);
                 };
+                oper.OnSuccess += (sender, e) => CysaLiaLib.PublicInformModules.SyncInfoContainer.Instance.RemoveFailedInfo(
+                    new FailedOperationInfo(e.Node, oper, null, CysaLiaLib.Connection.BIM.BIMResponseCode.Other));
                 oper.Run();
             }
         }

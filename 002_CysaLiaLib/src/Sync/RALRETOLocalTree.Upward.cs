@@ -488,7 +488,7 @@ namespace CysaLiaLib.Sync
         }
 
         /// <summary>
-        /// The operation's failure is listed by OperationFactory.RunOperation.
+        /// The operation's failure is listed, and unlisted once it succeeds, by OperationFactory.RunOperation.
         /// </summary>
         private static bool RunOperation(ISyncOperation operation, Action<OperationSuccEventArgs> onSuccess)
         {
@@ -550,7 +550,8 @@ namespace CysaLiaLib.Sync
                 case FileAnalyzeResult.直接上传:
                     if (cloudNode == null)
                     {
-                        if (node.Parent.CloudNode == null)
+                        // An earlier analysis of this node may have queued it, or its upload linked it, already.
+                        if (node.Parent.CloudNode == null || !string.IsNullOrEmpty(node.CloudId) || FileTransferMgr.Instance.ContainsUploadTask(node))
                             return;
                         if (!node.Parent.CloudNode.AllowUpload)
                         {
@@ -641,6 +642,7 @@ namespace CysaLiaLib.Sync
         /// </summary>
         private void CommitUpload(RALRETOLocalFileNode node, FileUploadTask task)
         {
+            SyncInfoContainer.Instance.RemoveFailedInfo(new FailedUploadInfo(node, task.TransferType, null));
             Resource resource = task.ResInfo;
             if (resource == null || !IsChild(node))
                 return;
