@@ -23,7 +23,7 @@ namespace CysaLiaLib.PublicInformModules
         {
             lock (failedInfos)
             {
-                failedInfos.RemoveAll(i => i.OperationType == info.OperationType && i.ResourcePath == info.ResourcePath);
+                RemoveFailedInfo(info);
                 failedInfos.Add(info);
             }
         }
