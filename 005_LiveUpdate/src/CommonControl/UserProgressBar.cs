@@ -13,9 +13,9 @@ namespace LiveUpdate.CommonControl
         //重写OnPaint函数
         protected override void OnPaint(PaintEventArgs e)
         {
-            Rectangle rec = e.ClipRectangle;
+            Rectangle rec = this.ClientRectangle;
             //设置没有绘制部分的区域
-            Rectangle restRec = new Rectangle(rec.Location, e.ClipRectangle.Size);
+            Rectangle restRec = new Rectangle(rec.Location, rec.Size);
             //设置画笔的颜色
             SolidBrush restSolidBrush = new SolidBrush(this.BackColor);
             //绘制没有绘制部分
@@ -24,7 +24,7 @@ namespace LiveUpdate.CommonControl
                 e.Graphics.FillRectangle(restSolidBrush, restRec);
             }
             //计算已经绘制的宽度
-            int recWidth = (int)((e.ClipRectangle.Width) * ((double)this.Value / (double)this.Maximum));
+            int recWidth = (int)((rec.Width) * ((double)this.Value / (double)this.Maximum));
             //设置已经绘制的区域
             restRec.Width = recWidth;
             //设置已经绘制的画笔的颜色

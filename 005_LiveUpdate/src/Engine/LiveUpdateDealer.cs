@@ -67,6 +67,8 @@ namespace LiveUpdate.Engine
 
         private Thread mThread;
 
+        private bool copyFailed = false;
+
         public void startUpdate()
         {
             //kill
@@ -205,7 +207,7 @@ namespace LiveUpdate.Engine
                     }
 
                 }
-                else if (!downFlag)
+                else
                 {
                     Loger.writeLogFile("升级失败，downFlag:"+downFlag);
                     //失败的
@@ -218,6 +220,10 @@ namespace LiveUpdate.Engine
 
                 }
 
+                if (copyFailed)
+                {
+                    throw new IOException("拷贝文件出错");
+                }
 
                 CompleteUpdate();
 
@@ -278,6 +284,8 @@ namespace LiveUpdate.Engine
         {
             string startPath = Application.StartupPath;
             startPath = startPath.ToUpper();
+            if (startPath[startPath.Length - 1] != Path.DirectorySeparatorChar)
+                startPath += Path.DirectorySeparatorChar;
 
 
             int exceptPid = Process.GetCurrentProcess().Id;
@@ -291,7 +299,7 @@ namespace LiveUpdate.Engine
                     {
                         fileName = fileName.ToUpper();
                     }
-                    if (fileName.Contains(startPath) && p.Id != exceptPid)
+                    if (fileName.StartsWith(startPath) && p.Id != exceptPid)
                     {
                         p.Kill();
                     }
@@ -410,6 +418,7 @@ namespace LiveUpdate.Engine
                     {
 
                         Loger.writeLogFile("拷贝文件出错" + file + ex.Message);
+                        copyFailed = true;
                     }
 
                 }

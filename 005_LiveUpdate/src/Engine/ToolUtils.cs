@@ -63,7 +63,7 @@ namespace LiveUpdate.Engine
             RegistryKey shellReg = regKey.CreateSubKey("Shell");
             RegistryKey openReg = shellReg.CreateSubKey("Open");
             RegistryKey cmdReg = openReg.CreateSubKey("Command");
-            cmdReg.SetValue("", Path.Combine(installPath, "StartFromVirtualDiskIcon.exe"), RegistryValueKind.String);
+            cmdReg.SetValue("", string.Format("\"{0}\"", Path.Combine(installPath, "StartFromVirtualDiskIcon.exe")), RegistryValueKind.String);
 
             RegistryKey folderSet = regKey.CreateSubKey("ShellFolder");
             folderSet.SetValue("Attributes", unchecked((int)0x48800108), RegistryValueKind.DWord);
@@ -88,12 +88,13 @@ namespace LiveUpdate.Engine
                         if(defaultValue!=null)
                         {
                             string valueStr = defaultValue as string;
-                            // Only entries marked with virtualDiskIconKeyValue are removed. This
-                            // runs before the new entry is added, so the new entry is never
-                            // deleted.
+                            // Only entries marked with virtualDiskIconKeyValue are removed, with
+                            // their CLSID keys. This runs before the new entry is added, so the
+                            // new entry is never deleted.
                             if(valueStr!=null && valueStr == virtualDiskIconKeyValue)
                             {
                                 namespaceReg.DeleteSubKey(names[i]);
+                                regIcon.DeleteSubKeyTree(names[i], false);
                             }
                         }
                     }
