@@ -300,7 +300,7 @@ namespace BIMSignTool
                     }
                 }
 
-                if (Environment.Is64BitOperatingSystem)//X64
+                if (Environment.Is64BitProcess)//X64
                 {
                     Log.GetDefaultLog().Debug("X64 Computer.");
                     var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64_dll");
