@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
 using InterProcessContact.NamedPipe;
 using Xunit;
 
@@ -45,6 +47,25 @@ namespace CysaLia.Tests
             Assert.True(client.Lines.TryTake(out line, 15000));
             Assert.Equal("0", line);
             server.Quit();
+        }
+
+        [Fact]
+        public void LastLineBeforeServerClosesReachesClient()
+        {
+            string pipeName = "cysaliaTest" + Guid.NewGuid().ToString("N");
+            var client = new LineClient();
+            using (var server = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1))
+            {
+                client.Init(pipeName, Process.GetCurrentProcess().ProcessName);
+                server.WaitForConnection();
+                var writer = new StreamWriter(server);
+                writer.WriteLine("open");
+                writer.Flush();
+            }
+
+            string line;
+            Assert.True(client.Lines.TryTake(out line, 5000));
+            Assert.Equal("open", line);
         }
     }
 }

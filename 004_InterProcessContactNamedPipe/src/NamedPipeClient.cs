@@ -84,7 +84,7 @@ namespace InterProcessContact.NamedPipe
                             var str = sr.ReadLine();
                             // Reads block until the server closes its end. The server writes a
                             // "check" line when idle, so this loop keeps turning while connected.
-                            while(!sr.EndOfStream)
+                            while(str != null)
                             {
                                 ProcessCommands(str);
                                 str = sr.ReadLine();
