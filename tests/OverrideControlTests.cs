@@ -48,5 +48,54 @@ namespace CysaLia.Tests
                 Assert.True(dark);
             }
         }
+
+        [Fact]
+        public void TabControlPaintsWithoutPagesAndWithDefaultFont()
+        {
+            using (var tabs = new UserTabControl { Size = new Size(300, 200) })
+            using (var bitmap = new Bitmap(300, 200))
+            {
+                tabs.DrawToBitmap(bitmap, new Rectangle(0, 0, 300, 200));
+                // TabFont left at its default; the captions not selected come in TabFontColor.
+                tabs.TabPages.Add("Account");
+                tabs.TabPages.Add("Notice");
+                tabs.TabFontColor = Color.Red;
+                tabs.DrawToBitmap(bitmap, new Rectangle(0, 0, 300, 200));
+
+                bool red = false;
+                for (int x = 0; x < 300; x++)
+                    for (int y = 0; y < 200; y++)
+                        red |= bitmap.GetPixel(x, y).R > 200 && bitmap.GetPixel(x, y).G < 80;
+                Assert.True(red);
+            }
+        }
+
+        class PointedList : UserListBox
+        {
+            public void ClickAt(int x, int y)
+            {
+                OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0));
+                OnMouseClick(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+            }
+        }
+
+        [Fact]
+        public void ItemButtonFiresOnStatusRowOnly()
+        {
+            using (var list = new PointedList { Size = new Size(200, 200), ItemButtonImage = new Bitmap(16, 16) })
+            {
+                list.CreateControl();
+                int fired = 0;
+                list.ItemButton = (sender, e) => fired++;
+                list.Items.Add(new ListBoxItem { Text = "plain" });
+                list.Items.Add(new ListBoxItem { Text = "status", Name = "status" });
+                // Where the status row draws its button, at the right edge.
+                Rectangle plain = list.GetItemRectangle(0), status = list.GetItemRectangle(1);
+                list.ClickAt(plain.Width - 20, plain.Top + 20);
+                Assert.Equal(0, fired);
+                list.ClickAt(status.Width - 20, status.Top + 20);
+                Assert.Equal(1, fired);
+            }
+        }
     }
 }

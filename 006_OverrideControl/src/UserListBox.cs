@@ -145,8 +145,7 @@ namespace OverrideControl
             for (int i = 0; i < Items.Count; i++)
             {
                 Rectangle recItem = GetItemRectangle(i);
-                // Must match the button rectangle drawn in OnPaint. It is tested on every row,
-                // whatever the row's Name.
+                // Must match the button rectangle drawn in OnPaint. Only "status" rows draw it.
                 Rectangle recImg = new Rectangle(recItem.Width - 28, (recItem.Height - 16) / 2 + recItem.Top, 16, 16);
                 if (recItem.Contains(e.X, e.Y))
                 {
@@ -155,7 +154,7 @@ namespace OverrideControl
                         // If the pointer is over no row, MouseItem keeps the last row it hovered.
                         MouseItem = Items[i];
                     }
-                    if (recImg.Contains(e.X, e.Y))
+                    if (recImg.Contains(e.X, e.Y) && Items[i].Name.Equals("status"))
                     {
                         MouseItem.IsFocus = true;
                         this.Cursor = Cursors.Hand;

@@ -134,7 +134,7 @@ namespace OverrideControl
                 // PathFont and AvailFont start as null, so set both before the panel shows or
                 // hovers.
                 SizeF pathSize = g.MeasureString(this.PathText, this.PathFont);
-                SizeF availSize = g.MeasureString(this.AvailText, this.PathFont);
+                SizeF availSize = g.MeasureString(this.AvailText, this.AvailFont);
                 // Starting at 1,1 and using Width - 2 keeps the outline's top, left and right
                 // pixels drawn in OnPaint.
                 g.FillRectangle(new SolidBrush(this.MouseMoveColor), 1, 1, this.Width - 2, this.Height);
@@ -158,7 +158,7 @@ namespace OverrideControl
             using (Graphics g = this.CreateGraphics())
             {
                 SizeF pathSize = g.MeasureString(this.PathText, this.PathFont);
-                SizeF availSize = g.MeasureString(this.AvailText, this.PathFont);
+                SizeF availSize = g.MeasureString(this.AvailText, this.AvailFont);
 
                 this.BackColor = this.MouseLeaveColor;
                
@@ -178,7 +178,7 @@ namespace OverrideControl
             Graphics g = e.Graphics;
 
             SizeF pathSize = g.MeasureString(this.PathText, this.PathFont);
-            SizeF availSize = g.MeasureString(this.AvailText, this.PathFont);
+            SizeF availSize = g.MeasureString(this.AvailText, this.AvailFont);
 
             this.BackColor = this.MouseLeaveColor;
             g.DrawString(this.PathText, this.PathFont, new SolidBrush(this.PathFontColor), 20, (this.Height - pathSize.Height) / 2);          

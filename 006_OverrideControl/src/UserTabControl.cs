@@ -39,15 +39,15 @@ namespace OverrideControl
 
 
         #region - DefaultProperty -
-        Color _tabFontColor;
-        Color _tabFillColor;
+        Color _tabFontColor = Color.Black;
+        Color _tabFillColor = Color.White;
         [Description("TabFont")]
         [DefaultValue(typeof(Font), "黑体, 13.5")]
-        public Font TabFont { get; set; }
+        public Font TabFont { get; set; } = new Font("黑体", 13.5f);
         [Description("TabFont Color")]
         public Color TabFontColor
         {
-            get { return Color.Black; }
+            get { return this._tabFontColor; }
             set
             {
                 this._tabFontColor = value;
@@ -55,11 +55,11 @@ namespace OverrideControl
         }
         [Description("TabSelected Font Color")]
         [DefaultValue(typeof(Color), "Black")]
-        public Color TabSelectedFontColor { get; set; }
+        public Color TabSelectedFontColor { get; set; } = Color.Black;
         [Description("Tab fill color")]
         public Color TabFillClor
         {
-            get { return Color.White; }
+            get { return this._tabFillColor; }
             set
             {
                 this._tabFillColor = value;
@@ -71,9 +71,10 @@ namespace OverrideControl
         {
             base.OnPaint(e);
             e.Graphics.DrawImage(global::OverrideControl.Properties.Resources.backimage, 0, 0, this.Width, this.Height);
-            // Divider at the right edge of the tab strip, taken from the first tab, so at least
-            // one tab page must exist.
-            e.Graphics.DrawLine(new Pen(ColorTranslator.FromHtml("#ecedf2")), new Point(GetTabRect(0).Width, 0), new Point(GetTabRect(0).Width, this.Height));
+            // Divider at the right edge of the tab strip, taken from the first tab, so it is drawn
+            // only when a tab page exists.
+            if (this.TabCount > 0)
+                e.Graphics.DrawLine(new Pen(ColorTranslator.FromHtml("#ecedf2")), new Point(GetTabRect(0).Width, 0), new Point(GetTabRect(0).Width, this.Height));
             for (int i = 0; i < this.TabCount; i++)
             {
                 Rectangle r = GetTabRect(i);
