@@ -1,15 +1,20 @@
 using System;
+using System.Collections.Concurrent;
+using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using BimServer;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Db;
 using CysaLiaLib.Utility;
 using Xunit;
 using DbUserInfo = CysaLiaLib.Db.UserInfo;
+using ResourcesStatus = CysaLiaLib.ResourcesStatus.ResourcesStatus;
 
 namespace CysaLia.Tests
 {
@@ -100,9 +105,14 @@ namespace CysaLia.Tests
                 old.Execute("CREATE TABLE ProjectInfo (id varchar primary key not null, name varchar, path varchar, hosterName varchar, roleCode integer)");
                 old.Execute("CREATE TABLE ResourceInfo (id varchar primary key not null, name varchar, path varchar, projID varchar, version integer, type integer, ctimeLocal integer, mtimeLocal integer, MD5 varchar)");
                 string prj = Path.Combine(dir, "root", "P");
+                // Rows deleted earlier leave rowid gaps.
+                old.Execute("INSERT INTO ProjectInfo VALUES (?, ?, ?, ?, ?)", "p0", "Gone", prj + "0", "h", 1);
+                old.Execute("INSERT INTO ResourceInfo VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", "r0", "gone.txt", Path.Combine(prj, "gone.txt"), "p1", 1, 4, 0, 0, "");
                 old.Execute("INSERT INTO ProjectInfo VALUES (?, ?, ?, ?, ?)", "p1", "P", prj, "h", 1);
                 old.Execute("INSERT INTO ResourceInfo VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", "r1", "A", Path.Combine(prj, "A"), "p1", 0, 1, 0, 0, "");
                 old.Execute("INSERT INTO ResourceInfo VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", "r2", "b.txt", Path.Combine(prj, "A", "b.txt"), "p1", 2, 4, 0, 0, "m");
+                old.Execute("DELETE FROM ProjectInfo WHERE id = ?", "p0");
+                old.Execute("DELETE FROM ResourceInfo WHERE id = ?", "r0");
                 old.CloseConnection();
                 config.CloseConnection();
 
@@ -167,6 +177,106 @@ namespace CysaLia.Tests
         }
 
         [Fact]
+        public void RenewedTokens_KeepTheirEqualsSigns()
+        {
+            string oldToken = GlobalResources.CurrentToken, oldRefresh = GlobalResources.RefreshToken;
+            var excuteCookie = typeof(BIMSession).Assembly.GetType("CysaLiaLib.Connection.BIM.BIMSessionHelper").GetMethod("excuteCookie", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                excuteCookie.Invoke(null, new object[] { "access-token=YWNjZXNz==; Path=/,refresh-token=cmVm=; Path=/" });
+                Assert.Equal(new[] { "YWNjZXNz==", "cmVm=" }, new[] { GlobalResources.CurrentToken, GlobalResources.RefreshToken });
+            }
+            finally
+            {
+                GlobalResources.SetToken(oldToken, oldRefresh);
+            }
+        }
+
+        [Fact]
+        public void HeartBeat_StoppedDuringATickStaysStopped()
+        {
+            var s = TestServer.Server;
+            GlobalResources.ProductVersion = "1.0.0.0";
+            string oldToken = GlobalResources.CurrentToken, oldRefresh = GlobalResources.RefreshToken;
+            bool wasRunning = HeartBeatLoop.IsRunning();
+            s.Store.AddUser("heart-user", "王五", "13800000003", "a3", "r3");
+            GlobalResources.SetToken("a3", "r3");
+            // The tick's request meets an expired login and renews it: Stop comes while it runs.
+            s.Store.ExpireAccessToken("heart-user");
+            var stopped = new ManualResetEventSlim();
+            EventHandler<EventArgs> onChange = (o, e) => { HeartBeatLoop.Stop(); stopped.Set(); };
+            GlobalResources.TokenChanged += onChange;
+            try
+            {
+                HeartBeatLoop.Run();
+                Assert.True(stopped.Wait(TimeSpan.FromSeconds(20)));
+                Assert.False(TestServer.WaitFor(() => HeartBeatLoop.IsRunning(), 3));
+            }
+            finally
+            {
+                GlobalResources.TokenChanged -= onChange;
+                GlobalResources.SetToken(oldToken, oldRefresh);
+                if (wasRunning)
+                    HeartBeatLoop.Run();
+            }
+        }
+
+        [BIMModel(hasLevel = true)]
+        public class LevelModel : IBIMModelLevel
+        {
+            public BIMModelLevel Level { get; set; }
+            [BIMProperty(level = BIMModelLevelMask.ShortUpper)]
+            public string name { get; set; }
+        }
+
+        [Fact]
+        public void ModelLevelsAndProjectResource_ReadAsStored()
+        {
+            Assert.True(new LevelModel { Level = BIMModelLevel.Short }.Exist("name"));
+            Assert.False(new LevelModel { Level = BIMModelLevel.Micro }.Exist("name"));
+
+            if (string.IsNullOrEmpty(GlobalResources.RootPath))
+                GlobalResources.RootPath = dir;
+            string prjPath = Path.Combine(GlobalResources.RootPath, "P");
+            var res = new ResourceInfo(new ProjectInfo { id = "p", path = prjPath, name = "P" });
+            Assert.Equal(prjPath, res.path);
+            Assert.Equal(new ProjectInfo { path = prjPath }.RelPath, res.RelPath);
+        }
+
+        [Fact]
+        public void SyncingList_WithoutLimit_ListsEverySyncingPath()
+        {
+            var status = new ResourcesStatus();
+            var fromTree = (ConcurrentDictionary<string, ResourcesStatus.ResStatus>)typeof(ResourcesStatus).GetField("statusDictFromLocalResTree", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(status);
+            fromTree["/r/a"] = ResourcesStatus.ResStatus.syncing;
+            fromTree["/r/b"] = ResourcesStatus.ResStatus.syncing;
+            fromTree["/r/c"] = ResourcesStatus.ResStatus.synced;
+            Assert.Equal(new[] { "/r/a", "/r/b" }, status.GetAllSyncingResourceFromTree().OrderBy(p => p));
+            Assert.Single(status.GetAllSyncingResourceFromTree(1));
+        }
+
+        [Fact]
+        public void OccupationProcessNames_ReadFromLongToolOutput()
+        {
+            // A stand-in handle.exe on PATH that writes more than a pipe buffer holds.
+            File.WriteAllText(Path.Combine(dir, "handle.exe"), "#!/bin/sh\nawk 'BEGIN { for (i = 0; i < 5000; i++) printf \"app%d.exe pid: %d type: File\\r\\n\", i % 3, i }'\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(dir, "handle.exe") + "\"").WaitForExit();
+            string oldPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + oldPath);
+            try
+            {
+                var query = typeof(BIMSession).Assembly.GetType("CysaLiaLib.Common.UtilityHelper").GetMethod("GetOccupationProcessName");
+                var task = System.Threading.Tasks.Task.Run(() => (System.Collections.Generic.List<string>)query.Invoke(null, new object[] { Path.Combine(dir, "a.txt") }));
+                Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(new[] { "app0.exe", "app1.exe", "app2.exe" }, task.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", oldPath);
+            }
+        }
+
+        [Fact]
         public void GetSResources_ReadsQuotedNamesAndLocksThenReportsUnchanged()
         {
             var s = TestServer.Server;
@@ -213,6 +323,27 @@ namespace CysaLia.Tests
             Assert.Equal(new[] { Path.GetFileName(zip), "反馈", "2", "1.0.0.0" }, new[] { record.FileName, record.Content, record.Type, record.Version });
             Assert.Equal(size, record.FileSize);
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(s.Store.ObjectPath(record.NosName)));
+        }
+
+        [Fact]
+        public void LogUpload_WithoutSetting_GoesToTheObjectStoreOverHttps()
+        {
+            TestServer.Server.ToString();
+            var getUrl = typeof(Log).GetMethod("GetUrl", BindingFlags.NonPublic | BindingFlags.Static);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            string setting = config.AppSettings.Settings["NosUploadUrl"].Value;
+            try
+            {
+                Assert.Equal(setting, (string)getUrl.Invoke(null, null));
+                config.AppSettings.Settings["NosUploadUrl"].Value = "";
+                config.Save(ConfigurationSaveMode.Modified);
+                Assert.StartsWith("https://", (string)getUrl.Invoke(null, null));
+            }
+            finally
+            {
+                config.AppSettings.Settings["NosUploadUrl"].Value = setting;
+                config.Save(ConfigurationSaveMode.Modified);
+            }
         }
 
         [Fact]

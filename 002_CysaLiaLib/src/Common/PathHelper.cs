@@ -62,9 +62,8 @@ namespace CysaLiaLib.Common
         public static long GetHardDiskFreeSpace(string path)
         {
             path = Path.GetPathRoot(path);
-            // Matches by exact root text, so "C:\" matches drive "C:\" but a lowercase "c:\" does
-            // not.
-            var drive = DriveInfo.GetDrives().FirstOrDefault(p => p.Name == path);
+            // Matches by root text ignoring case, so a lowercase "c:\" matches drive "C:\" too.
+            var drive = DriveInfo.GetDrives().FirstOrDefault(p => string.Equals(p.Name, path, System.StringComparison.OrdinalIgnoreCase));
             if (drive != null)
                 return drive.TotalFreeSpace;
             return -1;

@@ -147,7 +147,7 @@ namespace CysaLiaLib.Common
             // parse gives an empty list instead of throwing.
             try
             {
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo.FileName = "handle.exe";
                 // Quotes are stripped from the path so it cannot break out of the single quoted
                 // argument; /accepteula stops the tool waiting on a licence prompt.
@@ -155,10 +155,10 @@ namespace CysaLiaLib.Common
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
-                // Output is read only after exit; if the tool writes more than the pipe buffer
-                // holds, it can block and this wait never returns.
-                process.WaitForExit();
+                // Output is read to its end before waiting for exit, so the tool never blocks on a
+                // full pipe buffer.
                 var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
                 var outputArr = output.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 var operationPidArr = outputArr.Where(s => s.Contains(" pid: "));
                 var operationNames = new List<string>();
@@ -224,7 +224,7 @@ namespace CysaLiaLib.Common
         public static string GetApplicationEventLog()
         {
             //Instance of event viewer component. 
-            EventLog eventLog = new EventLog();
+            using EventLog eventLog = new EventLog();
             //Set component's object to Application.
             eventLog.Log = "Application";
             //Declaration of object of type EventLogEntry and EventLogEntryCollection.

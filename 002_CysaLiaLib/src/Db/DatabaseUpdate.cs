@@ -175,9 +175,8 @@ namespace CysaLiaLib.Db
                             sql = "CREATE TABLE _Guid (newId varchar primary key not null);";
                             dbOp.Execute(sql);
                             // The _Guid rows get rowids 1..n, which the join below pairs with the
-                            // old rows by rowid. Example: 3 projects with rowids 1,2,3 get three
-                            // fresh GUIDs. If the old rowids have gaps, some rows find no partner
-                            // and are not copied.
+                            // old rows by their rank in rowid order. Example: 3 projects with
+                            // rowids 1,3,4 (one row deleted earlier) get three fresh GUIDs.
                             for (int i = 0; i < projTableRowCount; i++)
                             {
                                 sql = "insert into _guid (newId) values (?);";
@@ -187,7 +186,7 @@ namespace CysaLiaLib.Db
                             // primary key.
                             dbOp.CreateTable<ProjectInfo0_6>();
                             sql = string.Format("insert into {0} (id, cloudId,\r\nname, path, hosterName, roleCode) " +
-                                "SELECT newId, id,\r\nname, path, hosterName, roleCode FROM _Guid JOIN _ProjectInfo on _Guid.rowid = _ProjectInfo.rowid;",
+                                "SELECT newId, id,\r\nname, path, hosterName, roleCode FROM _Guid JOIN (SELECT *, ROW_NUMBER() OVER (ORDER BY rowid) AS rowNo FROM _ProjectInfo) on _Guid.rowid = rowNo;",
                                 DatabaseOperator.GetTableName<ProjectInfo0_6>());
                             dbOp.Execute(sql);
                             sql = "Drop table _ProjectInfo;";
@@ -207,7 +206,7 @@ namespace CysaLiaLib.Db
                             }
                             dbOp.CreateTable<ResourceInfo0_6>();
                             sql = string.Format("insert into {0} (id, cloudId,\r\nname, path, projID, version, type, ctimeLocal, mtimeLocal, MD5) " +
-                                "SELECT newId, id,\r\nname, path, projID, version, type, ctimeLocal, mtimeLocal, MD5 FROM _Guid JOIN _ResourceInfo on _Guid.rowid = _ResourceInfo.rowid;",
+                                "SELECT newId, id,\r\nname, path, projID, version, type, ctimeLocal, mtimeLocal, MD5 FROM _Guid JOIN (SELECT *, ROW_NUMBER() OVER (ORDER BY rowid) AS rowNo FROM _ResourceInfo) on _Guid.rowid = rowNo;",
                                 DatabaseOperator.GetTableName<ResourceInfo0_6>());
                             dbOp.Execute(sql);
                             List<ResourceInfo0_6> allResInDb = dbOp.QueryAll<ResourceInfo0_6>(item => true);

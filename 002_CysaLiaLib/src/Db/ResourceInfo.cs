@@ -121,8 +121,8 @@ namespace CysaLiaLib.Db
         public ResourceInfo(ProjectInfo projInfo)
         {
             this.id = projInfo.id;
-            // Assigns the absolute project path directly to RelPath, unlike the path setter.
-            this.RelPath = projInfo.path;
+            // The project's stored path is already relative to the root, like RelPath.
+            this.RelPath = projInfo.RelPath;
             this.name = projInfo.name;
             this.type = 0;
             this.projID = projInfo.id;

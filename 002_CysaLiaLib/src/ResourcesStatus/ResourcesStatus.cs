@@ -312,7 +312,7 @@ namespace CysaLiaLib.ResourcesStatus
                 if (item.Value == ResStatus.syncing)
                 {
                     syncings.Add(item.Key);
-                    if (syncings.Count >= maxCount)
+                    if (maxCount > 0 && syncings.Count >= maxCount)
                         return syncings;
                 }
             }
@@ -323,7 +323,7 @@ namespace CysaLiaLib.ResourcesStatus
                     && !syncings.Contains(item.Key))
                 {
                     syncings.Add(item.Key);
-                    if (syncings.Count >= maxCount)
+                    if (maxCount > 0 && syncings.Count >= maxCount)
                         return syncings;
                 }
             }
@@ -416,7 +416,10 @@ namespace CysaLiaLib.ResourcesStatus
                 // and "not syncing" mean the same thing to the readers.
                 if (value <= 1)
                 {
-                    this.syncingDict.TryRemove(path, out value);
+                    // Removed only while the count is still the one read, so an add in between
+                    // is decremented instead of lost.
+                    if (!((ICollection<KeyValuePair<string, int>>)this.syncingDict).Remove(new KeyValuePair<string, int>(path, value)))
+                        syncingDict.AddOrUpdate(path, 0, (key, count) => count - 1);
                 }
                 else
                 {

@@ -325,6 +325,10 @@ namespace CysaLiaLib.Utility
                 catch (Exception e)
                 {
                     Log.GetDefaultLog().Error("Cannot get server address." + e.Message);
+                    // A config file without a readable address section is taken as no config
+                    // file: the default address with the "prod" selector and the "/c/#" path.
+                    if (ServerConfig.ServerAddress == null)
+                        ServerConfig.ServerAddress = new JsonServerConfig.JsonServerAddress { IsUsed = "prod", URLVirtualPath = "/c/#" };
                 }
                 return bimurl;
             }

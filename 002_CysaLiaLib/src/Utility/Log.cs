@@ -177,7 +177,7 @@ namespace CysaLiaLib.Utility
             // Read from the program's config file: under Mono the first System.Web call swaps the
             // settings behind ConfigurationManager.AppSettings for empty ones (seen under Mono 6.8).
             var setting = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).AppSettings.Settings["NosUploadUrl"];
-            url = setting != null && !string.IsNullOrEmpty(setting.Value) ? setting.Value : "http://nosup-eastchina1.126.net";
+            url = setting != null && !string.IsNullOrEmpty(setting.Value) ? setting.Value : "https://nosup-eastchina1.126.net";
             return Uri.EscapeUriString(url);
         }
     }

@@ -312,14 +312,17 @@ namespace CysaLiaLib.Connection.BIM
         }
 
         /// <summary>
-        /// Closes and clears the writer; a later Write opens the file again.
+        /// Closes and clears the writer under the Write lock; a later Write opens the file again.
         /// </summary>
         public void Close()
         {
-            if (writer != null)
+            lock (locker)
             {
-                writer.Close();
-                writer = null;
+                if (writer != null)
+                {
+                    writer.Close();
+                    writer = null;
+                }
             }
         }
 

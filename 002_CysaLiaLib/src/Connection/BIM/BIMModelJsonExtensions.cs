@@ -162,10 +162,9 @@ namespace CysaLiaLib.Connection.BIM
                     BIMPropertyAttribute levelAttribute = attr as BIMPropertyAttribute;
                     if (levelAttribute != null)
                     {
-                        // The result of the mask AND is compared with 1, so this is true only when
-                        // the level value is 0 and bit 0 is set in the mask; a higher level always
-                        // gives false.
-                        return ((int)levelAttribute.level & (1 << (int)obj.Level)) == 1;
+                        // True when the mask has the bit of the model's level set, e.g. Short
+                        // (mask 2) in ShortUpper (3).
+                        return ((int)levelAttribute.level & (1 << (int)obj.Level)) != 0;
                     }
                 }
             }

@@ -53,14 +53,10 @@ namespace CysaLiaLib.Connection.BIM
 
             string[] split = { "\r\n" };
 
-            if (!map.ContainsKey("version") || string.IsNullOrEmpty("version"))
+            if (!map.ContainsKey("version") || string.IsNullOrEmpty(map["version"]))
                 throw new Exception("version string empty");
 
-            // version is only overwritten after the response has been parsed. A failed call never
-            // changes the caller's version.
-            version = map["version"];
-
-            if (!map.ContainsKey("data") || string.IsNullOrEmpty("data"))
+            if (!map.ContainsKey("data") || string.IsNullOrEmpty(map["data"]))
                 throw new Exception("csv string empty");
 
             // Rows are split on CRLF and empty lines are dropped. A trailing line break therefore
@@ -85,6 +81,9 @@ namespace CysaLiaLib.Connection.BIM
                 resList.Add(sr);
             }
 
+            // version is only overwritten after the response has been parsed. A failed call never
+            // changes the caller's version.
+            version = map["version"];
             return true;
         }
 
@@ -324,7 +323,7 @@ namespace CysaLiaLib.Connection.BIM
         public async Task<UserInfo> GetUser()
         {
             string path = "/v1/api/pc/user";
-            var request = BIMSessionHelper.createRequestLog(path, Method.POST, null);
+            var request = BIMSessionHelper.createRequestLog(path, Method.GET, null);
             request.Write();
 
             // ConfigureAwait(false) means the code after the await is not resumed on the caller's

@@ -167,9 +167,9 @@ namespace CysaLiaLib.Connection.BIM
         }
 
         /// <summary>
-        /// Always tags the log with GET; for other methods the parameters are logged as a body
-        /// string rather than appended to the URL. Parameter values are written unencoded and
-        /// unmasked.
+        /// Tags the log with the given method; for methods other than GET/HEAD the parameters are
+        /// logged as a body string rather than appended to the URL. Parameter values are written
+        /// unencoded and unmasked.
         /// </summary>
         public static RequestLog createRequestLog(string apiPath, Method method, Dictionary<string, string> parameters)
         {
@@ -177,11 +177,11 @@ namespace CysaLiaLib.Connection.BIM
             if (method == Method.GET || method == Method.HEAD)
             {
                 var ps = RequestLog.ToStringParameter(parameters);
-                reqLog = new RequestLog(GlobalResources.ServerAddress + apiPath + (string.IsNullOrEmpty(ps) ? "" : "?" + ps), Method.GET, generalHeaders());
+                reqLog = new RequestLog(GlobalResources.ServerAddress + apiPath + (string.IsNullOrEmpty(ps) ? "" : "?" + ps), method, generalHeaders());
             }
             else
             {
-                reqLog = new RequestLog(GlobalResources.ServerAddress + apiPath, Method.GET, RequestLog.ToStringParameter(parameters), generalHeaders());
+                reqLog = new RequestLog(GlobalResources.ServerAddress + apiPath, method, RequestLog.ToStringParameter(parameters), generalHeaders());
             }
 
             return reqLog;
@@ -219,7 +219,7 @@ namespace CysaLiaLib.Connection.BIM
             if (errModel.code == BIMResponseCode.SYS_AUTH_LOGIN_EXPIRE && !retryLogin)
             {
                 //login expire, retry
-                RequestLog reqNew = createRequestLog(apiPath, Method.GET, parameters);
+                RequestLog reqNew = createRequestLog(apiPath, method, parameters);
                 reqNew.Write();
 
                 object retryTask = CreateSyncTask(apiPath, method, parameters, true);
@@ -266,7 +266,7 @@ namespace CysaLiaLib.Connection.BIM
             if (errModel.code == BIMResponseCode.SYS_AUTH_LOGIN_EXPIRE && !retryLogin)
             {
                 //login expire, retry
-                RequestLog reqNew = createRequestLog(apiPath, Method.GET, parameters);
+                RequestLog reqNew = createRequestLog(apiPath, method, parameters);
                 reqNew.Write();
 
                 object retryTask = CreateSyncTask(apiPath, method, parameters, true);
@@ -309,7 +309,7 @@ namespace CysaLiaLib.Connection.BIM
             if (model.code == BIMResponseCode.SYS_AUTH_LOGIN_EXPIRE && !retryLogin)
             {
                 //login expire, retry
-                RequestLog reqNew = createRequestLog(apiPath, Method.GET, parameters);
+                RequestLog reqNew = createRequestLog(apiPath, method, parameters);
                 reqNew.Write();
 
                 object retryTask = CreateSyncTask(apiPath, method, parameters, true);
@@ -363,9 +363,9 @@ namespace CysaLiaLib.Connection.BIM
                 var items = cookie.Split(';');
                 foreach (var item in items)
                 {
-                    // Keys are matched exactly and are case-sensitive. pair.Last() takes the text
-                    // after the last '=', so for "access-token=abc==" it yields "".
-                    var pair = item.Split('=');
+                    // Keys are matched exactly and are case-sensitive. Only the first '=' splits,
+                    // so for "access-token=abc==" pair.Last() yields "abc==".
+                    var pair = item.Split(new[] { '=' }, 2);
                     if (pair.First() == "access-token")
                     {
                         accessToken = pair.Last();

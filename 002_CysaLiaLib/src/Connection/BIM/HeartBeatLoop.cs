@@ -97,15 +97,24 @@ namespace CysaLiaLib.Connection.BIM
                 status = HeartBeatStatus.Connecting;
                 var task = session.HeartBeat();
                 task.Wait();
-                status = task.Result
-                    ? HeartBeatStatus.OnLine
-                    : HeartBeatStatus.Dropped;
+                // A stop while the request was waiting keeps its Stopped status.
+                lock (timer)
+                {
+                    if (status != HeartBeatStatus.Stopped)
+                        status = task.Result
+                            ? HeartBeatStatus.OnLine
+                            : HeartBeatStatus.Dropped;
+                }
             }
             catch (Exception e)
             {
                 // Wait wraps a failed request in AggregateException; any failure counts as
                 // dropped.
-                status = HeartBeatStatus.Dropped;
+                lock (timer)
+                {
+                    if (status != HeartBeatStatus.Stopped)
+                        status = HeartBeatStatus.Dropped;
+                }
 
                 Log.GetDefaultLog().Error(e);
             }
@@ -139,7 +148,10 @@ namespace CysaLiaLib.Connection.BIM
         private void stop()
         {
             timer.Change(Timeout.Infinite, period);
-            status = HeartBeatStatus.Stopped;
+            lock (timer)
+            {
+                status = HeartBeatStatus.Stopped;
+            }
         }
     }
 }
