@@ -1,9 +1,14 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BimServer;
 using CysaLiaLib.Controller;
+using CysaLiaLib.Sync;
+using CysaLiaLib.Sync.FileTransfer;
 using CysaLiaLib.Utility;
 using Xunit;
 using Status = CysaLiaLib.ResourcesStatus.ResourcesStatus;
@@ -165,6 +170,109 @@ namespace CysaLia.Tests
             // Once the server holds the right bytes, the retried download is kept.
             File.WriteAllBytes(obj, Bytes("original content"));
             Assert.True(WaitFor(() => Same(Path.Combine(prj, "bad.txt"), bad)));
+        }
+
+        [Fact]
+        public void CloudFolderMovedIntoSiblingWhoseNameItBegins_IsMovedNotDeletedAndFetchedAgain()
+        {
+            string prjId = NewProject("Prefix move");
+            var a = store.CreateFolder(prjId, prjId, "A", TestServer.UserId);
+            var ab = store.CreateFolder(prjId, prjId, "AB", TestServer.UserId);
+            var file = store.PutFile(prjId, a.ResId, "f.txt", Bytes("in A"), TestServer.UserId);
+            SyncController.Instance.DownloadAllResources();
+            string prj = Path.Combine(root, "Prefix move");
+            Assert.True(WaitFor(() => Same(Path.Combine(prj, "A", "f.txt"), file) && Directory.Exists(Path.Combine(prj, "AB"))));
+
+            var removed = new List<string>();
+            Action<RALRETOTreeEventArgs> onChange = e =>
+            {
+                if (e.EventType == NodeChangedEventType.NodeRemoved)
+                    lock (removed) removed.Add(e.LocalFullName);
+            };
+            SyncController.Instance.LocalNodeChanged += onChange;
+            try
+            {
+                store.Move(prjId, ab.ResId, new[] { a.ResId }, "other");
+                Assert.True(WaitFor(() => Same(Path.Combine(prj, "AB", "A", "f.txt"), file) && !Directory.Exists(Path.Combine(prj, "A"))));
+            }
+            finally
+            {
+                SyncController.Instance.LocalNodeChanged -= onChange;
+            }
+            Assert.Empty(removed);
+        }
+
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().InvokeMember(method, BindingFlags.InvokeMethod | Any, null, target, args);
+        }
+
+        /// <summary>
+        /// The engine's own node for a local path (its trees and nodes are internal).
+        /// </summary>
+        private static object LocalNode(string path)
+        {
+            var manager = typeof(SyncController).GetField("_manager", Any).GetValue(SyncController.Instance);
+            var nodeType = typeof(SyncController).Assembly.GetType("CysaLiaLib.Sync.INEFSLocalNode");
+            foreach (var controller in (IEnumerable)Call(manager, "GetAllControllers"))
+            {
+                var tree = controller.GetType().GetProperty("LocalTree").GetValue(controller);
+                var args = new object[] { path, null };
+                if ((bool)tree.GetType().GetMethod("GetNodeByPath").MakeGenericMethod(nodeType).Invoke(tree, args))
+                    return args[1];
+            }
+            return null;
+        }
+
+        [Fact]
+        public void FolderLeavingTheSync_DropsItsFilesQueuedWork_NotThatOfASiblingWhoseNameItBegins()
+        {
+            string prjId = NewProject("Prefix work");
+            var a = store.CreateFolder(prjId, prjId, "A", TestServer.UserId);
+            var ab = store.CreateFolder(prjId, prjId, "AB", TestServer.UserId);
+            var fa = store.PutFile(prjId, a.ResId, "a.txt", Bytes("a"), TestServer.UserId);
+            var fb = store.PutFile(prjId, ab.ResId, "b.txt", Bytes("b"), TestServer.UserId);
+            SyncController.Instance.DownloadAllResources();
+            string prj = Path.Combine(root, "Prefix work");
+            string pa = Path.Combine(prj, "A", "a.txt"), pb = Path.Combine(prj, "AB", "b.txt");
+            Assert.True(WaitFor(() => Same(pa, fa) && Same(pb, fb)));
+            // Stopped, the transfer manager holds its tasks instead of running them.
+            SyncController.Instance.StopSync();
+
+            var transfers = typeof(SyncController).Assembly.GetType("CysaLiaLib.Sync.FileTransfer.FileTransferMgr").GetProperty("Instance").GetValue(null);
+            var uploadType = typeof(SyncController).Assembly.GetType("CysaLiaLib.Sync.FileTransfer.FileUploadTask");
+            object folder = LocalNode(Path.Combine(prj, "A")), nodeA = LocalNode(pa), nodeB = LocalNode(pb);
+            object taskA = Activator.CreateInstance(uploadType, Any, null, new[] { nodeA, TransferOperationType.UpdateCloud }, null);
+            object taskB = Activator.CreateInstance(uploadType, Any, null, new[] { nodeB, TransferOperationType.UpdateCloud }, null);
+            var analyzer = FileAnalyzer.Instance;
+            // Held, the analyzer's list waits for this test: its thread analyses nothing meanwhile.
+            lock (typeof(FileAnalyzer).GetField("_tasks", Any).GetValue(analyzer))
+            {
+                try
+                {
+                    Call(analyzer, "Add", nodeA, null);
+                    Call(analyzer, "Add", nodeB, null);
+                    Call(transfers, "AddUploadTask", taskA);
+                    Call(transfers, "AddUploadTask", taskB);
+
+                    // What the engine does for a folder deleted locally or in the cloud.
+                    Call(analyzer, "Remove", folder);
+                    Call(transfers, "RemoveTask", folder);
+
+                    Assert.Equal(new[] { pb }, analyzer.Tasks.Select(t => t.FileName).Where(n => n.StartsWith(prj)).ToArray());
+                    Assert.False((bool)Call(transfers, "ContainsTask", taskA));
+                    Assert.True((bool)Call(transfers, "ContainsTask", taskB));
+                }
+                finally
+                {
+                    Call(analyzer, "Remove", nodeA);
+                    Call(analyzer, "Remove", nodeB);
+                    Call(transfers, "RemoveUploadTask", taskA);
+                    Call(transfers, "RemoveUploadTask", taskB);
+                }
+            }
         }
     }
 }

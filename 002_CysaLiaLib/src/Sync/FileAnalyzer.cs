@@ -110,9 +110,9 @@ namespace CysaLiaLib.Sync
                 // Remove all file nodes in this folder
                 lock (_tasks)
                 {
-                    // Prefix match on the path string; a folder "a\b" also matches files under
-                    // "a\bc". The comparison is culture-sensitive.
-                    _tasks.RemoveAll(p => p.LocalFileNode.Path.IndexOf(localFileNode.Path) == 0);
+                    // Prefix match on the folder path followed by a separator, so a folder "a\b"
+                    // does not match files under "a\bc". The comparison is culture-sensitive.
+                    _tasks.RemoveAll(p => p.LocalFileNode.Path.IndexOf(localFileNode.Path + Path.DirectorySeparatorChar) == 0);
                 }
             }
         }

@@ -37,15 +37,19 @@ namespace CysaLiaLib.Sync
                     if (!string.IsNullOrEmpty(value))
                     {
                         INEFSLocalFolderNode localNode;
-                        // If the local node is not loaded yet, only the id is stored and the tree
-                        // is still told, so LocalNode stays null until the pairing can be
-                        // completed.
+                        // If the local node is not loaded yet, an old pairing is dropped, only the
+                        // id is stored and the tree is still told, so LocalNode stays null until
+                        // the pairing can be completed.
                         if (Tree.LocalTree.GetNodeById(value, out localNode))
                         {
                             SetLocalNode(localNode);
                         }
                         else
                         {
+                            if (LocalNode != null)
+                            {
+                                SetLocalNode(null);
+                            }
                             _localId = value;
                             Tree.OnSetLocalNode(this);
                         }

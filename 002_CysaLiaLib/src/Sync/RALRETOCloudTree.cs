@@ -859,6 +859,7 @@ namespace CysaLiaLib.Sync
                 }
                 catch (Exception ex)
                 {
+                    success = false;
                     this.LogException(ex, "更新云端资源树发生异常，节点：{0}", res.ToStringEx(true));
                 }
             }
@@ -1107,7 +1108,7 @@ namespace CysaLiaLib.Sync
                             this.LogInfo("检测到云端文件夹移动，但本地节点已移动到对应位置，云端标识：{0}，原路径：{1}，新路径：{2}", cloudFolderNode.Id, localFolderNode.Path, cloudFolderNode.Path);
                             cloudFolderNode.OperationCode &= ~OperationCode.Moved;
                         }
-                        else if (cloudFolderNode.Parent.LocalNode != null && cloudFolderNode.Parent.LocalNode.Path.IndexOf(localFolderNode.Path) == 0)
+                        else if (cloudFolderNode.Parent.LocalNode != null && cloudFolderNode.Parent.LocalNode.Path.IndexOf(localFolderNode.Path + System.IO.Path.DirectorySeparatorChar) == 0)
                         {
                             if (this.CheckModified(localFolderNode))
                             {
@@ -2703,6 +2704,9 @@ namespace CysaLiaLib.Sync
                 this.Controller.Synchronize -= ControllerSynchronize;
             }
             FileTransferMgr.Instance.OnRemoveTask -= FileTransferMgr_OnRemoveTask;
+            // The cloud listener started by a successful creation is stopped and let go.
+            this._cloudListener.Stop();
+            this._cloudListener.Notified -= CloudListener_Notified;
             // Callers still waiting for the synchronize thread are released.
             SyncInvokeAction invokeAction;
             while (this._syncInvoke.TryDequeue(out invokeAction))

@@ -183,9 +183,9 @@ namespace CysaLiaLib.Sync
             {
                 throw new ArgumentNullException("info");
             }
-            // Update only refreshes info for the same path; a move or rename has to go through
-            // Path first.
-            if (info.FullName != Path)
+            // Update only refreshes info for the same path, compared ignoring case as the Path
+            // setter does; a move or rename has to go through Path first.
+            if (!info.FullName.Equals(Path, StringComparison.OrdinalIgnoreCase))
             {
                 throw new System.InvalidOperationException("路径不同，不能更新");
             }
@@ -274,6 +274,11 @@ namespace CysaLiaLib.Sync
                     {
                         SetCloudNode(cloudNode);
                         return;
+                    }
+                    // Not loaded yet: an old link is dropped and only the id is kept.
+                    if (CloudNode != null)
+                    {
+                        SetCloudNode(null);
                     }
                     _cloudId = value;
                     Tree.OnSetCloudNode(this);
@@ -782,8 +787,10 @@ namespace CysaLiaLib.Sync
                         SetCloudNode(fileNode);
                     else
                     {
-                        // The cloud node is not loaded yet, so only the id is kept and the tree is
-                        // told it can resolve the link later.
+                        // The cloud node is not loaded yet, so an old link is dropped, only the id
+                        // is kept and the tree is told it can resolve the link later.
+                        if( CloudNode != null )
+                            SetCloudNode(null);
                         _cloudId = value;
                         Tree.OnSetCloudNode(this);
                     }
@@ -1018,6 +1025,8 @@ namespace CysaLiaLib.Sync
                         SetLocalNode(fileNode);
                     else
                     {
+                        if( LocalNode != null )
+                            SetLocalNode(null);
                         _localId = value;
                         Tree.OnSetLocalNode(this);
                     }

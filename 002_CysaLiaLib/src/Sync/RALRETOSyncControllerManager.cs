@@ -101,9 +101,11 @@ namespace CysaLiaLib.Sync
                     return false;
                 }
 
-                // Unlike removal by Id, event handlers stay attached to the removed controller
-                // here.
+                // As in removal by Id, handlers are detached before the controller stops.
                 var result = controllers.TryRemove(kv.Key, out removed);
+                removed.OnSyncError -= Controller_SyncError;
+                removed.CloudTree.NodeChanged -= CloudTree_NodeChanged;
+                removed.LocalTree.NodeChanged -= LocalTree_NodeChanged;
 
                 removed.Stop();
                 removed.Dispose();

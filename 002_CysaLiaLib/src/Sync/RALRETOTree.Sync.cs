@@ -164,7 +164,7 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
 	if (localFileNode.Parent == null || localFileNode.Parent.CloudNode == null)
 	{
 		// 本地文件的父节点为空或未关联到云端节点
-		Callback(null, FileAnalyzeResult.暂不处理, string.Empty, 0, new InvalidOperationException(string.Format("本地节点的父节点为空或未关联到云端节点", localFileNode.Path)));
+		Callback(null, FileAnalyzeResult.暂不处理, string.Empty, 0, new InvalidOperationException(string.Format("本地节点的父节点为空或未关联到云端节点：{0}", localFileNode.Path)));
 		return;
 	}
 	// 根据当前文件节点的名称，获取父节点中的云端文件节点
@@ -176,8 +176,8 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
 		return;
 	}
 	// A cloud folder with the same name is reported for upload only when that folder is unlinked,
-	// or its local node has no rename, move or delete pending; otherwise no callback is made at
-	// all.
+	// or its local node has no rename, move or delete pending; otherwise it is reported as
+	// 暂不处理.
 	if (cloudNodeByName.NodeType == NodeType.Folder)
 	{
 		// 云端为目录，直接上传

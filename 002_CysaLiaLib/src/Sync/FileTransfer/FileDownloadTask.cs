@@ -127,7 +127,7 @@ namespace CysaLiaLib.Sync.FileTransfer
 
                 foreach (string file in files)
                 {
-                    string[] indexFileNames = FileSystem.GetName(fileName).Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] indexFileNames = FileSystem.GetName(file).Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                     if (indexFileNames.Length != 3)
                         continue;
 
@@ -157,7 +157,7 @@ namespace CysaLiaLib.Sync.FileTransfer
 
                 // This branch still returns false after copying, so the caller goes on to download
                 // the file.
-                FileSystem.CopyFile(selectedFileInfo.Name, this.TempFileName, true);
+                FileSystem.CopyFile(selectedFileInfo.FullName, this.TempFileName, true);
             }
             catch (Exception ex)
             {
@@ -222,6 +222,7 @@ namespace CysaLiaLib.Sync.FileTransfer
 
         private void CopyFileToLocal(RALRETOLocalFileNode localFileNode)
         {
+            bool restoreReadOnly = false;
             try
             {
                 if (localFileNode.OperationCode.HasFlag(OperationCode.Deleted))
@@ -235,7 +236,6 @@ namespace CysaLiaLib.Sync.FileTransfer
                     throw new Exception("本地文件操作状态：" + localFileNode.OperationCode);
                 }
 
-                bool restoreReadOnly = false;
                 string targePath = localFileNode.Path;
 
                 //从文件系统产生的节点，如果原始属性为ReadOnly，这里先临时移除属性
@@ -292,6 +292,11 @@ namespace CysaLiaLib.Sync.FileTransfer
             catch (Exception ex)
             {
                 LogError("文件下载成功后复制到本地失败，云端标识：{0}，本地路径：{1}，原因：{2}", FileNode.Id, localFileNode.Path, ex.Message);
+                if (restoreReadOnly)
+                {
+                    //复制失败，置回原始ReadOnly属性
+                    localFileNode.SetReadOnly(true);
+                }
 
                 if (ExceptionHelper.GetDiskFullException(ex) != null)
                 {

@@ -376,10 +376,9 @@ namespace CysaLiaLib.Sync.FileTransfer
             List<IFileTransferTask> taskList = null;
             lock (_uploadTaskList)
             {
-                // Prefix match on the path string: every task whose path starts with the folder
-                // path is removed, which also matches sibling paths that share the same leading
-                // text.
-                taskList = _uploadTaskList.Where(p => p.FileNode.Path.IndexOf(node.Path) == 0).ToList();
+                // Prefix match on the folder path followed by a separator, so only tasks inside
+                // the folder match, not those of a sibling whose name starts with its name.
+                taskList = _uploadTaskList.Where(p => p.FileNode.Path.IndexOf(node.Path + Path.DirectorySeparatorChar) == 0).ToList();
             }
             if (taskList != null)
             {
@@ -392,7 +391,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             List<IFileTransferTask> taskList = null;
             lock (_downloadTaskList)
             {
-                taskList = _downloadTaskList.Where(p => p.FileNode.Path.IndexOf(node.Path) == 0).ToList();
+                taskList = _downloadTaskList.Where(p => p.FileNode.Path.IndexOf(node.Path + Path.DirectorySeparatorChar) == 0).ToList();
             }
             if (taskList != null)
             {
@@ -589,9 +588,10 @@ namespace CysaLiaLib.Sync.FileTransfer
         }
 
         /// <summary>
-        /// A disk-full failure pauses every upload and download instead of letting the scheduler
-        /// restart them, since each retry would fail the same way. Other failures just wake the
-        /// matching manager thread so the slot is reused.
+        /// A disk-full failure stops both manager threads, as Stop does, and pauses every upload
+        /// and download, so the scheduler cannot restart them while each retry would fail the
+        /// same way; Start resumes them. Other failures just wake the matching manager thread so
+        /// the slot is reused.
         /// </summary>
         private void Task_OnFail(object sender, FileTransferTaskFailEventArgs e)
         {
@@ -599,6 +599,8 @@ namespace CysaLiaLib.Sync.FileTransfer
             bool diskFull = ExceptionHelper.GetDiskFullException(task.Exception) != null;
             if (diskFull)
             {
+                _uploadMgrThread.NotifyStop();
+                _downloadMgrThread.NotifyStop();
                 PauseAllTask();
                 if (OnDiskFull != null)
                 {
@@ -687,10 +689,10 @@ namespace CysaLiaLib.Sync.FileTransfer
                 List<IFileTransferTask> failList = new List<IFileTransferTask>();
                 for (int i = 0; i < tasks.Length; i++)
                 {
-                    // Only tasks whose node is not marked Deleted and that are neither running nor
-                    // complete are candidates; failed ones are held back so fresh tasks get slots
-                    // before retries.
-                    if (CheckNode(tasks[i].FileNode) && tasks[i].State != TransferState.进行中 && tasks[i].State != TransferState.完成)
+                    // Only tasks whose node is not marked Deleted and that are neither running,
+                    // complete nor removed are candidates; failed ones are held back so fresh tasks
+                    // get slots before retries.
+                    if (CheckNode(tasks[i].FileNode) && tasks[i].State != TransferState.进行中 && tasks[i].State != TransferState.完成 && tasks[i].State != TransferState.主动移除)
                     {
                         if (tasks[i].State == TransferState.失败)
                         {
