@@ -4,9 +4,11 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using BimServer;
 using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Db;
+using CysaLiaLib.ThreadMgr;
 using CysaLiaLib.Utility;
 using Xunit;
 using DbUserInfo = CysaLiaLib.Db.UserInfo;
@@ -230,6 +232,35 @@ namespace CysaLia.Tests
                 listener.Stop();
             }
             Assert.False(global::Utility.CommonFunction.Ping("127.0.0.1:" + port));
+        }
+
+        [Fact]
+        public void ThreadTask_RunNowWakesAPauseInTheTaskAndOneBetweenRunsOnce()
+        {
+            int runs = 0;
+            bool woken = false;
+            IThreadTask task = null;
+            task = ThreadManager.Instance.CreateThread("LibCoreTests-" + Guid.NewGuid().ToString("N"), ThreadTaskType.被动重复任务, 0, state =>
+            {
+                if (Interlocked.Increment(ref runs) == 1)
+                {
+                    woken = task.Pause(-1);
+                }
+            });
+            task.Start();
+            Thread.Sleep(300);
+            // RunNow from another thread reaches the Pause inside the task; the wake also asks for one more run.
+            var waker = new Thread(() => task.RunNow()) { IsBackground = true };
+            waker.Start();
+            Assert.True(waker.Join(5000));
+            Assert.True(TestServer.WaitFor(() => woken && runs == 2 && !task.IsWorking, 5));
+            // Between runs the worker waits; RunNow then gives one run, not two.
+            Thread.Sleep(300);
+            task.RunNow();
+            Assert.True(TestServer.WaitFor(() => runs >= 3, 5));
+            Thread.Sleep(500);
+            Assert.Equal(3, runs);
+            task.NotifyStop();
         }
     }
 }

@@ -9,7 +9,7 @@ using ShellInterop;
 
 namespace Microsoft.WindowsAPICodePack.Shell
 {
-    public class ShellObject
+    public class ShellObject : IDisposable
     {
         private ShellObject(ShellPropertyCollection properties)
         {
@@ -32,6 +32,11 @@ namespace Microsoft.WindowsAPICodePack.Shell
                 properties["System.FileName"] = new ShellProperty<string>(Path.GetFileName(parsingName));
             }
             return new ShellObject(properties);
+        }
+
+        // No native shell item to release here.
+        public void Dispose()
+        {
         }
     }
 }

@@ -122,7 +122,7 @@ namespace CysaLiaLib.ThreadMgr
 
         /// <summary>
         /// Returns true at once when stopping. A non-positive interval waits until RunNow signals.
-        /// The lock is held during the wait, which blocks other locked members.
+        /// The lock is released before the wait, so RunNow and other locked members can run.
         /// </summary>
         public bool Pause(int interval)
         {
@@ -136,14 +136,6 @@ namespace CysaLiaLib.ThreadMgr
                     return true;
                 }
                 this._isWait = true;
-                if (interval > 0)
-                {
-                    flag = this._autoResetEvent.WaitOne(interval);
-                }
-                else
-                {
-                    flag = this._autoResetEvent.WaitOne();
-                }
             }
             finally
             {
@@ -152,6 +144,15 @@ namespace CysaLiaLib.ThreadMgr
                     Monitor.Exit(this);
                 }
             }
+            if (interval > 0)
+            {
+                flag = this._autoResetEvent.WaitOne(interval);
+            }
+            else
+            {
+                flag = this._autoResetEvent.WaitOne();
+            }
+            this._isWait = false;
             return flag;
         }
 
@@ -657,7 +658,12 @@ namespace CysaLiaLib.ThreadMgr
                 {
                     this.AutoResetEvent.WaitOne(interval);
                 }
-                this._isPause = false;
+                lock (this)
+                {
+                    // The wake-up is consumed here, so the next Pause waits again.
+                    this._continue = false;
+                    this._isPause = false;
+                }
             }
 
             public bool NeedStop

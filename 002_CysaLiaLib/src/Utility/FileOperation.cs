@@ -92,17 +92,16 @@ namespace CysaLiaLib.Utility
             }
             try
             {
-                // If this move succeeds but the next one fails, the folder stays under the ".tmp"
-                // name and the method returns true.
                 folder.MoveTo(folderPath + ".tmp");
-                // After the first MoveTo, the DirectoryInfo points at the ".tmp" path, so this
-                // moves it back to the original name.
-                folder.MoveTo(folderPath);
             }
             catch (IOException)
             {
                 return true;
             }
+            // After the first MoveTo, the DirectoryInfo points at the ".tmp" path, so this
+            // moves it back to the original name. If that fails, the exception reaches the
+            // caller, as the folder is left under the ".tmp" name.
+            folder.MoveTo(folderPath);
 
             return false;
         }
@@ -312,10 +311,10 @@ namespace CysaLiaLib.Utility
             {
                 try
                 {
-                    // For a file path, GetFileResourceInfo returning null throws a
-                    // NullReferenceException here, which the catch reports as not updated.
+                    // For a file path, a file with no record counts as updated, as in the
+                    // folder loop below.
                     if (File.Exists(path)
-                        && dbHelper.GetFileResourceInfo(path).mtimeLocal != GetLocalModifyTime(path))
+                        && dbHelper.GetFileResourceInfo(path)?.mtimeLocal != GetLocalModifyTime(path))
                     {
                         return true;
                     }
@@ -351,10 +350,10 @@ namespace CysaLiaLib.Utility
                 }
                 catch (Exception)
                 {
-                    // Any exception, including disk or database errors, is reported as not
-                    // updated.
+                    // Any exception, including disk or database errors, is reported as
+                    // updated, so the caller does not skip a path it could not check.
                     Log.GetDefaultLog().ErrorFormat("Check {0} whether is updated failed", path);
-                    return false;
+                    return true;
                 }
             }
             return false;

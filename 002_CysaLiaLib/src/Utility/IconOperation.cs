@@ -44,14 +44,15 @@ namespace CysaLiaLib.Utility
         }
 
         /// <summary>
-        /// Same layout as the _change struct but without pvid and without explicit
-        /// sequential/auto-charset attributes, so fields after dwMask land at different offsets
-        /// than in the native struct.
+        /// Same layout as the _change struct, pvid included, but without explicit
+        /// sequential/auto-charset attributes; a struct is sequential by default and every string
+        /// is marshalled as LPWStr, so the fields land at the native struct's offsets.
         /// </summary>
         private struct LPSHFOLDERCUSTOMSETTINGS_changeback
         {
             public UInt32 dwSize;
             public UInt32 dwMask;
+            public IntPtr pvid;
             [MarshalAs(UnmanagedType.LPWStr)]
             public String pszWebViewTemplate;
             public UInt32 cchWebViewTemplate;
@@ -210,8 +211,8 @@ namespace CysaLiaLib.Utility
 
         /// <summary>
         /// Appends a trailing backslash to both paths so "C:\Disk" does not match "C:\Disk2"; e.g.
-        /// "C:\Disk\a" becomes "C:\Disk\a\" and starts with "C:\Disk\". The comparison is
-        /// case-sensitive.
+        /// "C:\Disk\a" becomes "C:\Disk\a\" and starts with "C:\Disk\". The comparison ignores
+        /// letter case, as Windows paths do.
         /// </summary>
         private static bool IsInBimDisk(string diskPath, string checkPath)
         {
@@ -225,7 +226,7 @@ namespace CysaLiaLib.Utility
             {
                 check += "\\";
             }
-            return check.StartsWith(path);
+            return check.StartsWith(path, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -265,16 +266,21 @@ namespace CysaLiaLib.Utility
         {
             var pfcs = new LPSHFOLDERCUSTOMSETTINGS_change();
             // FCS_FORCEWRITE writes desktop.ini even if the folder has no prior customization.
-            // dwSize stays 0 and the return code is ignored, so failures go unnoticed.
+            // A failing return code is logged.
             pfcs = new LPSHFOLDERCUSTOMSETTINGS_change()
             {
+                dwSize = (UInt32)Marshal.SizeOf(typeof(LPSHFOLDERCUSTOMSETTINGS_change)),
                 dwMask = SHFOLDERCUSTOMSETTINGS.FCSM_ICONFILE,
                 pszIconFile = iconPath,
                 iIconIndex = 0,
             };
             uint dwReadWrite = SHFOLDERCUSTOMSETTINGS.FCS_FORCEWRITE;
 
-            SHGetSetFolderCustomSettings(ref pfcs, pszPath, dwReadWrite);
+            UInt32 result = SHGetSetFolderCustomSettings(ref pfcs, pszPath, dwReadWrite);
+            if (result != 0)
+            {
+                Log.GetDefaultLog().ErrorFormat("changeSpecifiedFolderIcon error : {0} 0x{1:X8}", pszPath, result);
+            }
         }
 
         /// <summary>
@@ -290,12 +296,17 @@ namespace CysaLiaLib.Utility
                 // default folder icon.
                 pfcs = new LPSHFOLDERCUSTOMSETTINGS_changeback()
                 {
+                    dwSize = (UInt32)Marshal.SizeOf(typeof(LPSHFOLDERCUSTOMSETTINGS_changeback)),
                     dwMask = SHFOLDERCUSTOMSETTINGS.FCSM_ICONFILE,
                     pszIconFile = "",
                     iIconIndex = 0,
                 };
                 uint dwReadWrite = SHFOLDERCUSTOMSETTINGS.FCS_FORCEWRITE;
-                SHGetSetFolderCustomSettings(ref pfcs, pszPath, dwReadWrite);
+                UInt32 result = SHGetSetFolderCustomSettings(ref pfcs, pszPath, dwReadWrite);
+                if (result != 0)
+                {
+                    Log.GetDefaultLog().ErrorFormat("changeFolderIconBack error : {0} 0x{1:X8}", pszPath, result);
+                }
             }
             catch (Exception ex)
             {
@@ -394,8 +405,8 @@ namespace CysaLiaLib.Utility
         }
 
         /// <summary>
-        /// Resets this folder, then recurses into subfolders; stops at the first subfolder without
-        /// desktop.ini, so later siblings are not visited.
+        /// Resets this folder, then recurses into subfolders; a subfolder without desktop.ini is
+        /// skipped, and later siblings are still visited.
         /// </summary>
         public static void ChangeBackIcon(string path)
         {
@@ -406,8 +417,8 @@ namespace CysaLiaLib.Utility
             {
                 string dirInitFile = Path.Combine(temp, "desktop.ini");
                 if (!File.Exists(dirInitFile))
-                {//不是自己处理的图标就直接跳出来
-                    break;
+                {//不是自己处理的图标就跳过
+                    continue;
                 }
                 ChangeBackIcon(temp);
             }

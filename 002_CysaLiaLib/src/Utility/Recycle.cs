@@ -71,6 +71,7 @@ namespace CysaLiaLib.Utility
                     }
 
                 }
+                itemObject.Dispose();
             }
             // Releases the shell object before the verb call; target and the items remain in use
             // after this.
@@ -155,6 +156,7 @@ namespace CysaLiaLib.Utility
                     // Children are named via System.FileName because paths inside the Recycle Bin
                     // keep the original name only in that property.
                     string originChild = Path.Combine(originPath, name.Value);
+                    item.Dispose();
                     if (!IsIdentical(dir, originChild))
                     {
                         return false;
@@ -167,6 +169,7 @@ namespace CysaLiaLib.Utility
                     ShellObject item = ShellObject.FromParsingName(file);
                     ShellProperty<string> name = (item.Properties.GetProperty("System.FileName") as ShellProperty<string>);
                     string originChild = Path.Combine(originPath, name.Value);
+                    item.Dispose();
                     if (!CompareSingleFileOrFolder(file, originChild))
                     {
                         return false;

@@ -114,10 +114,11 @@ namespace CysaLiaLib.Utility
 
 
         /// <summary>
-        /// wEventId is declared as ulong to match the enum above.
+        /// wEventId is the native LONG, 32 bits wide in 32-bit and 64-bit processes alike, so the
+        /// ulong enum values are cast down to it.
         /// </summary>
         [DllImport("shell32.dll")]
-        public static extern void SHChangeNotify(ulong wEventId, UInt32 uFlags, IntPtr dwItem1, IntPtr dwItem2);
+        public static extern void SHChangeNotify(UInt32 wEventId, UInt32 uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
         /// Update ContextMenu when File Change
@@ -147,7 +148,7 @@ namespace CysaLiaLib.Utility
                 // SHCNF_FLUSH makes the call wait until the shell has handled the event, so a
                 // refresh happens before this method returns.
                 SHChangeNotify(
-                    (ulong)SHChangeNotifyEventID.SHCNE_UPDATEITEM,
+                    (UInt32)SHChangeNotifyEventID.SHCNE_UPDATEITEM,
                     (UInt32)SHChangeNotifyFlags.SHCNF_IDLIST | (UInt32)SHChangeNotifyFlags.SHCNF_FLUSH,
                     path2, System.IntPtr.Zero);
             }
@@ -181,7 +182,7 @@ namespace CysaLiaLib.Utility
                 // UPDATEDIR asks Explorer to list the folder again, which also picks up added or
                 // removed children.
                 SHChangeNotify(
-                    (ulong)SHChangeNotifyEventID.SHCNE_UPDATEDIR,
+                    (UInt32)SHChangeNotifyEventID.SHCNE_UPDATEDIR,
                     (UInt32)SHChangeNotifyFlags.SHCNF_IDLIST | (UInt32)SHChangeNotifyFlags.SHCNF_FLUSH,
                     path2, System.IntPtr.Zero);
             }
@@ -281,8 +282,8 @@ namespace CysaLiaLib.Utility
 
                 // The item matches only when no further separator follows the parent prefix.
                 // Example: parent "C:\a\" matches "C:\a\f.rvt" but not "C:\a\b\f.rvt". The
-                // comparison is case-sensitive.
-                if (itemPath.StartsWith(parentPath) && !itemPath.Substring(parentPath.Length, itemPath.Length - parentPath.Length).Contains("\\"))
+                // comparison ignores letter case, as Windows paths do.
+                if (itemPath.StartsWith(parentPath, StringComparison.OrdinalIgnoreCase) && !itemPath.Substring(parentPath.Length, itemPath.Length - parentPath.Length).Contains("\\"))
                 {
                     UpdateDirectory(path);
                 }
