@@ -213,6 +213,50 @@ namespace CysaLia.Tests
         }
 
         [Fact]
+        public void UserInfoBoxWithoutTheServiceUserWorksOnTheSignedInRow()
+        {
+            ClientHost.SaveUser(ClientHost.NewFolder("root"), false);
+            GlobalResources.CurrentUser = ClientHost.StoredUser();
+            GlobalResources.SetToken(ServerStore.NewToken(), ServerStore.NewToken());
+            try
+            {
+                var box = new UserInfoBox();
+                box.UpdateTokenToDB("access-offline", "refresh-offline");
+                box.UpdateAllLoginStatus();
+                Assert.Null(box.GetUserInfoFromDB());
+                UserInfo stored = ClientHost.StoredUser();
+                Assert.Equal(new object[] { "access-offline", "refresh-offline", true }, new object[] { stored.token, stored.rtoken, stored.isLastLogin });
+            }
+            finally
+            {
+                GlobalResources.SetToken(ClientHost.User.AccessToken, ClientHost.User.RefreshToken);
+            }
+        }
+
+        [Fact]
+        public void SelectPositionKeepsTheChosenDriveAndListsDrivesUnderThePathBox()
+        {
+            FormSelectPosition form = UIComponentFactory.Instance.GetFormCollection().SelectPositionForm;
+            ClientHost.OnUi(() =>
+            {
+                form.Show();
+                Invoke(form, "panelItem_click", new OverrideControl.UserPanel { PathText = "chosen", AvailText = "chosen space" }, EventArgs.Empty);
+                using (var image = new Bitmap(10, 10))
+                using (Graphics g = Graphics.FromImage(image))
+                    Invoke(form, "panel_Path_Paint", null, new PaintEventArgs(g, Rectangle.Empty));
+                Assert.Equal("chosen", Field(form, "rootPath"));
+                Assert.Equal("chosen space", form.Controls["lblAvailable"].Text);
+
+                Control path = form.Controls["panel_Path"];
+                Invoke(form, "panel_Path_MouseDown", null, null);
+                Form list = (Form)Field(form, "dropDownForm");
+                Assert.Equal(form.PointToScreen(new Point(path.Left - 1, path.Bottom)), list.Location);
+                list.Hide();
+                form.Hide();
+            });
+        }
+
+        [Fact]
         public void ChosenRootIsCreatedAssignedAndStored()
         {
             string root = ClientHost.NewFolder("chosen");
@@ -246,6 +290,11 @@ namespace CysaLia.Tests
         private static void Invoke(object target, string method, params object[] args)
         {
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
     }
 }

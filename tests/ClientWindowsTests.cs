@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -153,6 +154,26 @@ namespace CysaLia.Tests
             {
                 ClientHost.OnUi(() => forms.LoginForm.Hide());
                 ClientHost.Server.Store.SignIn(ClientHost.UserId);
+            }
+        }
+
+        [Fact]
+        public void SignToolBeforeARootFolderIsSetDoesNotThrow()
+        {
+            SignIn();
+            // Mono lets AppSettings be set in place: the sign tool beside the tests, by full path.
+            ConfigurationManager.AppSettings["SignToolRelativePath"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BIMSignTool.exe");
+            FieldInfo root = typeof(GlobalResources).GetField("rootPath", BindingFlags.NonPublic | BindingFlags.Static);
+            object saved = root.GetValue(null);
+            root.SetValue(null, "");
+            try
+            {
+                Assert.True(File.Exists(Path.Combine(Application.StartupPath, ConfigurationManager.AppSettings["SignToolRelativePath"])));
+                ClientHost.OnUi(() => Click(UIComponentFactory.Instance.GetFormCollection().MainForm, "OnUserPicBoxSignToolClick"));
+            }
+            finally
+            {
+                root.SetValue(null, saved);
             }
         }
 

@@ -19,9 +19,12 @@ namespace CysaLia
             invokerControl.BeginInvoke((Action)(() =>
             {
                 int notifyType = 1;
-                // A subType that fails to parse leaves notifyType at 0, not at its initial value
-                // of 1, because TryParse always assigns its out argument.
-                Int32.TryParse(message.subType, out notifyType);
+                // TryParse always assigns its out argument, so a subType that fails to parse is
+                // given the default of 1 again.
+                if (!Int32.TryParse(message.subType, out notifyType))
+                {
+                    notifyType = 1;
+                }
                 NotifyItem newItem = new NotifyItem(notifyType, string.Format(message.content, stringFormatParams), string.Format(message.subContent, stringFormatParams));
                 FormSuspension.newNotify(newItem);
             }));

@@ -230,22 +230,24 @@ namespace CysaLia
         private void panelUserinfo_Paint(object sender, PaintEventArgs e)
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            e.Graphics.FillEllipse(new SolidBrush(Color.Gray), 20, 20, 34, 34);
+            e.Graphics.FillEllipse(Brushes.Gray, 20, 20, 34, 34);
 
             if (string.IsNullOrEmpty(trueName))
                 return;
+            System.Drawing.Font font = new System.Drawing.Font("微软雅黑", 10);
             if (trueName.Length == 1)
             {
-                SizeF ss = e.Graphics.MeasureString(trueName, new System.Drawing.Font("微软雅黑", 10));
-                e.Graphics.DrawString(trueName, new System.Drawing.Font("微软雅黑", 10), Brushes.White, 20 + (34 - ss.Width) / 2 + 1, 20 + (34 - ss.Height) / 2);
+                SizeF ss = e.Graphics.MeasureString(trueName, font);
+                e.Graphics.DrawString(trueName, font, Brushes.White, 20 + (34 - ss.Width) / 2 + 1, 20 + (34 - ss.Height) / 2);
 
             }
             if (trueName.Length >= 2)
             {
-                SizeF ss = e.Graphics.MeasureString(trueName.Substring(trueName.Length - 2), new System.Drawing.Font("微软雅黑", 10));
-                e.Graphics.DrawString(trueName.Substring(trueName.Length - 2), new System.Drawing.Font("微软雅黑", 10), Brushes.White, 20 + (34 - ss.Width) / 2 + 1, 20 + (34 - ss.Height) / 2);
+                SizeF ss = e.Graphics.MeasureString(trueName.Substring(trueName.Length - 2), font);
+                e.Graphics.DrawString(trueName.Substring(trueName.Length - 2), font, Brushes.White, 20 + (34 - ss.Width) / 2 + 1, 20 + (34 - ss.Height) / 2);
 
             }
+            font.Dispose();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -609,10 +611,10 @@ namespace CysaLia
             signToolRelativePath = System.IO.Path.Combine(Application.StartupPath, signToolRelativePath);
             if (File.Exists(signToolRelativePath))
             {
-                DirectoryInfo dirInfo = new DirectoryInfo(GlobalResources.RootPath);
                 string args = string.Empty;
                 try
                 {
+                    DirectoryInfo dirInfo = new DirectoryInfo(GlobalResources.RootPath);
                     args = new SignToolParameters()
                     {
                         CurrentToken = GlobalResources.CurrentToken,

@@ -189,6 +189,10 @@ namespace CysaLia
                 {
                     lblNeccesarySize.Text = NeccesarySize.ToString("#0.00") + "GB";
                 }
+                // The drive was suggested before the size was known: suggest it again and show it.
+                CheckAvailableDisk();
+                rootPath = null;
+                panel_Path.Refresh();
             }
             catch (Exception ex)
             {
@@ -228,12 +232,16 @@ namespace CysaLia
 
         private void panel_Path_Paint(object sender, PaintEventArgs e)
         {
-            // Until a drive has been chosen there is nothing to draw. Each paint writes rootPath
-            // from the suggested drive.
-            if (availableDisk != "")
+            // Until a drive has been suggested there is nothing to draw. The first paint writes
+            // rootPath from the suggested drive; later paints redraw rootPath, the user's choice.
+            if (availableDisk != "" && rootPath == null)
             {
                 rootPath_Paint(e.Graphics, availableDisk + MidContext.GetString("CYSALIAName"));
                 lblAvailable.Text = MidContext.GetString("AvailableSize") + getDiskAvailable(availableSpace);
+            }
+            else if (rootPath != null)
+            {
+                rootPath_Paint(e.Graphics, rootPath);
             }
         }
 
@@ -403,6 +411,7 @@ namespace CysaLia
 
         private void panel_Path_MouseDown(object sender, MouseEventArgs e)
         {
+            dropDownForm.Location = this.PointToScreen(new Point(panel_Path.Location.X - 1, panel_Path.Location.Y + panel_Path.Height));
             dropDownForm.Visible = true;
         }
 

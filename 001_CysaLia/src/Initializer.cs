@@ -315,7 +315,7 @@ namespace CysaLia
             }
             catch (Exception ex)
             {
-                Log.GetDefaultLog().Debug("Creating configdbObject failed ", ex);
+                Log.GetDefaultLog().Error("Creating configdbObject failed ", ex);
             }
         }
 

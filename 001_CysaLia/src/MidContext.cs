@@ -36,10 +36,8 @@ namespace CysaLia
         public static MidContext Context;
         /// <summary>
         /// Accepts exactly 11 digits starting with 13x, 15x (except 154), 18x, 17x, 145 or 147.
-        /// Inside the brackets the comma is a literal character, so "1,5" followed by eight digits
-        /// also passes.
         /// </summary>
-        const string telephoneNumberRegex = @"^((13[0-9])|(15[^4,\D])|(18[0-9])|(17[0-9])|(14[5,7]))\d{8}$";
+        const string telephoneNumberRegex = @"^((13[0-9])|(15[^4,\D])|(18[0-9])|(17[0-9])|(14[57]))\d{8}$";
        
         private static IBIMSession session = new BIMSession();
         
@@ -348,12 +346,16 @@ namespace CysaLia
         void CheckPingNetworkToUploadLogFile()
         {
             NetworkInfo network = UIComponentFactory.Instance.GetNetworkInfo();
-            // This handler is never removed. The hasTriedToUploadLogFileAfterCrash flag is what
-            // prevents a second crash upload.
-            network.PingSuccess += () =>
+            // The handler removes itself, so it runs at most once per call, as in
+            // checkPingNetwork. The hasTriedToUploadLogFileAfterCrash flag prevents a second
+            // crash upload.
+            PingSuccessHandler onSuccess = null;
+            onSuccess = () =>
             {
+                network.PingSuccess -= onSuccess;
                 Context.TryUploadLogFileIfNeeded();
             };
+            network.PingSuccess += onSuccess;
             CancellationTokenSource cts = new CancellationTokenSource();
             network.ConsistentPing(cts.Token);
         }

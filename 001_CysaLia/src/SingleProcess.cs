@@ -17,9 +17,8 @@ namespace CysaLia
             UIComponentFactory.Instance.GetFormCollection().MainForm.ShowCurrentWindow(false);
         };
         /// <summary>
-        /// Returns the first other process with the same name, or null when none is found. The path
-        /// check compares this assembly with the current process's own module, not with the other
-        /// process.
+        /// Returns the first other process with the same name that runs from this executable, or
+        /// null when none is found.
         /// </summary>
         public static Process RunningInstance()
         {
@@ -34,7 +33,7 @@ namespace CysaLia
                 {
                     //Make sure that the process is running from the exe file.
                     
-                    if (Assembly.GetExecutingAssembly().Location.Replace("/", @"\") == current.MainModule.FileName)
+                    if (Assembly.GetExecutingAssembly().Location.Replace("/", @"\") == process.MainModule.FileName)
                     {
                         //Return the other process instance.
                         return process;

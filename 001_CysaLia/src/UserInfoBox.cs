@@ -54,6 +54,17 @@ namespace CysaLia
             }
         }
         public UserInfoStatus InfoStatus { get; private set; }
+        /// <summary>
+        /// The service's user id, or the signed-in user's when the service could not give it.
+        /// </summary>
+        string CurrentUserId
+        {
+            get
+            {
+                CysaLiaLib.Connection.BIM.UserInfo userInfo = CurrentUserInfo;
+                return userInfo != null ? userInfo.userID : GlobalResources.CurrentUser?.user_id;
+            }
+        }
 
         public UserInfoBox()
         {
@@ -137,9 +148,8 @@ namespace CysaLia
 
         public void UpdateTokenToDB(string token, string refresh)
         {
-            // Throws NullReferenceException if the user could not be fetched, because
-            // CurrentUserInfo is then null.
-            string userid = CurrentUserInfo.userID;
+            // If the user could not be fetched, the signed-in user's row takes the token.
+            string userid = CurrentUserId;
             using (BIMDatabaseHelper helper = new BIMDatabaseHelper(GlobalResources.ConfigDataBaseOperator))
             {
                 UserInfo userInfo = helper.GetUserInfo(userid);
@@ -167,7 +177,7 @@ namespace CysaLia
         {
             // Same order as the token update: stored row first, then GlobalResources.CurrentUser;
             // an unknown user changes neither.
-            string userid = CurrentUserInfo.userID;
+            string userid = CurrentUserId;
             using (BIMDatabaseHelper helper = new BIMDatabaseHelper(GlobalResources.ConfigDataBaseOperator))
             {
                 UserInfo userInfo = helper.GetUserInfo(userid);
@@ -191,7 +201,7 @@ namespace CysaLia
         {
             // Sets the flag for this user only, leaving others untouched; UpdateAllLoginStatus
             // keeps it exclusive.
-            string userid = CurrentUserInfo.userID;
+            string userid = CurrentUserId;
             using (BIMDatabaseHelper helper = new BIMDatabaseHelper(GlobalResources.ConfigDataBaseOperator))
             {
                 UserInfo userInfo = helper.GetUserInfo(userid);
@@ -214,13 +224,14 @@ namespace CysaLia
         public void UpdateAllLoginStatus()
         {
             List<UserInfo> users = UserList;
+            string userid = CurrentUserId;
             using (BIMDatabaseHelper helper = new BIMDatabaseHelper(GlobalResources.ConfigDataBaseOperator))
             {
                 foreach (var user in users)
                 {
                     // Rewrites every stored row, so after this exactly the current user, if
                     // present, has isLastLogin true.
-                    if (user.user_id!=CurrentUserInfo.userID)
+                    if (user.user_id!=userid)
                     {
                         user.isLastLogin = false;
                     }
@@ -239,13 +250,14 @@ namespace CysaLia
         public UserInfo GetUserInfoFromDB()
         {
             List<UserInfo> users = UserList;
+            CysaLiaLib.Connection.BIM.UserInfo userInfo = CurrentUserInfo;
             using (BIMDatabaseHelper helper = new BIMDatabaseHelper(GlobalResources.ConfigDataBaseOperator))
             {
                 foreach (var user in users)
                 {
                     // Compares against the cached or freshly fetched current user. Returns null
-                    // when that user has no stored row.
-                    if (user.user_id == CurrentUserInfo.userID)
+                    // when that user could not be fetched or has no stored row.
+                    if (userInfo != null && user.user_id == userInfo.userID)
                     {
                         return user;
                     }

@@ -126,6 +126,7 @@ namespace CysaLia.NoticeForm
                 mNotifyPcRect3.Location = new Point(20, 15);
                 mNotifyPcRect3.Size = new Size(this.Width - 40, _bigFont.Height * 2);
             }
+            g.Dispose();
 
             mNotifyPcRect4 = new Rectangle();
             mNotifyPcRect4.Location = new Point(20, mNotifyPcRect3.Y + mNotifyPcRect3.Height + 5);
@@ -173,7 +174,8 @@ namespace CysaLia.NoticeForm
             // over it in OnPaint. It is not measured, so a wider operation name overlaps the file
             // name.
             mNotifyTcString = "                " + mFileName;
-            if (this.CreateGraphics().MeasureString(mNotifyTcString, _bigFont).Width < this.Width - 40)
+            Graphics g = this.CreateGraphics();
+            if (g.MeasureString(mNotifyTcString, _bigFont).Width < this.Width - 40)
             {
                 mNotifyTcRect1 = new Rectangle();
                 mNotifyTcRect1.Location = new Point(20, 45);
@@ -185,6 +187,7 @@ namespace CysaLia.NoticeForm
                 mNotifyTcRect1.Location = new Point(20, 45);
                 mNotifyTcRect1.Size = new Size(this.Width - 40, _bigFont.Height * 2);
             }
+            g.Dispose();
             mNotifyTcRect2 = new Rectangle();
             mNotifyTcRect2.Location = new Point(20, mNotifyTcRect1.Y + mNotifyTcRect1.Height + 5);
             mNotifyTcRect2.Size = new Size(this.Width - 40, _smallFont.Height);
@@ -201,7 +204,9 @@ namespace CysaLia.NoticeForm
             mNotifyAllRect1.Size = new Size(this.Width - 40, _bigFont.Height);
             // The measurement wraps at Width-20, so the click box hugs the text. Hand cursor and
             // clicks apply only inside it.
-            SizeF tempSize = this.CreateGraphics().MeasureString(NOTIFYALL_CLICKCONTENT, _bigFont, this.Width - 20);
+            Graphics g = this.CreateGraphics();
+            SizeF tempSize = g.MeasureString(NOTIFYALL_CLICKCONTENT, _bigFont, this.Width - 20);
+            g.Dispose();
             mNotifyAllRect2 = new Rectangle();
             mNotifyAllRect2.Location = new Point(20, mNotifyAllRect1.Y + mNotifyAllRect1.Height + 5);
             mNotifyAllRect2.Size = new Size((int)tempSize.Width + 1, (int)tempSize.Height + 1);
