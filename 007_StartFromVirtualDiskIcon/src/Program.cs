@@ -34,10 +34,10 @@ namespace StartFromVirtualDiskIcon
 
             // The main application is found by process name only, so any process called CysaLia
             // counts as running.
-            Process[] comadProcesses = Process.GetProcessesByName(mainProcessName);
-            if(comadProcesses.Length == 0)
+            Process[] mainProcesses = Process.GetProcessesByName(mainProcessName);
+            if(mainProcesses.Length == 0)
             {
-                string path = Path.Combine(Application.StartupPath, $"{mainProcessName}{".exe"}");
+                string path = Path.Combine(Application.StartupPath, $"{mainProcessName}.exe");
                 if (File.Exists(path))
                 {
                     Process.Start(path, "-open");
