@@ -74,8 +74,7 @@ namespace OverrideControl
                 //绘制选中颜色池
                 if (MouseItem == Items[i])
                 {
-                    Color penFill0 = Color.FromArgb(200, 192, 224, 248);
-                    using (SolidBrush brush0 = new SolidBrush(penFill0))
+                    using (SolidBrush brush0 = new SolidBrush(Color.FromArgb(200, 192, 224, 248)))
                     {                       
                         // The band is inset by 2 px at the top and bottom, so a 40 px row gets a
                         // 36 px highlight.
@@ -87,7 +86,7 @@ namespace OverrideControl
 
                 int levelwidth = recItem.Left +15;
                
-                    Font fontPesoan = new Font("微软雅黑", 9);
+                    Font textFont = new Font("微软雅黑", 9);
                     if (Items[i].Image != null)
                     {
                         // The text starts at Left + 55, clear of the icon, which spans Left + 5 to
@@ -101,7 +100,7 @@ namespace OverrideControl
                     else
                     {
                         // With a 40 px row this puts the text 12 px below the row top.
-                        g.DrawString(Items[i].Text, fontPesoan, new SolidBrush(this.ForeColor), levelwidth, recItem.Y + recItem.Height / 2 - 8);
+                        g.DrawString(Items[i].Text, textFont, new SolidBrush(this.ForeColor), levelwidth, recItem.Y + recItem.Height / 2 - 8);
                     }
 
                  // Every item needs a non-null Name, because Equals is called on it.

@@ -57,7 +57,7 @@ namespace OverrideControl
         [DefaultValue(typeof(Color), "Black")]
         public Color TabSelectedFontColor { get; set; } = Color.Black;
         [Description("Tab fill color")]
-        public Color TabFillClor
+        public Color TabFillColor
         {
             get { return this._tabFillColor; }
             set

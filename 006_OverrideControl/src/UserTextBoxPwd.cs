@@ -43,7 +43,7 @@ namespace OverrideControl
             {
                 // Balloon tip requests get a zero result here and never reach the base control, so
                 // no tip appears.
-                case (Int32)EM_SHOWBALLOONTIP:
+                case EM_SHOWBALLOONTIP:
                     m.Result = (IntPtr)0;
                     return;
             }
