@@ -28,11 +28,11 @@ namespace LiveUpdate.CommonControl
             //设置已经绘制的区域
             restRec.Width = recWidth;
             //设置已经绘制的画笔的颜色
-            SolidBrush lightGrayBrush = new SolidBrush(this.ForeColor);
+            SolidBrush foreColorBrush = new SolidBrush(this.ForeColor);
             //绘制已经绘制的区域
-            using (lightGrayBrush)
+            using (foreColorBrush)
             {
-                e.Graphics.FillRectangle(lightGrayBrush, restRec);
+                e.Graphics.FillRectangle(foreColorBrush, restRec);
             }
         }
     }

@@ -374,9 +374,9 @@ namespace LiveUpdate.Engine
             {
 
                 MessageItem item = new MessageItem();
-                int dowKb = (int)(downSize / (double)1024);
+                int downKb = (int)(downSize / (double)1024);
                 int sizeKb = (int)(totalSizeInfo / (double)1024);
-                item.msg = string.Format("下载升级包:{0},  {1}KB/{2}KB", speedInfo, dowKb, sizeKb);
+                item.msg = string.Format("下载升级包:{0},  {1}KB/{2}KB", speedInfo, downKb, sizeKb);
                 item.step = 5 + (int)(((double)downSize / (double)totalSizeInfo) * 85);
                 notifyMessage(item, MESSAGE_PROGRESS);
             }
@@ -408,7 +408,6 @@ namespace LiveUpdate.Engine
 
                     try
                     {
-                        String tempPath = aimPath + Path.GetFileName(file);
                         File.Copy(file, aimPath + Path.GetFileName(file), true);
                         File.Delete(file);
 

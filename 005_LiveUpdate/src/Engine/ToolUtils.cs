@@ -15,7 +15,7 @@ namespace LiveUpdate.Engine
         /// another machine. A null strCode throws. "X2" turns the 16 hash bytes into 32 uppercase
         /// hex characters.
         /// </summary>
-        public static string md5Decode(string strCode)
+        public static string md5Hash(string strCode)
         {
             System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
             byte[] s = md5.ComputeHash(System.Text.Encoding.Default.GetBytes(strCode));
