@@ -33,7 +33,7 @@ namespace CysaLia.Tests
             foreach (DictionaryEntry v in values)
                 sentType.GetProperty((string)v.Key).SetValue(sent, v.Value);
 
-            BIMSignTool.SignToolParameters read = BIMSignTool.SignToolParameters.GetParamers(sent.ToString());
+            BIMSignTool.SignToolParameters read = BIMSignTool.SignToolParameters.GetParameters(sent.ToString());
 
             foreach (DictionaryEntry v in values)
                 Assert.Equal(v.Value, typeof(BIMSignTool.SignToolParameters).GetProperty((string)v.Key).GetValue(read));

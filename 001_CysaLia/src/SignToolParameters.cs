@@ -56,7 +56,7 @@ namespace CysaLia
             var vs = Convert.FromBase64String(str);
             return Encoding.UTF8.GetString(dtt.TransformFinalBlock(vs, 0, vs.Length));
         }
-        public static SignToolParameters GetParamers(string str)
+        public static SignToolParameters GetParameters(string str)
         {
             var pstr = Undes(str);
             JsonSerializer serializer = new JsonSerializer();

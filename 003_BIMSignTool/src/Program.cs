@@ -50,8 +50,7 @@ namespace BIMSignTool
 
                 SetX86X64EnvironmentVariable();
 
-                var parameters = GetParameters();
-                SetParamers(parameters);
+                SetParameters(GetParameters());
                 BindParentProcess();
                 InitDatabase();
                 Application.EnableVisualStyles();
@@ -128,10 +127,10 @@ namespace BIMSignTool
             var args = Environment.GetCommandLineArgs();
             if (args == null || args.Length < 2)
                 throw new Exception("参数错误");
-            return SignToolParameters.GetParamers(args[1]);
+            return SignToolParameters.GetParameters(args[1]);
         }
 
-        private static void SetParamers(SignToolParameters parameters)
+        private static void SetParameters(SignToolParameters parameters)
         {
             try
             {
@@ -391,11 +390,11 @@ namespace BIMSignTool
 
         }
 
-        public static SignToolParameters GetParamers(string str)
+        public static SignToolParameters GetParameters(string str)
         {
-            var str1 = Undes(str);
+            var json = Undes(str);
             JsonSerializer ser = new JsonSerializer();
-            using (TextReader sr = new StringReader(str1))
+            using (TextReader sr = new StringReader(json))
             using (JsonReader reader = new JsonTextReader(sr))
             {
                 return (SignToolParameters)ser.Deserialize(reader, typeof(SignToolParameters));
