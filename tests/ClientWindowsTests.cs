@@ -242,7 +242,7 @@ namespace CysaLia.Tests
                     }
                 };
                 answer.Start();
-                CysaLiaUpdate.updateDealer(null, CysaLiaUpdate.CHECKUPDATE_VERSIONFLAG2);
+                CysaLiaUpdate.updateDealer(null, CysaLiaUpdate.CHECKUPDATE_MANUAL);
                 answer.Dispose();
             });
             return seen;

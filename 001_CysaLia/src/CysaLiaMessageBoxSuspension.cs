@@ -25,8 +25,7 @@ namespace CysaLia
                 {
                     notifyType = 1;
                 }
-                NotifyItem newItem = new NotifyItem(notifyType, string.Format(message.content, stringFormatParams), string.Format(message.subContent, stringFormatParams));
-                FormSuspension.newNotify(newItem);
+                FormSuspension.newNotify(new NotifyItem(notifyType, string.Format(message.content, stringFormatParams), string.Format(message.subContent, stringFormatParams)));
             }));
         }
     }

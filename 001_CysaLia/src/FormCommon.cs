@@ -16,7 +16,7 @@ namespace CysaLia
         private static extern bool InternetSetCookie(string lpszUrlName, string lpszCookieName, string lpszCookieData);
 
         [DllImport("wininet.dll", EntryPoint = "InternetGetConnectedState")]
-        public static extern bool InternetGetConnectedState(out int connectionDesCription, int reservedValue);
+        public static extern bool InternetGetConnectedState(out int connectionDescription, int reservedValue);
 
         /// <summary>
         /// 判断网络是否连接
@@ -53,8 +53,7 @@ namespace CysaLia
             // Equal widths mean the taskbar spans the screen horizontally: top if the work area
             // starts below zero, else bottom. Otherwise it is vertical, left if the work area
             // starts right of zero.
-            bool hidou = Screen.PrimaryScreen.WorkingArea.Width == Screen.PrimaryScreen.Bounds.Width;
-            if (hidou)
+            if (Screen.PrimaryScreen.WorkingArea.Width == Screen.PrimaryScreen.Bounds.Width)
             {
                 if (Screen.PrimaryScreen.WorkingArea.Top > 0)
                     barLocation = TaskBarLocation.TOP;

@@ -422,9 +422,7 @@ namespace CysaLia
             Rectangle maxWindow = Screen.PrimaryScreen.WorkingArea;
             Point p = Control.MousePosition;
             int screenWidth = maxWindow.Width;
-            int screenHeight = maxWindow.Height;
             int x = Control.MousePosition.X;
-            int y = Control.MousePosition.Y;
 
             if (FormCommon.GetTaskBarLocation() == TaskBarLocation.BOTTOM)/// 在任务栏底部
             {
@@ -796,8 +794,7 @@ namespace CysaLia
         {
             this.Invoke(new MethodInvoker(() =>
             {
-                NoticeForm.NotifyItem notify = new NoticeForm.NotifyItem(2, "网络连接异常,无法进行同步", "请查看计算机网络或防火墙设置");
-                NoticeForm.FormSuspension.newNotify(notify);
+                NoticeForm.FormSuspension.newNotify(new NoticeForm.NotifyItem(2, "网络连接异常,无法进行同步", "请查看计算机网络或防火墙设置"));
                 RedrawOnStatusChange();
                 syncController.StopSync();
             }));

@@ -55,9 +55,7 @@ namespace CysaLia
         {
             Rectangle workingArea = Screen.PrimaryScreen.WorkingArea;
             int screenWidth = workingArea.Width;
-            int screenHeight = workingArea.Height;
             int mouseX = MousePosition.X;
-            int mouseY = MousePosition.Y;
 
             // If the location matches none of the four cases, the form keeps its previous
             // position.

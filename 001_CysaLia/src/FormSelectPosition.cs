@@ -30,7 +30,7 @@ namespace CysaLia
         private const int HTCAPTION = 0x2;
 
         private MidContext Context;
-        private double NeccesarySize;
+        private double NecessarySize;
         private string SystemDiskName;
         private Form dropDownForm;
         private bool isHoverPanelRoot;
@@ -41,7 +41,7 @@ namespace CysaLia
         private System.ComponentModel.IContainer components = null;
         private Label labelSyncNotice;
         private Label lblNecessary;
-        private Label lblNeccesarySize;
+        private Label lblNecessarySize;
         private Label lblAvailable;
         private OverrideControl.UserPicBoxIcon picBox_Close;
         private OverrideControl.UserPictureBox picBox_OK;
@@ -60,7 +60,7 @@ namespace CysaLia
             dropDownForm = new Form();
             labelSyncNotice.ForeColor = CysaLiaLib.Utility.GlobalResources.CommonColor;
             lblAvailable.ForeColor = CysaLiaLib.Utility.GlobalResources.CommonColor;
-            lblNeccesarySize.ForeColor = CysaLiaLib.Utility.GlobalResources.CommonColor;
+            lblNecessarySize.ForeColor = CysaLiaLib.Utility.GlobalResources.CommonColor;
             lblNecessary.ForeColor = CysaLiaLib.Utility.GlobalResources.CommonColor;
             this.StartPosition = FormStartPosition.CenterScreen;
             initialUI();
@@ -177,17 +177,16 @@ namespace CysaLia
             try
             {
                 Context.Log.Debug("Initialize neccesary size");
-                var userInfo = new UserInfoBox();
                 // totalSize is divided twice by 1024 to get GB. For example, 108749 gives about
                 // 0.1037 GB, shown as "106.20MB".
-                NeccesarySize = userInfo.CurrentUserInfo.totalSize / 1024.0 / 1024.0;
-                if (NeccesarySize < 1)
+                NecessarySize = new UserInfoBox().CurrentUserInfo.totalSize / 1024.0 / 1024.0;
+                if (NecessarySize < 1)
                 {
-                    lblNeccesarySize.Text = (NeccesarySize * 1024).ToString("#0.00") + "MB";
+                    lblNecessarySize.Text = (NecessarySize * 1024).ToString("#0.00") + "MB";
                 }
                 else
                 {
-                    lblNeccesarySize.Text = NeccesarySize.ToString("#0.00") + "GB";
+                    lblNecessarySize.Text = NecessarySize.ToString("#0.00") + "GB";
                 }
                 // The drive was suggested before the size was known: suggest it again and show it.
                 CheckAvailableDisk();
@@ -206,7 +205,7 @@ namespace CysaLia
             picBox_OK.TextColor = Color.White;
             SystemDiskName = getSystemDisk() + @"\";
             getHardDiskFreeSpace();
-            // This runs before the Shown handler fills NeccesarySize, so at this point the size
+            // This runs before the Shown handler fills NecessarySize, so at this point the size
             // comparisons in CheckAvailableDisk see 0.
             CheckAvailableDisk();
             panel_Path.Paint += new PaintEventHandler(panel_Path_Paint);
@@ -247,7 +246,7 @@ namespace CysaLia
 
         /// <summary>
         /// This picks the suggested drive. It prefers the non-system fixed drive with the most free
-        /// space if that drive fits NeccesarySize. Otherwise it uses the system drive if that has
+        /// space if that drive fits NecessarySize. Otherwise it uses the system drive if that has
         /// strictly more room, and otherwise it falls back to the largest non-system drive anyway.
         /// If the system drive is the only entry, it is used.
         /// </summary>
@@ -259,14 +258,14 @@ namespace CysaLia
             diskList.Remove(SystemDiskName);
             if (diskList.Count > 0)
             {
-                if (diskList.Values.First() >= NeccesarySize)
+                if (diskList.Values.First() >= NecessarySize)
                 {
                     availableDisk = diskList.Keys.First();
                     availableSpace = diskList.Values.First();
                 }
                 else
                 {
-                    if (DiskfreeSpaceDic[SystemDiskName] > NeccesarySize)
+                    if (DiskfreeSpaceDic[SystemDiskName] > NecessarySize)
                     {
                         availableDisk = SystemDiskName;
                         availableSpace = DiskfreeSpaceDic[SystemDiskName];
@@ -304,10 +303,10 @@ namespace CysaLia
             double freeSpace = 0;
             // Only fixed drives are listed. If reading a drive throws, the drives already added
             // are kept and the rest are skipped.
-            DriveInfo[] drilist = DriveInfo.GetDrives();   //获取驱动器列表   
+            DriveInfo[] driveList = DriveInfo.GetDrives();   //获取驱动器列表   
             try
             {
-                foreach (DriveInfo d in drilist)
+                foreach (DriveInfo d in driveList)
                 {
                     if (d.DriveType == DriveType.Fixed)
                     {
@@ -445,7 +444,7 @@ namespace CysaLia
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FormSelectPosition));
             this.labelSyncNotice = new Label();
             this.lblNecessary = new Label();
-            this.lblNeccesarySize = new Label();
+            this.lblNecessarySize = new Label();
             this.lblAvailable = new Label();
             this.panel_Path = new Panel();
             this.picBox_OK = new OverrideControl.UserPictureBox();
@@ -473,15 +472,15 @@ namespace CysaLia
             this.lblNecessary.TabIndex = 4;
             this.lblNecessary.Text = "所需存储空间：";
             // 
-            // lblNeccesarySize
+            // lblNecessarySize
             // 
-            this.lblNeccesarySize.AutoSize = true;
-            this.lblNeccesarySize.Font = new Font("微软雅黑", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(134)));
-            this.lblNeccesarySize.Location = new Point(113, 185);
-            this.lblNeccesarySize.Name = "lblNeccesarySize";
-            this.lblNeccesarySize.Size = new Size(59, 17);
-            this.lblNeccesarySize.TabIndex = 5;
-            this.lblNeccesarySize.Text = "106.2MB";
+            this.lblNecessarySize.AutoSize = true;
+            this.lblNecessarySize.Font = new Font("微软雅黑", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(134)));
+            this.lblNecessarySize.Location = new Point(113, 185);
+            this.lblNecessarySize.Name = "lblNecessarySize";
+            this.lblNecessarySize.Size = new Size(59, 17);
+            this.lblNecessarySize.TabIndex = 5;
+            this.lblNecessarySize.Text = "106.2MB";
             // 
             // lblAvailable
             // 
@@ -541,7 +540,7 @@ namespace CysaLia
             this.Controls.Add(this.picBox_Close);
             this.Controls.Add(this.labelSyncNotice);
             this.Controls.Add(this.lblAvailable);
-            this.Controls.Add(this.lblNeccesarySize);
+            this.Controls.Add(this.lblNecessarySize);
             this.Controls.Add(this.lblNecessary);
             this.Icon = ((Icon)(resources.GetObject("$this.Icon")));
             this.MaximizeBox = false;

@@ -148,7 +148,7 @@ namespace CysaLia
 
         private void btnCheckUpdate_Click(object sender, EventArgs e)
         {
-            CysaLiaUpdate.updateDealer(this, CysaLiaUpdate.CHECKUPDATE_VERSIONFLAG2);
+            CysaLiaUpdate.updateDealer(this, CysaLiaUpdate.CHECKUPDATE_MANUAL);
         }
     }
 }

@@ -99,8 +99,7 @@ namespace CysaLia
                 // check internet
                 if (UIComponentFactory.Instance.GetNetworkInfo().IsConnected)
                 {
-                    CysaLiaLib.Connection.BIM.UploadLogParameter.LogType logType = CysaLiaLib.Connection.BIM.UploadLogParameter.LogType.Error;
-                    MidContext.Context.UploadLogFile(null, logType, "database update failed", false, null);
+                    MidContext.Context.UploadLogFile(null, CysaLiaLib.Connection.BIM.UploadLogParameter.LogType.Error, "database update failed", false, null);
                 }                
 
                 formMain.AppExit();

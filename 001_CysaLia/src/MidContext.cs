@@ -278,7 +278,7 @@ namespace CysaLia
                 result = true;
                 GlobalResources.RootPath = loginUser.folder_path;
                 GlobalResources.IsLogout = false;
-                CysaLiaLib.Utility.IconOperation.ChangeFolderIcon(loginUser.folder_path, (BIMObjectType)(-1));
+                CysaLiaLib.Utility.IconOperation.ChangeFolderIcon(loginUser.folder_path, BIMObjectType.Root);
                 userInfoBox.UpdateAllLoginStatus();
                 ThingsRightAfterLogin(loginUser);
                 Initializer.addUserFav("CYSALIA", loginUser.folder_path);
@@ -297,8 +297,7 @@ namespace CysaLia
             else
             {
                 Context.Log.InfoFormat("Cannot find Root path: {0}", loginUser.folder_path);
-                FormNotFindRoot dialg = new FormNotFindRoot(loginUser.folder_path, loginUser.token);
-                dialg.Show();
+                new FormNotFindRoot(loginUser.folder_path, loginUser.token).Show();
             }
 
             if(!result)
@@ -382,8 +381,7 @@ namespace CysaLia
             {
                 for (int i = 1; i < args.Length; i++)
                 {
-                    string each_arg = args[i];
-                    if (each_arg.StartsWith("-crashTime"))
+                    if (args[i].StartsWith("-crashTime"))
                     {
                         if (UIComponentFactory.Instance.GetNetworkInfo().IsConnected)
                         {
@@ -456,8 +454,7 @@ namespace CysaLia
                 {
                     if (uploadLogCallBack != null)
                     {
-                        Exception ex = new Exception("日志目录不存在");
-                        uploadLogCallBack(ex);
+                        uploadLogCallBack(new Exception("日志目录不存在"));
                     }
                     return;
                 }
@@ -495,8 +492,7 @@ namespace CysaLia
                 // the logger is still writing.
                 CysaLiaLib.Utility.CommonOperator.CopyFolderContent(logPath, destSubPath, false);
 
-                string zipFileName = string.Format("{0}.zip", compressFileName);
-                filePath = Path.Combine(tempLogSubPath, zipFileName);
+                filePath = Path.Combine(tempLogSubPath, string.Format("{0}.zip", compressFileName));
                 if (File.Exists(filePath))
                 {
                     File.Delete(filePath);
@@ -602,7 +598,6 @@ namespace CysaLia
             {
                 Directory.CreateDirectory(PathHelper.GetImagesPath());
             }
-            Assembly assembly = Assembly.GetExecutingAssembly();
             Icon proj = Properties.Resources.proj;
             Icon folder = Properties.Resources.folder;
             Icon notToSync = Properties.Resources.notToSync;

@@ -64,7 +64,7 @@ namespace CysaLia
 
             forms.MainForm.BeginInvoke(new MethodInvoker(() =>
             {
-                CysaLiaUpdate.updateDealer(forms.MainForm, CysaLiaUpdate.CHECKUPDATE_VERSIONFLAG1);
+                CysaLiaUpdate.updateDealer(forms.MainForm, CysaLiaUpdate.CHECKUPDATE_SILENT);
             }));
 
             Application.Run(forms.MainForm);

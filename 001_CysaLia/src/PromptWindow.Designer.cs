@@ -87,7 +87,7 @@ namespace CysaLia
             this.Controls.Add(this.lblNotice);
             this.Name = "PromptWindow";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FormLogout_MouseDown);
+            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.PromptWindow_MouseDown);
             ((System.ComponentModel.ISupportInitialize)(this.button_left)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.button_right)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.picBox_Close)).EndInit();

@@ -39,15 +39,13 @@ namespace CysaLia
 
             // The separator sits at y 60. The title is centred in the band above it and shifted 4
             // pixels right. For example, a width of 400 and text of 120×24 draws at (144, 18).
-            Point formATopLeft = new Point(0, 60);
-            Point formABottomRight = new Point(this.Width, 60);
-            e.Graphics.DrawLine(new System.Drawing.Pen(ColorTranslator.FromHtml("#ecedf2")), formATopLeft, formABottomRight);
+            e.Graphics.DrawLine(new System.Drawing.Pen(ColorTranslator.FromHtml("#ecedf2")), new Point(0, 60), new Point(this.Width, 60));
 
-            SizeF sizeOfString1 = e.Graphics.MeasureString(Title, new Font("微软雅黑", 13.5f));
-            e.Graphics.DrawString(Title, new Font("微软雅黑", 13.5f), new SolidBrush(GlobalResources.CommonColor), new PointF((this.Width - sizeOfString1.Width) / 2 + 4, (60 - sizeOfString1.Height) / 2));
+            SizeF titleSize = e.Graphics.MeasureString(Title, new Font("微软雅黑", 13.5f));
+            e.Graphics.DrawString(Title, new Font("微软雅黑", 13.5f), new SolidBrush(GlobalResources.CommonColor), new PointF((this.Width - titleSize.Width) / 2 + 4, (60 - titleSize.Height) / 2));
         }
 
-        private void FormLogout_MouseDown(object sender, MouseEventArgs e)
+        private void PromptWindow_MouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {

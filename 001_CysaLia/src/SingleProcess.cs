@@ -12,7 +12,7 @@ namespace CysaLia
     /// </summary>
     public static class SingleProcess
     {
-        private static MethodInvoker mi = () => 
+        private static MethodInvoker showMainWindow = () => 
         {
             UIComponentFactory.Instance.GetFormCollection().MainForm.ShowCurrentWindow(false);
         };
@@ -62,7 +62,7 @@ namespace CysaLia
                     !UIComponentFactory.Instance.GetFormCollection().MainForm.IsDisposed &&
                     !UIComponentFactory.Instance.GetFormCollection().MainForm.Disposing)
                 {
-                    UIComponentFactory.Instance.GetFormCollection().MainForm.Invoke(mi);
+                    UIComponentFactory.Instance.GetFormCollection().MainForm.Invoke(showMainWindow);
                 }
                 
             }

@@ -36,7 +36,7 @@ namespace CysaLia
         /// </summary>
         public static string GetAnalyzingText(string[] analyzing, List<string> syncing, int max)
         {
-            IEnumerable<string> names = (analyzing != null && analyzing.Length > 0) ? analyzing : (IEnumerable<string>)syncing;
+            IEnumerable<string> names = (analyzing != null && analyzing.Length > 0) ? analyzing : syncing;
             if (names == null)
                 return "";
             return string.Join(", ", names.Take(max).Select(p => Path.GetFileName(p.TrimEnd('/', '\\'))));

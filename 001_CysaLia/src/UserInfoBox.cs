@@ -117,7 +117,7 @@ namespace CysaLia
             {
 
                 // Chooses insert or update by id, so each id keeps one row.
-                if (!IsExitUser(userInfo.userID))
+                if (!IsExistUser(userInfo.userID))
                 {
                     helper.InsertUserInfo(userData);
                 }
@@ -135,7 +135,7 @@ namespace CysaLia
             using (BIMDatabaseHelper helper = new BIMDatabaseHelper(GlobalResources.ConfigDataBaseOperator))
             {
                 // No null check here: a null userInfo throws on the user_id read.
-                if (!IsExitUser(userInfo.user_id))
+                if (!IsExistUser(userInfo.user_id))
                 {
                     helper.InsertUserInfo(userInfo);
                 }
@@ -306,7 +306,7 @@ namespace CysaLia
         /// <summary>
         /// 是否存在用户
         /// </summary>
-        bool IsExitUser(string userid)
+        bool IsExistUser(string userid)
         {
             // Each UserList read opens the database and reloads every row; this method may read it
             // twice.

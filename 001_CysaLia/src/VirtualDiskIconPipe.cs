@@ -40,8 +40,7 @@ namespace CysaLia
             {
                 Log("msg " + line);
 
-                Command command = (Command)commandNum;
-                switch (command)
+                switch ((Command)commandNum)
                 {
                     case Command.openFolder:
                         {

@@ -37,7 +37,7 @@ namespace CysaLia.NoticeForm
         private string mProjectName;
 
         private string mErrorName;
-        private string mErrorSoultion;
+        private string mErrorSolution;
         #endregion
         #region 定义字体
         /// <summary>
@@ -140,11 +140,11 @@ namespace CysaLia.NoticeForm
         /// 设置系统右下角错误提示信息
         /// </summary>
         /// <param name="errorNameValue"></param>
-        /// <param name="errorSoultionValue"></param>
-        private void setErrorFloatInfo(string errorNameValue, string errorSoultionValue)
+        /// <param name="errorSolutionValue"></param>
+        private void setErrorFloatInfo(string errorNameValue, string errorSolutionValue)
         {
             mErrorName = errorNameValue;
-            mErrorSoultion = errorSoultionValue;
+            mErrorSolution = errorSolutionValue;
             mNotifyErrorRect1 = new Rectangle();
             mNotifyErrorRect1.Location = new Point(20, 15);
             mNotifyErrorRect1.Size = new Size(this.Width - 40, _bigFont.Height);
@@ -284,7 +284,7 @@ namespace CysaLia.NoticeForm
                 {
                     StringFormat textFormat = StringFormat.GenericDefault;
                     textFormat.Alignment = StringAlignment.Center;//left-right居中
-                    e.Graphics.DrawString(mErrorSoultion, _smallFont, brush, mNotifyErrorRect2, textFormat);
+                    e.Graphics.DrawString(mErrorSolution, _smallFont, brush, mNotifyErrorRect2, textFormat);
                 }
             }
             else if (mType == TYPE_NOTIFYDIALOG)//托盘列表通知界面
@@ -349,8 +349,7 @@ namespace CysaLia.NoticeForm
                     // click prompt is drawn.
                     if (notifyItems != null)
                     {
-                        string tempVale = string.Format("关注任务下共有 {0} 项文件变更", notifyItems.Count);
-                        e.Graphics.DrawString(tempVale, _bigFont, brush, mNotifyAllRect1);
+                        e.Graphics.DrawString(string.Format("关注任务下共有 {0} 项文件变更", notifyItems.Count), _bigFont, brush, mNotifyAllRect1);
                     }
                 }
                 using (Brush brush = new SolidBrush(_colorBlack))
@@ -429,10 +428,10 @@ namespace CysaLia.NoticeForm
                 {
                     // When the file is gone, the containing folder is opened instead. If that is
                     // missing too, a message is shown.
-                    string pathFloder = System.IO.Path.GetDirectoryName(tempItem.filePath);
-                    if (System.IO.Directory.Exists(pathFloder))
+                    string pathFolder = System.IO.Path.GetDirectoryName(tempItem.filePath);
+                    if (System.IO.Directory.Exists(pathFolder))
                     {
-                        System.Diagnostics.Process.Start(pathFloder);
+                        System.Diagnostics.Process.Start(pathFolder);
                     }
                     else
                     {
@@ -460,10 +459,10 @@ namespace CysaLia.NoticeForm
                     {
                         // Same fallback as the bubble view: open the parent folder if the file is
                         // missing, else show the message.
-                        string pathFloder = System.IO.Path.GetDirectoryName(tempItem.filePath);
-                        if (System.IO.Directory.Exists(pathFloder))
+                        string pathFolder = System.IO.Path.GetDirectoryName(tempItem.filePath);
+                        if (System.IO.Directory.Exists(pathFolder))
                         {
-                            System.Diagnostics.Process.Start(pathFloder);
+                            System.Diagnostics.Process.Start(pathFolder);
                         }
                         else
                         {

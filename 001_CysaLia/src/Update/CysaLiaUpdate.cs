@@ -14,16 +14,15 @@ namespace CysaLia.Update
 {
     public class CysaLiaUpdate
     {
-        public const int CHECKUPDATE_VERSIONFLAG1 = 0;
-        public const int CHECKUPDATE_VERSIONFLAG2 = 1;
+        public const int CHECKUPDATE_SILENT = 0;
+        public const int CHECKUPDATE_MANUAL = 1;
 
         public static T deserializeJsonToObject<T>(string json) where T : class
         {
             Newtonsoft.Json.JsonSerializer serial = new Newtonsoft.Json.JsonSerializer();
             System.IO.StringReader txtReader = new System.IO.StringReader(json);
             object obj = serial.Deserialize(new Newtonsoft.Json.JsonTextReader(txtReader), typeof(T));
-            T o = obj as T;
-            return o;
+            return obj as T;
         }
 
         private static Boolean newVersionBigger(String newVersion, String oldVersion)
@@ -125,19 +124,19 @@ namespace CysaLia.Update
         {
             public Boolean result = false;
             public String cmdParam = null;
-            public string descripe = null;
+            public string description = null;
             public bool forceUpdate = false;
         }
 
-        private static Task<HttpRequestVersion> dealer()
+        private static Task<HttpRequestVersion> queryVersion()
         {
             return Task.Run<HttpRequestVersion>(() =>
             {
-                HttpRequestVersion resultl = new HttpRequestVersion();
+                HttpRequestVersion requestResult = new HttpRequestVersion();
                 String appVersion = Application.ProductVersion;
                 appVersion = appVersion.Substring(0, appVersion.LastIndexOf('.'));
-                IBIMSession ist = new BIMSession();
-                VersionInfo vc = null;
+                IBIMSession session = new BIMSession();
+                VersionInfo versionInfo = null;
                 try
                 {
                     string userId = "";
@@ -145,11 +144,11 @@ namespace CysaLia.Update
                     {
                         userId = GlobalResources.CurrentUser.user_id;
                     }
-                    var task = ist.CheckAppVersion(appVersion, userId);
+                    var task = session.CheckAppVersion(appVersion, userId);
                     CommonFunction.TryToStartTask(task);
                     task.Wait();
-                    vc = task.Result;
-                    if (vc != null)
+                    versionInfo = task.Result;
+                    if (versionInfo != null)
                     {
                         string versionDesc = string.Format(@"{0}\bimupdate9527.txt", Path.GetTempPath());
                         if (File.Exists(versionDesc))
@@ -159,24 +158,24 @@ namespace CysaLia.Update
                         using (StreamWriter sw = new StreamWriter(versionDesc, true, Encoding.Default))
                         {
                             sw.AutoFlush = true;
-                            var obj= deserializeJsonToObject<VersionQueryDescripe>(vc.description);
+                            var obj= deserializeJsonToObject<VersionQueryDescripe>(versionInfo.description);
                             sw.Write(obj.desc);
-                            resultl.descripe = obj.desc;
+                            requestResult.description = obj.desc;
                         }
 
 
 
-                        String updateUrl = vc.link;
-                        resultl.forceUpdate = vc.forced == 0 ? false : true;
-                        resultl.cmdParam = string.Format("\"{0}|1|||{1}|正在更新...\"", updateUrl, Application.ExecutablePath);
-                        resultl.result = true;
+                        String updateUrl = versionInfo.link;
+                        requestResult.forceUpdate = versionInfo.forced == 0 ? false : true;
+                        requestResult.cmdParam = string.Format("\"{0}|1|||{1}|正在更新...\"", updateUrl, Application.ExecutablePath);
+                        requestResult.result = true;
                     }
                     else
                     {
                         Log.GetDefaultLog().Warn("Cannot get Version info!!");
                     }
 
-                    return resultl;
+                    return requestResult;
 
                 }
                 catch (Exception e)
@@ -193,14 +192,14 @@ namespace CysaLia.Update
 
 
 
-        public static void updateDealer(IWin32Window owner, int updateFlag = CHECKUPDATE_VERSIONFLAG1)
+        public static void updateDealer(IWin32Window owner, int updateFlag = CHECKUPDATE_SILENT)
         {
             String liveupdatePath = Path.Combine(Application.StartupPath, "live_temp", "unzipfile", "LiveUpdate.exe");
             if (System.IO.File.Exists(liveupdatePath)) {
                 FileDirectoryUtils.moveFile(liveupdatePath, Path.Combine(Application.StartupPath, "LiveUpdate.exe"), true);
             }
            
-            var task = dealer();
+            var task = queryVersion();
             task.Wait();
 
             HttpRequestVersion requestResult = task.Result;
@@ -216,9 +215,7 @@ namespace CysaLia.Update
                 else
                 {
 
-                    var doRes = FormSelect.showFormSelect(owner, "发现有新版本,确定升级程序?", requestResult.descripe, "确定升级", "取消");
-
-                    if (doRes == DialogResult.OK)
+                    if (FormSelect.showFormSelect(owner, "发现有新版本,确定升级程序?", requestResult.description, "确定升级", "取消") == DialogResult.OK)
                     {
                         InternalUpdate(requestResult);
                     }
@@ -229,7 +226,7 @@ namespace CysaLia.Update
             else
             {
 
-                if (updateFlag == CHECKUPDATE_VERSIONFLAG2)
+                if (updateFlag == CHECKUPDATE_MANUAL)
                 {
                     CysaLiaMessageBox.ShowSync("noNeedToUpdate", owner);
                 }
@@ -243,17 +240,17 @@ namespace CysaLia.Update
         private static void InternalUpdate(HttpRequestVersion requestResult)
         {
             CysaLiaLib.Utility.Log.GetDefaultLog().Info("Begin to UPdate CysaLia.");
-            int checksycnTime;
+            int checkSyncTime;
             if (SyncController.Instance.SyncRunning)
             {
                 CysaLiaLib.Utility.Log.GetDefaultLog().Info("Is Syncing!");
                 SyncController.Instance.StopSync();
-                checksycnTime = 0;
+                checkSyncTime = 0;
                 while (CysaLiaLib.Controller.SyncController.Instance.SyncRunning)
                 {
                     Thread.Sleep(1000);
 
-                    if (checksycnTime++ >= 30)
+                    if (checkSyncTime++ >= 30)
                         break;
                 }
             }
