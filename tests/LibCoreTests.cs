@@ -181,10 +181,10 @@ namespace CysaLia.Tests
         public void RenewedTokens_KeepTheirEqualsSigns()
         {
             string oldToken = GlobalResources.CurrentToken, oldRefresh = GlobalResources.RefreshToken;
-            var excuteCookie = typeof(BIMSession).Assembly.GetType("CysaLiaLib.Connection.BIM.BIMSessionHelper").GetMethod("excuteCookie", BindingFlags.NonPublic | BindingFlags.Static);
+            var executeCookie = typeof(BIMSession).Assembly.GetType("CysaLiaLib.Connection.BIM.BIMSessionHelper").GetMethod("executeCookie", BindingFlags.NonPublic | BindingFlags.Static);
             try
             {
-                excuteCookie.Invoke(null, new object[] { "access-token=YWNjZXNz==; Path=/,refresh-token=cmVm=; Path=/" });
+                executeCookie.Invoke(null, new object[] { "access-token=YWNjZXNz==; Path=/,refresh-token=cmVm=; Path=/" });
                 Assert.Equal(new[] { "YWNjZXNz==", "cmVm=" }, new[] { GlobalResources.CurrentToken, GlobalResources.RefreshToken });
             }
             finally

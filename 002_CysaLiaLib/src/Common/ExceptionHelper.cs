@@ -36,8 +36,7 @@ namespace CysaLiaLib.Common
         public static BIMResponseCode HandleResponseException(BIMException ex)
         {
             BIMResponseCode code = ex.response.code;
-            var codeType = typeof(BIMResponseCode);
-            if (Enum.IsDefined(codeType, code))
+            if (Enum.IsDefined(typeof(BIMResponseCode), code))
             {
                 return code;
             }

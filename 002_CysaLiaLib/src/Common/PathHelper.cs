@@ -9,7 +9,7 @@ namespace CysaLiaLib.Common
         private static string _tempPath = string.Empty;
         private static string _tempDownloadPath = string.Empty;
         private static string _tempUploadPath = string.Empty;
-        public const string CNS_ProtectName = "CysaLia";
+        public const string CNS_ProductName = "CysaLia";
         public static string TempPath
         {
             get
@@ -18,7 +18,7 @@ namespace CysaLiaLib.Common
                 // cached path even if the folder has since been deleted.
                 if (string.IsNullOrEmpty(_tempPath))
                 {
-                    _tempPath = Path.Combine(Path.GetTempPath(), CNS_ProtectName);
+                    _tempPath = Path.Combine(Path.GetTempPath(), CNS_ProductName);
                     if (!Directory.Exists(_tempPath))
                         Directory.CreateDirectory(_tempPath);
                 }

@@ -27,7 +27,7 @@ namespace CysaLiaLib.Common
         /// <param name="key"></param>
         /// <param name="defaultValue"></param>
         /// <returns></returns>
-        public static int GetAppSetingIntValue(string key, int defaultValue)
+        public static int GetAppSettingIntValue(string key, int defaultValue)
         {
             // Any parse failure, such as non-numeric or out-of-range text, falls back to
             // defaultValue; zero and negatives do too, so the result is always at least 1 unless
@@ -125,9 +125,9 @@ namespace CysaLiaLib.Common
         {
             // HashAlgorithm.Create() with no name uses the framework's default algorithm, so this
             // result is not the same as GetFileMD5.
-            using (var md5Obj = HashAlgorithm.Create())
+            using (var hashAlgorithm = HashAlgorithm.Create())
             {
-                var data = md5Obj.ComputeHash(fs);
+                var data = hashAlgorithm.ComputeHash(fs);
                 // Keeps BitConverter's uppercase, dash-separated form ("AB-CD-..."), unlike
                 // GetFileMD5.
                 return BitConverter.ToString(data);
@@ -162,11 +162,11 @@ namespace CysaLiaLib.Common
                 var outputArr = output.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 var operationPidArr = outputArr.Where(s => s.Contains(" pid: "));
                 var operationNames = new List<string>();
-                foreach (var opp in operationPidArr)
+                foreach (var line in operationPidArr)
                 {
                     // Each matching line looks like "name pid: 1234 ..."; the text before " pid: "
                     // is kept, once per distinct name.
-                    var opName = opp.Split(new string[] { " pid: " }, StringSplitOptions.None)[0];
+                    var opName = line.Split(new string[] { " pid: " }, StringSplitOptions.None)[0];
                     if (!operationNames.Contains(opName))
                         operationNames.Add(opName);
                 }

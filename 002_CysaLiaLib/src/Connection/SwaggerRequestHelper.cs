@@ -20,7 +20,7 @@ namespace CysaLiaLib.Connection
         /// <summary>
         /// Null when the server gives no address; the caller then opens the plain page.
         /// </summary>
-        public async Task<ResponseModel<string>> GetWebURLAultoLogin(WebURLAutoLoginType type)
+        public async Task<ResponseModel<string>> GetWebURLAutoLogin(WebURLAutoLoginType type)
         {
             var paramMap = new Dictionary<string, string>();
             paramMap.Add("type", type.ToString());

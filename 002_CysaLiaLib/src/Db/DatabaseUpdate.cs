@@ -48,8 +48,7 @@ namespace CysaLiaLib.Db
         static public bool UpdateDatabase()
         {
             string currentDbVersion;
-            bool updateDbFormer = AvoidCurrentVersionLowerThanDBVersion(out currentDbVersion);
-            if (!updateDbFormer)//版本冲突立即返回
+            if (!AvoidCurrentVersionLowerThanDBVersion(out currentDbVersion))//版本冲突立即返回
                 return false;
 
             //如果当前应用的版本比较新

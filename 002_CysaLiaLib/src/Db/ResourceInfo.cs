@@ -124,7 +124,7 @@ namespace CysaLiaLib.Db
             // The project's stored path is already relative to the root, like RelPath.
             this.RelPath = projInfo.RelPath;
             this.name = projInfo.name;
-            this.type = 0;
+            this.type = (int)Entity.BIMObjectType.Project;
             this.projID = projInfo.id;
         }
 

@@ -53,19 +53,19 @@ namespace CysaLiaLib.Utility
                     Directory.CreateDirectory(destPath);
                 }
                 string[] files = Directory.GetFiles(sourcePath);
-                foreach (string str2 in files)
+                foreach (string sourceFile in files)
                 {
-                    string fileName = Path.GetFileName(str2);
+                    string fileName = Path.GetFileName(sourceFile);
                     string destFileName = Path.Combine(destPath, fileName);
                     try
                     {
                         // Without the overwrite flag, File.Copy fails when the target exists, so
                         // that file is logged and skipped.
-                        File.Copy(str2, destFileName);
+                        File.Copy(sourceFile, destFileName);
                     }
                     catch
                     {
-                        Log.GetDefaultLog().InfoFormat("Copy file {0} failed", (object) str2);
+                        Log.GetDefaultLog().InfoFormat("Copy file {0} failed", sourceFile);
                         if (throwException)
                         {
                             throw;
@@ -73,12 +73,12 @@ namespace CysaLiaLib.Utility
                     }
                 }
                 string[] directories = Directory.GetDirectories(sourcePath);
-                foreach (string str3 in directories)
+                foreach (string sourceDir in directories)
                 {
-                    DirectoryInfo info = new DirectoryInfo(str3);
+                    DirectoryInfo info = new DirectoryInfo(sourceDir);
                     string folderName = info.Name;
                     string subDestPath = Path.Combine(destPath, folderName);
-                    CopyFolderContent(str3, subDestPath, false);
+                    CopyFolderContent(sourceDir, subDestPath, false);
                 }
             }
         }
@@ -102,7 +102,7 @@ namespace CysaLiaLib.Utility
             {
                 // The icon is reapplied on every call while the folder exists.
                 IconOperation.ChangeFolderIcon(GlobalResources.NoSyncFolderPath, BIMObjectType.NoSync);
-                string path = Path.Combine(GlobalResources.NoSyncFolderPath, "发生错误没有同步的文件将会被移到未同步文件内.txt");
+                string path = Path.Combine(GlobalResources.NoSyncFolderPath, GlobalResources.NoSyncTipFileName);
                 if (tryWriteTipFileIfNotExist && !File.Exists(path))
                 {
                     // A failure to write the tip file is logged and does not stop initialisation.
@@ -110,7 +110,7 @@ namespace CysaLiaLib.Utility
                     {
                         using (FileStream stream = new FileStream(path, FileMode.OpenOrCreate))
                         {
-                            using (StreamWriter writer = new StreamWriter((Stream) stream))
+                            using (StreamWriter writer = new StreamWriter(stream))
                             {
                                 writer.Write(CysaLiaLib.Properties.Resources.NoSyncTip);
                             }

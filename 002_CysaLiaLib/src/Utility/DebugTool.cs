@@ -51,8 +51,8 @@ namespace CysaLiaLib.Utility
                 {
                     if (info.Contains(condition))
                     {
-                        string[] infoFormat = info.Split(new char[] { ' ' });
-                        if (infoFormat.Length >= 2)
+                        string[] parts = info.Split(new char[] { ' ' });
+                        if (parts.Length >= 2)
                         {
                             action(info);
                         }

@@ -138,8 +138,7 @@ namespace CysaLiaLib.Utility
             // stored mtimeLocal ticks. A missing path throws an IOException.
             if (Directory.Exists(path))
             {
-                DateTime localTime = Directory.GetCreationTimeUtc(path);
-                return localTime.Ticks;
+                return Directory.GetCreationTimeUtc(path).Ticks;
             }
             else if (File.Exists(path))
             {
@@ -155,8 +154,7 @@ namespace CysaLiaLib.Utility
         {
             if (Directory.Exists(path))
             {
-                DateTime localtime = Directory.GetLastWriteTimeUtc(path);
-                return localtime.Ticks;
+                return Directory.GetLastWriteTimeUtc(path).Ticks;
             }
             else if (File.Exists(path))
             {
@@ -233,7 +231,7 @@ namespace CysaLiaLib.Utility
         {
             // Suffixes count up from 1, e.g. "D:\p\a.b" becomes "D:\p\a(1).b", then "D:\p\a(2).b",
             // until no folder exists at that path.
-            int retName = 1;
+            int suffixNumber = 1;
             string name = Path.GetFileNameWithoutExtension(fullPath);
             // Folder names may contain dots, so the text after the last dot is kept as an
             // extension and the suffix goes in front of it.
@@ -242,7 +240,7 @@ namespace CysaLiaLib.Utility
             string tmpPath = fullPath;
             while (Directory.Exists(tmpPath))
             {
-                string newName = string.Format("{0}({1})", name, retName++);
+                string newName = string.Format("{0}({1})", name, suffixNumber++);
                 tmpPath = Path.Combine(parentPath, newName + extension);
             }
 
@@ -258,14 +256,14 @@ namespace CysaLiaLib.Utility
         {
             // Same scheme as the folder version but tests File.Exists, e.g. "x.rvt" becomes
             // "x(1).rvt". A folder with that name does not count as a clash.
-            int retName = 1;
+            int suffixNumber = 1;
             string name = Path.GetFileNameWithoutExtension(fullPath);
             string extension = Path.GetExtension(fullPath);
             string parentPath = Path.GetDirectoryName(fullPath);
             string tmpPath = fullPath;
             while (File.Exists(tmpPath))
             {
-                string newName = string.Format("{0}({1})", name, retName++);
+                string newName = string.Format("{0}({1})", name, suffixNumber++);
                 tmpPath = Path.Combine(parentPath, newName + extension);
             }
 

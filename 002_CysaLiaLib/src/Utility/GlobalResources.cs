@@ -299,16 +299,16 @@ namespace CysaLiaLib.Utility
                             // The config is read once. Later calls see a non-null ServerAddress
                             // and return the cached bimurl.
                             ServerConfig.ServerAddress = ReadConfigFile<JsonServerConfig>.ReadConfigJson().ServerAddress;
-                            var groups = ServerConfig.ServerAddress;
+                            var serverAddress = ServerConfig.ServerAddress;
                             Dictionary<string, string> address =
                                 new Dictionary<string, string>
                                 {
-                                    {"prod",groups.ServerType.prod },
-                                    {"dev", groups.ServerType.dev },
-                                    {"test", groups.ServerType.test },
-                                    {"pre", groups.ServerType.pre },
-                                    {"erting",groups.ServerType.erting },
-                                    {"myTest",groups
+                                    {"prod",serverAddress.ServerType.prod },
+                                    {"dev", serverAddress.ServerType.dev },
+                                    {"test", serverAddress.ServerType.test },
+                                    {"pre", serverAddress.ServerType.pre },
+                                    {"erting",serverAddress.ServerType.erting },
+                                    {"myTest",serverAddress
                                         .ServerType.myTest}
 
                                 };
@@ -343,8 +343,7 @@ namespace CysaLiaLib.Utility
                 {
                     return bimHostName;
                 }
-                string hostName = BIMURL.Replace("https:", "").Replace("http:", "").Replace("/", "");
-                bimHostName = hostName;
+                bimHostName = BIMURL.Replace("https:", "").Replace("http:", "").Replace("/", "");
                 return bimHostName;
             }
         }
@@ -567,8 +566,7 @@ namespace CysaLiaLib.Utility
                             {
                                 loginType = SwaggerRequestHelper.WebURLAutoLoginType.userBase;
                             }
-                            SwaggerRequestHelper helper = new SwaggerRequestHelper();
-                            var result = await helper.GetWebURLAultoLogin(loginType);
+                            var result = await new SwaggerRequestHelper().GetWebURLAutoLogin(loginType);
                             if (result != null)
                             {
                                 return result.result;

@@ -264,10 +264,9 @@ namespace CysaLiaLib.Utility
         /// <param name="pszPath"></param>
         private static void changeSpecifiedFolderIcon(string iconPath, string pszPath)
         {
-            var pfcs = new LPSHFOLDERCUSTOMSETTINGS_change();
             // FCS_FORCEWRITE writes desktop.ini even if the folder has no prior customization.
             // A failing return code is logged.
-            pfcs = new LPSHFOLDERCUSTOMSETTINGS_change()
+            var pfcs = new LPSHFOLDERCUSTOMSETTINGS_change()
             {
                 dwSize = (UInt32)Marshal.SizeOf(typeof(LPSHFOLDERCUSTOMSETTINGS_change)),
                 dwMask = SHFOLDERCUSTOMSETTINGS.FCSM_ICONFILE,
@@ -291,10 +290,9 @@ namespace CysaLiaLib.Utility
         {
             try
             {
-                var pfcs = new LPSHFOLDERCUSTOMSETTINGS_changeback();
                 // An empty icon file with FCSM_ICONFILE clears the custom icon and reverts to the
                 // default folder icon.
-                pfcs = new LPSHFOLDERCUSTOMSETTINGS_changeback()
+                var pfcs = new LPSHFOLDERCUSTOMSETTINGS_changeback()
                 {
                     dwSize = (UInt32)Marshal.SizeOf(typeof(LPSHFOLDERCUSTOMSETTINGS_changeback)),
                     dwMask = SHFOLDERCUSTOMSETTINGS.FCSM_ICONFILE,
@@ -413,14 +411,14 @@ namespace CysaLiaLib.Utility
             changeFolderIconBack(path);
 
             string[] paths = Directory.GetDirectories(path);
-            foreach (string temp in paths)
+            foreach (string subPath in paths)
             {
-                string dirInitFile = Path.Combine(temp, "desktop.ini");
+                string dirInitFile = Path.Combine(subPath, "desktop.ini");
                 if (!File.Exists(dirInitFile))
                 {//不是自己处理的图标就跳过
                     continue;
                 }
-                ChangeBackIcon(temp);
+                ChangeBackIcon(subPath);
             }
         }
 

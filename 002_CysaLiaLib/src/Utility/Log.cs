@@ -96,9 +96,7 @@ namespace CysaLiaLib.Utility
                 Initialize();
             }
             var fileAppender = ((Hierarchy)LogManager.GetRepository()).Root.Appenders.OfType<FileAppender>().FirstOrDefault();
-            string filePath = fileAppender != null ? fileAppender.File : string.Empty;
-
-            return filePath;
+            return fileAppender != null ? fileAppender.File : string.Empty;
         }
 
         /// <summary>

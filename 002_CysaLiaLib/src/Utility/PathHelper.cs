@@ -21,9 +21,7 @@ namespace CysaLiaLib.Utility
         public static string GetAppDataPath()
         {
             // e.g. C:\Users\name\AppData\Local\CysaLia; every other path here is built under it.
-            string appDataDir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppDataDirName);
-
-            return appDataDir;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppDataDirName);
         }
 
         public static string GetAllUsersPath()
@@ -68,8 +66,7 @@ namespace CysaLiaLib.Utility
 
         public static string GetTmpDirectory()
         {
-            string path=Path.Combine(GetAppDataPath(), TempFolder);
-            return path;
+            return Path.Combine(GetAppDataPath(), TempFolder);
         }
 
         /// <summary>

@@ -51,9 +51,7 @@ namespace CysaLiaLib.Utility
                     if (target != null)
                     {
                         ShellProperty<DateTime?> deletedDate = (itemObject.Properties.GetProperty("System.Recycle.DateDeleted") as ShellProperty<DateTime?>);
-                        var temp = deletedDate.ValueAsObject;
-                        DateTime? tempDate = deletedDate.Value;
-                        var deletedDateData = tempDate.Value;
+                        var deletedDateData = deletedDate.Value.Value;
                         if (deletedDateData.CompareTo(maxDeletedDate) > 0)
                         {
                             target = (FolderItem2)item;
@@ -64,9 +62,7 @@ namespace CysaLiaLib.Utility
                     else
                     {
                         target = (FolderItem2)item;
-                        var tempver = itemObject.Properties.DefaultPropertyCollection;
                         ShellProperty<DateTime?> deletedDate = (itemObject.Properties.GetProperty("System.Recycle.DateDeleted") as ShellProperty<DateTime?>);
-                        var temp = deletedDate.ValueAsObject;
                         maxDeletedDate = deletedDate.Value.Value;
                     }
 
@@ -76,7 +72,7 @@ namespace CysaLiaLib.Utility
             // Releases the shell object before the verb call; target and the items remain in use
             // after this.
             Marshal.FinalReleaseComObject(shell);
-            bool isSucess = false;
+            bool isSuccess = false;
             if (target != null)
             {
                 // Refuses to restore if the item's timestamps differ from those recorded in the
@@ -93,19 +89,19 @@ namespace CysaLiaLib.Utility
                     // return.
                     if (target.IsFolder)
                     {
-                        isSucess = Directory.Exists(targetPath);
+                        isSuccess = Directory.Exists(targetPath);
 
                     }
                     else
                     {
-                        isSucess = File.Exists(targetPath);
+                        isSuccess = File.Exists(targetPath);
                     }
                     Log.GetDefaultLog().InfoFormat("restored from recycle.bin to {0}", targetPath);
 
                 }
 
             }
-            return isSucess;
+            return isSuccess;
         }
 
         /// <summary>

@@ -142,7 +142,7 @@ namespace CysaLiaLib.Utility
 
             // The PIDL is allocated by the shell and must be released with ILFree, which the
             // finally block always does.
-            IntPtr path2 = PathToAbsolutePIDL(path);
+            IntPtr pidl = PathToAbsolutePIDL(path);
             try
             {
                 // SHCNF_FLUSH makes the call wait until the shell has handled the event, so a
@@ -150,7 +150,7 @@ namespace CysaLiaLib.Utility
                 SHChangeNotify(
                     (UInt32)SHChangeNotifyEventID.SHCNE_UPDATEITEM,
                     (UInt32)SHChangeNotifyFlags.SHCNF_IDLIST | (UInt32)SHChangeNotifyFlags.SHCNF_FLUSH,
-                    path2, System.IntPtr.Zero);
+                    pidl, System.IntPtr.Zero);
             }
             catch (Exception ex)
             {
@@ -158,7 +158,7 @@ namespace CysaLiaLib.Utility
             }
             finally
             {
-                NativeMethods.ILFree(path2);
+                NativeMethods.ILFree(pidl);
             }
         }
 
@@ -175,7 +175,7 @@ namespace CysaLiaLib.Utility
             if (!Directory.Exists(path))
                 return;
 
-            IntPtr path2 = PathToAbsolutePIDL(path);
+            IntPtr pidl = PathToAbsolutePIDL(path);
             try
             {
 
@@ -184,7 +184,7 @@ namespace CysaLiaLib.Utility
                 SHChangeNotify(
                     (UInt32)SHChangeNotifyEventID.SHCNE_UPDATEDIR,
                     (UInt32)SHChangeNotifyFlags.SHCNF_IDLIST | (UInt32)SHChangeNotifyFlags.SHCNF_FLUSH,
-                    path2, System.IntPtr.Zero);
+                    pidl, System.IntPtr.Zero);
             }
             catch (Exception ex)
             {
@@ -192,7 +192,7 @@ namespace CysaLiaLib.Utility
             }
             finally
             {
-                NativeMethods.ILFree(path2);
+                NativeMethods.ILFree(pidl);
             }
         }
 

@@ -17,10 +17,7 @@ namespace BIMConverter.Operation
             {
                 using (StreamReader reader = new StreamReader(CysaLiaLib.Utility.GlobalResources.ConfigFilePath))
                 {
-                    string json_config = reader.ReadToEnd();
-                    T config_info = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json_config);
-
-                    return config_info;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(reader.ReadToEnd());
                 }
             }
             catch (Exception ex)

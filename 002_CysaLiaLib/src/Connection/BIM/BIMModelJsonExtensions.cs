@@ -154,10 +154,10 @@ namespace CysaLiaLib.Connection.BIM
 
         private static bool ExistProperty(IBIMModelLevel obj, PropertyInfo property)
         {
-            object[] obj_sks = (object[])property.GetCustomAttributes(typeof(BIMPropertyAttribute), true);
-            if (obj_sks != null && obj_sks.Length > 0)
+            object[] attributes = property.GetCustomAttributes(typeof(BIMPropertyAttribute), true);
+            if (attributes != null && attributes.Length > 0)
             {
-                foreach (object attr in obj_sks)
+                foreach (object attr in attributes)
                 {
                     BIMPropertyAttribute levelAttribute = attr as BIMPropertyAttribute;
                     if (levelAttribute != null)
@@ -185,10 +185,10 @@ namespace CysaLiaLib.Connection.BIM
             }
 
             // Check Model
-            object[] obj_sks = (object[])obj.GetType().GetCustomAttributes(typeof(BIMModelAttribute), true);
-            if (obj_sks != null && obj_sks.Length > 0)
+            object[] attributes = obj.GetType().GetCustomAttributes(typeof(BIMModelAttribute), true);
+            if (attributes != null && attributes.Length > 0)
             {
-                foreach (object attr in obj_sks)
+                foreach (object attr in attributes)
                 {
                     BIMModelAttribute levelAttribute = attr as BIMModelAttribute;
                     if (levelAttribute != null)
@@ -218,10 +218,10 @@ namespace CysaLiaLib.Connection.BIM
             }
 
             // Check Model
-            object[] obj_sks = (object[])obj.GetType().GetCustomAttributes(typeof(BIMModelAttribute), true);
-            if (obj_sks != null && obj_sks.Length > 0)
+            object[] attributes = obj.GetType().GetCustomAttributes(typeof(BIMModelAttribute), true);
+            if (attributes != null && attributes.Length > 0)
             {
-                foreach (object attr in obj_sks)
+                foreach (object attr in attributes)
                 {
                     BIMModelAttribute levelAttribute = attr as BIMModelAttribute;
                     if (levelAttribute != null)

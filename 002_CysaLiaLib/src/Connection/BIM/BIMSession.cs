@@ -41,14 +41,14 @@ namespace CysaLiaLib.Connection.BIM
             var response = BIMSessionHelper.CreateSyncTask(path, Method.GET, paramMap) as IRestResponse;
             new ResponseLog(request, response).Write();
 
-            var csvstr = ResponseModel.Create(response.Content);
+            var model = ResponseModel.Create(response.Content);
             // When the server reports the resources unchanged, this returns false early. resList
             // is left empty and version keeps the caller's value, so the caller can keep its
             // cached list and send the same version next time.
-            if (csvstr.code == BIMResponseCode.RESOURCE_NOTCHANGED)
+            if (model.code == BIMResponseCode.RESOURCE_NOTCHANGED)
                 return false;
 
-            var map = BIMSessionHelper.getResult<Dictionary<string, string>>(response, csvstr, path, Method.GET, paramMap);
+            var map = BIMSessionHelper.getResult<Dictionary<string, string>>(response, model, path, Method.GET, paramMap);
             if (map == null) return false;
 
             string[] split = { "\r\n" };
@@ -419,8 +419,6 @@ namespace CysaLiaLib.Connection.BIM
         {
             BIMSessionHelper.assertParameter(parameter);
 
-            var api = new ApiClient(GlobalResources.ServerAddress);
-
             string paramStr = JsonConvert.SerializeObject(parameter);
             if (string.IsNullOrEmpty(paramStr))
                 throw new ArgumentException();
@@ -582,7 +580,7 @@ namespace CysaLiaLib.Connection.BIM
 
             new ResponseLog(request, response).Write();
 
-            return BIMSessionHelper.getResult<bool>(response, path, Method.POST, (Dictionary<string, string>)null, false);
+            return BIMSessionHelper.getResult<bool>(response, path, Method.POST, null, false);
         }
 
         public async Task<YXInfo> GetYXInfo()
@@ -596,7 +594,7 @@ namespace CysaLiaLib.Connection.BIM
             var response = await BIMSessionHelper.CreateTask(path, Method.GET, null, false) as IRestResponse;
             new ResponseLog(request, response).Write();
 
-            return BIMSessionHelper.getResult<YXInfo>(response, path, Method.GET, (Dictionary<string, string>)null, false);
+            return BIMSessionHelper.getResult<YXInfo>(response, path, Method.GET, null, false);
         }
     }
 }

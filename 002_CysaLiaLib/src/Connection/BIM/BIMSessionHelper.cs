@@ -31,7 +31,7 @@ namespace CysaLiaLib.Connection.BIM
         /// <summary>
         /// Builds a fresh dictionary on every call, so callers may add headers such as
         /// Authorization without touching other requests. The access-token is read at call time, so
-        /// a token renewed by excuteCookie is picked up by the next request.
+        /// a token renewed by executeCookie is picked up by the next request.
         /// </summary>
         public static Dictionary<string, string> generalHeaders()
         {
@@ -222,25 +222,23 @@ namespace CysaLiaLib.Connection.BIM
                 RequestLog reqNew = createRequestLog(apiPath, method, parameters);
                 reqNew.Write();
 
-                object retryTask = CreateSyncTask(apiPath, method, parameters, true);
-                IRestResponse respRetry = retryTask as IRestResponse;
+                IRestResponse respRetry = CreateSyncTask(apiPath, method, parameters, true) as IRestResponse;
                 // respRetry is null if CallApi returned anything other than IRestResponse, which
                 // would throw here.
                 if (respRetry.Headers.Count > 0)
                 {
                     foreach (var header in respRetry.Headers)
                     {
-                        // Only the first Set-Cookie header is examined; excuteCookie expects it to
+                        // Only the first Set-Cookie header is examined; executeCookie expects it to
                         // be a comma-joined string.
                         if (header.Name == "Set-Cookie")
                         {
-                            excuteCookie(header.Value as string);
+                            executeCookie(header.Value as string);
                             break;
                         }
                     }
                 }
-                ResponseLog respRetryLog = new ResponseLog(reqNew, respRetry);
-                respRetryLog.Write();
+                new ResponseLog(reqNew, respRetry).Write();
 
                 // The retried response goes through the full check again, so a second expiry now
                 // ends up as a BIMException instead of another retry.
@@ -269,21 +267,19 @@ namespace CysaLiaLib.Connection.BIM
                 RequestLog reqNew = createRequestLog(apiPath, method, parameters);
                 reqNew.Write();
 
-                object retryTask = CreateSyncTask(apiPath, method, parameters, true);
-                IRestResponse respRetry = retryTask as IRestResponse;
+                IRestResponse respRetry = CreateSyncTask(apiPath, method, parameters, true) as IRestResponse;
                 if (respRetry.Headers.Count > 0)
                 {
                     foreach (var header in respRetry.Headers)
                     {
                         if (header.Name == "Set-Cookie")
                         {
-                            excuteCookie(header.Value as string);
+                            executeCookie(header.Value as string);
                             break;
                         }
                     }
                 }
-                ResponseLog respRetryLog = new ResponseLog(reqNew, respRetry);
-                respRetryLog.Write();
+                new ResponseLog(reqNew, respRetry).Write();
 
                 return getResult<T>(respRetry, apiPath, method, parameters, true);
             }
@@ -312,21 +308,19 @@ namespace CysaLiaLib.Connection.BIM
                 RequestLog reqNew = createRequestLog(apiPath, method, parameters);
                 reqNew.Write();
 
-                object retryTask = CreateSyncTask(apiPath, method, parameters, true);
-                IRestResponse respRetry = retryTask as IRestResponse;
+                IRestResponse respRetry = CreateSyncTask(apiPath, method, parameters, true) as IRestResponse;
                 if (respRetry.Headers.Count > 0)
                 {
                     foreach (var header in respRetry.Headers)
                     {
                         if (header.Name == "Set-Cookie")
                         {
-                            excuteCookie(header.Value as string);
+                            executeCookie(header.Value as string);
                             break;
                         }
                     }
                 }
-                ResponseLog respRetryLog = new ResponseLog(reqNew, respRetry);
-                respRetryLog.Write();
+                new ResponseLog(reqNew, respRetry).Write();
 
                 model = ResponseModel.Create(respRetry.Content);
                 if (model.code == BIMResponseCode.RESOURCE_NOTCHANGED)
@@ -349,7 +343,7 @@ namespace CysaLiaLib.Connection.BIM
         /// Path=/,refresh-token=r; Path=/". A token that is missing keeps its current value; if
         /// neither is found, nothing is stored.
         /// </summary>
-        private static void excuteCookie(string str)
+        private static void executeCookie(string str)
         {
             string accessToken = string.Empty;
             string refreshToken = string.Empty;
@@ -416,13 +410,13 @@ namespace CysaLiaLib.Connection.BIM
                 var props = param.GetType().GetProperties();
                 foreach (var prop in props)
                 {
-                    var attrs_2 = prop.GetCustomAttributes(typeof(BIMParameterAttribute), true);
-                    if (attrs_2.Length > 0)
+                    var paramAttrs = prop.GetCustomAttributes(typeof(BIMParameterAttribute), true);
+                    if (paramAttrs.Length > 0)
                     {
-                        foreach (var attr in attrs_2)
+                        foreach (var attr in paramAttrs)
                         {
-                            var req_prop = attr as BIMParameterAttribute;
-                            if (req_prop.type == BIMParameterType.Required && prop.GetValue(param) == null)
+                            var paramAttr = attr as BIMParameterAttribute;
+                            if (paramAttr.type == BIMParameterType.Required && prop.GetValue(param) == null)
                             {
                                 throw new Exception(string.Format("Required Property ({0}) is NULL.", prop.Name), new ArgumentNullException());
                             }

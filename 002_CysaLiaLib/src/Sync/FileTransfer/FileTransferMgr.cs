@@ -137,9 +137,9 @@ namespace CysaLiaLib.Sync.FileTransfer
         {
             // Each setting falls back to its constant when missing, for example 2 concurrent
             // uploads and 1000 ms retry.
-            UploadThreadsCound = UtilityHelper.GetAppSetingIntValue("MaxUploadTasksCount", CNS_MaxUploadTasksCount);
-            DownloadThreadsCound = UtilityHelper.GetAppSetingIntValue("MaxDownloadTasksCount", CNS_MaxDownloadTasksCount);
-            FileTransferRetryTimeout = UtilityHelper.GetAppSetingIntValue("FileTransferRetryTimeout", CNS_FileTransferRetryTimeout);
+            UploadThreadsCound = UtilityHelper.GetAppSettingIntValue("MaxUploadTasksCount", CNS_MaxUploadTasksCount);
+            DownloadThreadsCound = UtilityHelper.GetAppSettingIntValue("MaxDownloadTasksCount", CNS_MaxDownloadTasksCount);
+            FileTransferRetryTimeout = UtilityHelper.GetAppSettingIntValue("FileTransferRetryTimeout", CNS_FileTransferRetryTimeout);
             // Both threads repeat every 500 ms; RunNow triggers a pass early.
             _uploadMgrThread = ThreadManager.Instance.CreateThread("上传任务管理线程", ThreadTaskType.主动重复任务, 500, HandleUpload);
             _downloadMgrThread = ThreadManager.Instance.CreateThread("下载任务管理线程", ThreadTaskType.主动重复任务, 500, HandleDownload);
