@@ -64,7 +64,7 @@ namespace CysaLiaLib.Operation
             // The continuation is attached after the operation is built so the lambda can capture
             // it; it runs whether the task succeeds, faults or is cancelled.
             renameFileTask.ContinueWith(
-                (t) => logAndDestroyOperationIfSuccess(rename, t)
+                (t) => popOperationFromFactory(rename, t)
                 );
 
             return rename;
@@ -73,12 +73,12 @@ namespace CysaLiaLib.Operation
         public static ICloudOperation CreateUnlockFileTask(string path, INEFSLocalWatcher fsWatcher)
         {
             Task t = CloudFileOperator.Unlock(path, fsWatcher);
-            var lockOperation = createUnlockResourceOperation(path, t);
+            var unlockOperation = createUnlockResourceOperation(path, t);
 
             t.ContinueWith(
-                (task) => logAndDestroyOperationIfSuccess(lockOperation, task));
+                (task) => popOperationFromFactory(unlockOperation, task));
 
-            return lockOperation;
+            return unlockOperation;
         }
 
         public static ICloudOperation CreateLockFileTask(string path, INEFSLocalWatcher fsWatcher)
@@ -87,7 +87,7 @@ namespace CysaLiaLib.Operation
             var lockOperation = createLockResourceOperation(path, t);
 
             t.ContinueWith(
-                (task) => logAndDestroyOperationIfSuccess(lockOperation, task));
+                (task) => popOperationFromFactory(lockOperation, task));
 
             return lockOperation;
         }
@@ -98,7 +98,7 @@ namespace CysaLiaLib.Operation
             Task<string> renameFolderTask = CloudFolderOperator.Rename(oldPath, newPath, fsWatcher);
             var rename = createRenameOperation(oldPath, newPath, renameFolderTask);
             renameFolderTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(rename, t));
+                ((t) => popOperationFromFactory(rename, t));
             
             return rename;
         }
@@ -108,14 +108,14 @@ namespace CysaLiaLib.Operation
         /// Builds a Download-typed operation for a folder; the two times are handed unchanged to
         /// CloudFolderOperator.Download.
         /// </summary>
-        public static ICloudOperation CreateNewFolderTask(string targetPath, long localCreatTime, long localModifyTime, INEFSLocalWatcher fsWatcher)
+        public static ICloudOperation CreateNewFolderTask(string targetPath, long localCreateTime, long localModifyTime, INEFSLocalWatcher fsWatcher)
         {
-            Task downloadNewFileTask = CloudFolderOperator.Download(targetPath, localCreatTime, localModifyTime, fsWatcher);
-            var create = createDownloadOperation(targetPath, downloadNewFileTask);
-            // The lambda ignores its own parameter and captures downloadNewFileTask, which is the
+            Task downloadNewFolderTask = CloudFolderOperator.Download(targetPath, localCreateTime, localModifyTime, fsWatcher);
+            var create = createDownloadOperation(targetPath, downloadNewFolderTask);
+            // The lambda ignores its own parameter and captures downloadNewFolderTask, which is the
             // same task object.
-            downloadNewFileTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(create, downloadNewFileTask));
+            downloadNewFolderTask.ContinueWith
+                ((t) => popOperationFromFactory(create, downloadNewFolderTask));
 
             return create;
         }
@@ -126,7 +126,7 @@ namespace CysaLiaLib.Operation
             Task deleteFileTask = CloudFileOperator.DeleteFile(localPath, fsWatcher);
             var delete = createDeleteOperation(localPath, deleteFileTask);
             deleteFileTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(delete, t));
+                ((t) => popOperationFromFactory(delete, t));
 
             return delete;
         }
@@ -137,7 +137,7 @@ namespace CysaLiaLib.Operation
             Task deleteFolderTask = CloudFolderOperator.DeleteFolder(localPath, fsWatcher);
             var delete = createDeleteOperation(localPath, deleteFolderTask);
             deleteFolderTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(delete, t));
+                ((t) => popOperationFromFactory(delete, t));
 
             return delete;
         }
@@ -149,7 +149,7 @@ namespace CysaLiaLib.Operation
             var move = createMoveOperation(oldPath, moveFileTask, newPath);
 
             moveFileTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(move, t));
+                ((t) => popOperationFromFactory(move, t));
 
             return move;
         }
@@ -161,7 +161,7 @@ namespace CysaLiaLib.Operation
             var move = createMoveOperation(oldPath, moveFolderTask, newPath);
 
             moveFolderTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(move, t));
+                ((t) => popOperationFromFactory(move, t));
 
             return move;
         }
@@ -173,7 +173,7 @@ namespace CysaLiaLib.Operation
             // the new path.
             var rename = createRenameOperation(localTree.Path, cloudTree.Path, renameProjectTask);
             renameProjectTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(rename, t));
+                ((t) => popOperationFromFactory(rename, t));
 
             return rename;
         }
@@ -186,7 +186,7 @@ namespace CysaLiaLib.Operation
             var move = createMoveOperation(projPath, moveProjectTask, String.Empty);
 
             moveProjectTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(move, t));
+                ((t) => popOperationFromFactory(move, t));
 
             return move;
         }
@@ -198,7 +198,7 @@ namespace CysaLiaLib.Operation
             var move = createMoveOperation(path, moveFileTask, String.Empty);
 
             moveFileTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(move, t));
+                ((t) => popOperationFromFactory(move, t));
 
             return move;
         }
@@ -209,16 +209,16 @@ namespace CysaLiaLib.Operation
             var move = createMoveOperation(path, moveFolderTask,String.Empty);
 
             moveFolderTask.ContinueWith
-                ((t) => logAndDestroyOperationIfSuccess(move, t));
+                ((t) => popOperationFromFactory(move, t));
 
             return move;
         }
 
         /// <summary>
-        /// Despite the name, this runs for every outcome of the task and only pops the operation
-        /// from the factory; nothing is logged and success is not checked.
+        /// Runs for every outcome of the task and only pops the operation from the factory; nothing
+        /// is logged and success is not checked.
         /// </summary>
-        private static void logAndDestroyOperationIfSuccess(ServerOperation ope, Task t)
+        private static void popOperationFromFactory(ServerOperation ope, Task t)
         {
           
 

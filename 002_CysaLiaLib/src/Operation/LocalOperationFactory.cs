@@ -109,12 +109,12 @@ namespace CysaLiaLib.Operation
             return new LocalOperation(OperationType.Rename, oldPath + " -> " + newPath, () => factory.CreateSession().RenameResource(parameter));
         }
 
-        public static ILocalOperation CreateMoveFileEvent(string prjId, string resId, string oldParentId, string newParentId, string oldPath, string newPath)
+        public static ILocalOperation CreateMoveFileTask(string prjId, string resId, string oldParentId, string newParentId, string oldPath, string newPath)
         {
             return CreateMoveTask(prjId, resId, newParentId, oldPath, newPath);
         }
 
-        public static ILocalOperation CreateMoveFolderEvent(string prjId, string resId, string oldParentId, string newParentId, string oldPath, string newPath)
+        public static ILocalOperation CreateMoveFolderTask(string prjId, string resId, string oldParentId, string newParentId, string oldPath, string newPath)
         {
             return CreateMoveTask(prjId, resId, newParentId, oldPath, newPath);
         }

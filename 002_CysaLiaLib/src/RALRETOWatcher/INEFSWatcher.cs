@@ -10,7 +10,7 @@ namespace CysaLiaLib.RALRETOWatcher
     public interface INEFSWatcher : IDisposable
     {
         event EventHandler<EventArgs> Started;
-        event EventHandler<EventArgs> Stoped;
+        event EventHandler<EventArgs> Stopped;
         event EventHandler<ErrorEventArgs> Error;
         bool Enabled { get; }
         void Start();

@@ -191,7 +191,7 @@ namespace CysaLiaLib.RALRETOWatcher
         /// </summary>
         public override object Clone()
         {
-            RALRETOFileInfo ralretoFileInfo = new RALRETOFileInfo()
+            return new RALRETOFileInfo()
             {
                 Name = Name,
                 DirectoryName = DirectoryName,
@@ -209,7 +209,6 @@ namespace CysaLiaLib.RALRETOWatcher
                 Length = Length,
                 FromFileSystem = FromFileSystem,
             };
-            return ralretoFileInfo;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace CysaLiaLib.RALRETOWatcher
         public string Path { get; private set; }
 
         public event EventHandler<EventArgs> Started;
-        public event EventHandler<EventArgs> Stoped;
+        public event EventHandler<EventArgs> Stopped;
         public event EventHandler<ErrorEventArgs> Error;
         public event EventHandler<EventArgs> WatchPathChanged;
         public event EventHandler<WathcPathChanging> WatchPathChanging;
@@ -98,7 +98,7 @@ namespace CysaLiaLib.RALRETOWatcher
                 return;
             _fsWatcher.EnableRaisingEvents = false;
             Process(true);
-            Raise(Stoped, EventArgs.Empty);
+            Raise(Stopped, EventArgs.Empty);
         }
 
         public void Dispose()
@@ -241,8 +241,7 @@ namespace CysaLiaLib.RALRETOWatcher
         #region 本地操作
         public void DirectoryCreate(string fullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc)
         {
-            var info = new RALRETODirectoryInfo(fullName, true);
-            Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Created, info), () =>
+            Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Created, new RALRETODirectoryInfo(fullName, true)), () =>
             {
                 Directory.CreateDirectory(fullName);
                 SetDirectoryTime(fullName, creationTimeUtc, lastWriteTimeUtc);
@@ -252,16 +251,14 @@ namespace CysaLiaLib.RALRETOWatcher
 
         public void DirectoryTimeUpdate(string fullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc)
         {
-            var info = new RALRETODirectoryInfo(fullName, true);
-            Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Changed, info),
+            Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Changed, new RALRETODirectoryInfo(fullName, true)),
                 () => SetDirectoryTime(fullName, creationTimeUtc, lastWriteTimeUtc));
             Remember(RALRETODirectoryInfo.Create(fullName));
         }
 
         public void DirectoryDelete(string fullName)
         {
-            var info = new RALRETODirectoryInfo(fullName, false);
-            Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Deleted, info), () =>
+            Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Deleted, new RALRETODirectoryInfo(fullName, false)), () =>
             {
                 if (!Directory.Exists(fullName))
                     return;
@@ -277,13 +274,13 @@ namespace CysaLiaLib.RALRETOWatcher
             DirectoryMove(fullName, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fullName), newName));
         }
 
-        public void DirectoryMove(string sourFullName, string destFullName)
+        public void DirectoryMove(string sourceFullName, string destFullName)
         {
             var info = new RALRETODirectoryInfo(destFullName, true);
-            FileSystemEventArgs args = SameFolder(sourFullName, destFullName)
-                ? (FileSystemEventArgs)new RALRETORenamedEventArgs(info, sourFullName) : new RALRETOMovedEventArgs(info, sourFullName);
-            Internal(args, () => Directory.Move(sourFullName, destFullName));
-            Repath(sourFullName, destFullName);
+            FileSystemEventArgs args = SameFolder(sourceFullName, destFullName)
+                ? new RALRETORenamedEventArgs(info, sourceFullName) : new RALRETOMovedEventArgs(info, sourceFullName);
+            Internal(args, () => Directory.Move(sourceFullName, destFullName));
+            Repath(sourceFullName, destFullName);
         }
 
         public IInternalFileWriter FileCreate(string fullName)
@@ -335,25 +332,25 @@ namespace CysaLiaLib.RALRETOWatcher
             FileMove(fullName, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fullName), newName));
         }
 
-        public void FileCopy(string sourFullName, string destFullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc, bool overwrite)
+        public void FileCopy(string sourceFullName, string destFullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc, bool overwrite)
         {
             Internal(new RALRETOFileSystemEventArgs(WatcherChangeTypes.Created, new RALRETOFileInfo(destFullName, true)), () =>
             {
                 if (overwrite && File.Exists(destFullName))
                     File.SetAttributes(destFullName, FileAttributes.Normal);
-                File.Copy(sourFullName, destFullName, overwrite);
+                File.Copy(sourceFullName, destFullName, overwrite);
                 SetFileTime(destFullName, creationTimeUtc, lastWriteTimeUtc);
             });
             Remember(RALRETOFileInfo.Create(destFullName));
         }
 
-        public void FileMove(string sourFullName, string destFullName)
+        public void FileMove(string sourceFullName, string destFullName)
         {
             var info = new RALRETOFileInfo(destFullName, true);
-            FileSystemEventArgs args = SameFolder(sourFullName, destFullName)
-                ? (FileSystemEventArgs)new RALRETORenamedEventArgs(info, sourFullName) : new RALRETOMovedEventArgs(info, sourFullName);
-            Internal(args, () => File.Move(sourFullName, destFullName));
-            Repath(sourFullName, destFullName);
+            FileSystemEventArgs args = SameFolder(sourceFullName, destFullName)
+                ? new RALRETORenamedEventArgs(info, sourceFullName) : new RALRETOMovedEventArgs(info, sourceFullName);
+            Internal(args, () => File.Move(sourceFullName, destFullName));
+            Repath(sourceFullName, destFullName);
         }
 
         private static bool SameFolder(string path1, string path2)

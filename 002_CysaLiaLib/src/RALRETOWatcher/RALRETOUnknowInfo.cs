@@ -26,13 +26,12 @@ namespace CysaLiaLib.RALRETOWatcher
         public static RALRETOUnknowInfo Create(string fullPath)
         {
             FileInfo fi = new FileInfo(fullPath);
-            RALRETOUnknowInfo info = new RALRETOUnknowInfo
+            return new RALRETOUnknowInfo
             {
                 Name = fi.Name,
                 FullName = fi.FullName,
                 Exists = fi.Exists,
             };
-            return info;
         }
 
         public override void Rename(RALRETOInfo info)
@@ -67,19 +66,17 @@ namespace CysaLiaLib.RALRETOWatcher
             if (info == null || !(info is RALRETOUnknowInfo))
                 return;
 
-            RALRETOUnknowInfo fi = info as RALRETOUnknowInfo;
-            this.Exists = fi.Exists;
+            this.Exists = info.Exists;
         }
 
         public override object Clone()
         {
-            RALRETOUnknowInfo ralretoUnknowInfo = new RALRETOUnknowInfo()
+            return new RALRETOUnknowInfo()
             {
                 Name = Name,
                 FullName = FullName,
                 Exists = Exists,
             };
-            return ralretoUnknowInfo;
         }
     }
 }

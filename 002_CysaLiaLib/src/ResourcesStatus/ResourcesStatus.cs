@@ -250,7 +250,7 @@ namespace CysaLiaLib.ResourcesStatus
             // threads keep changing the maps.
             var statusDictFromTree = statusDictFromLocalResTree.ToArray();
             var statusDictFromCloud = statusDictFromCloudResTree.ToArray();
-            var syningDict = this.syncingDict.ToArray();
+            var syncingCounts = this.syncingDict.ToArray();
             foreach (var item in statusDictFromTree)
             {
                 var status = item.Value;
@@ -281,7 +281,7 @@ namespace CysaLiaLib.ResourcesStatus
                     }
                 }
             }
-            foreach (var item in syningDict)
+            foreach (var item in syncingCounts)
             {
                 // Any positive transfer count counts as syncing; it can raise a synced entry to
                 // syncing but never lowers a locked one.
@@ -330,7 +330,7 @@ namespace CysaLiaLib.ResourcesStatus
             return syncings;
         }
 
-        public bool HasSyncingResouceFromTree()
+        public bool HasSyncingResourceFromTree()
         {
             return statusDictFromLocalResTree.Values.Contains(ResStatus.syncing)
                 || statusDictFromCloudResTree.Values.Contains(ResStatus.syncing);

@@ -47,7 +47,7 @@ namespace CysaLiaLib.Sync
 
 		event EventHandler<SyncEventArgs> OnStarted;
 
-		event EventHandler<SyncEventArgs> OnStoped;
+		event EventHandler<SyncEventArgs> OnStopped;
 
 		event EventHandler<SyncErrorEventArgs> OnSyncError;
 

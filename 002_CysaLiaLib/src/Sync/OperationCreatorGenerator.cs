@@ -327,8 +327,8 @@ namespace CysaLiaLib.Sync
             // The new cloud parent is taken from node2's local parent, which must therefore
             // already be linked to its cloud id.
             return CreateCloudOperationForFileOrDirectory(node1,
-                () => LocalOperationFactory.CreateMoveFileEvent(node1.Tree.Id, node1.Id, node1.ParentId, (node2 as RALRETOLocalNodeBase).Parent.CloudId, node1.Path, node2.Path),
-                () => LocalOperationFactory.CreateMoveFolderEvent(node1.Tree.Id, node1.Id, node1.ParentId, (node2 as RALRETOLocalNodeBase).Parent.CloudId, node1.Path, node2.Path));
+                () => LocalOperationFactory.CreateMoveFileTask(node1.Tree.Id, node1.Id, node1.ParentId, (node2 as RALRETOLocalNodeBase).Parent.CloudId, node1.Path, node2.Path),
+                () => LocalOperationFactory.CreateMoveFolderTask(node1.Tree.Id, node1.Id, node1.ParentId, (node2 as RALRETOLocalNodeBase).Parent.CloudId, node1.Path, node2.Path));
         }
 
         /// <summary>

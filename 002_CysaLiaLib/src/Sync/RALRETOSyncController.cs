@@ -70,7 +70,7 @@ namespace CysaLiaLib.Sync
 
         public event EventHandler<SyncEventArgs> OnStarted;
 
-        public event EventHandler<SyncEventArgs> OnStoped;
+        public event EventHandler<SyncEventArgs> OnStopped;
 
 #pragma warning disable 67
         public event EventHandler<SyncErrorEventArgs> OnSyncError;
@@ -149,7 +149,7 @@ namespace CysaLiaLib.Sync
                 _syncTask.NotifyStop();
                 _syncTask = null;
             }
-            OnStoped?.Invoke(this, new SyncEventArgs());
+            OnStopped?.Invoke(this, new SyncEventArgs());
         }
 
         /// <summary>

@@ -19,26 +19,26 @@ namespace CysaLiaLib.Sync
         /// True when the synchronizer was shut down because of this error, false when it keeps
         /// running.
         /// </summary>
-        public bool Stoped { get; private set; }
+        public bool Stopped { get; private set; }
 
         /// <summary>
         /// 同步错误事件参数
         /// </summary>
         /// <param name="syncError">错误类型</param>
-        /// <param name="stoped">同步器是否被关闭</param>
-        public SyncErrorEventArgs(SyncError syncError,bool stoped):this(syncError,stoped,null)
+        /// <param name="stopped">同步器是否被关闭</param>
+        public SyncErrorEventArgs(SyncError syncError,bool stopped):this(syncError,stopped,null)
         {
         }
         /// <summary>
         /// 同步错误事件参数
         /// </summary>
         /// <param name="syncError">错误类型</param>
-        /// <param name="stoped">同步器是否被关闭</param>
+        /// <param name="stopped">同步器是否被关闭</param>
         /// <param name="exception">错误信息</param>
-        public SyncErrorEventArgs(SyncError syncError, bool stoped, Exception exception)
+        public SyncErrorEventArgs(SyncError syncError, bool stopped, Exception exception)
         {
             SyncError = syncError;
-            Stoped = stoped;
+            Stopped = stopped;
             Exception = exception;
         }
     }

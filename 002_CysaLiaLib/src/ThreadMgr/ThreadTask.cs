@@ -104,19 +104,19 @@ namespace CysaLiaLib.ThreadMgr
 
         private void OnBeginRun(object state)
         {
-            EventHandler<RunEventArgs> handler1 = this.Events[this._beginRun] as EventHandler<RunEventArgs>;
-            if (handler1 != null)
+            EventHandler<RunEventArgs> handler = this.Events[this._beginRun] as EventHandler<RunEventArgs>;
+            if (handler != null)
             {
-                handler1(this, new RunEventArgs(state));
+                handler(this, new RunEventArgs(state));
             }
         }
 
         private void OnEndRun(object state)
         {
-            EventHandler<RunEventArgs> handler1 = this.Events[this._endRun] as EventHandler<RunEventArgs>;
-            if (handler1 != null)
+            EventHandler<RunEventArgs> handler = this.Events[this._endRun] as EventHandler<RunEventArgs>;
+            if (handler != null)
             {
-                handler1(this, new RunEventArgs(state));
+                handler(this, new RunEventArgs(state));
             }
         }
 
@@ -126,7 +126,7 @@ namespace CysaLiaLib.ThreadMgr
         /// </summary>
         public bool Pause(int interval)
         {
-            bool flag;
+            bool signaled;
             bool lockTaken = false;
             try
             {
@@ -146,14 +146,14 @@ namespace CysaLiaLib.ThreadMgr
             }
             if (interval > 0)
             {
-                flag = this._autoResetEvent.WaitOne(interval);
+                signaled = this._autoResetEvent.WaitOne(interval);
             }
             else
             {
-                flag = this._autoResetEvent.WaitOne();
+                signaled = this._autoResetEvent.WaitOne();
             }
             this._isWait = false;
-            return flag;
+            return signaled;
         }
 
         /// <summary>
@@ -203,9 +203,9 @@ namespace CysaLiaLib.ThreadMgr
                     context.NotifyStop();
                     this.OnEndRun(context.State);
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    this.LastException = exception2;
+                    this.LastException = exception;
                 }
             }
         }
@@ -332,27 +332,25 @@ namespace CysaLiaLib.ThreadMgr
         /// 333.33; 0 when nothing has run.
         /// </summary>
         public double AvgElapsed =>
-            ((this.Count != 0L) ? (Math.Round((double)((((double)this.TotalElapsed) * 1.0) / ((double)this.Count)), 2)) : 0.0);
+            ((this.Count != 0L) ? (Math.Round((((double)this.TotalElapsed) * 1.0) / this.Count, 2)) : 0.0);
 
         public bool Alive
         {
             get
             {
-                ThreadTask task = this;
                 bool lockTaken = false;
                 try
                 {
-                    Monitor.Enter(task, ref lockTaken);
+                    Monitor.Enter(this, ref lockTaken);
                     // Threads that are stopping or being aborted count as dead, so Start replaces
                     // them.
-                    bool flag2 = (this._thread != null) && (this._thread.IsAlive && (!this._thread.ThreadState.HasFlag(System.Threading.ThreadState.Aborted) && (!this._thread.ThreadState.HasFlag(System.Threading.ThreadState.AbortRequested) && (!this._thread.ThreadState.HasFlag(System.Threading.ThreadState.Stopped) && !this._thread.ThreadState.HasFlag(System.Threading.ThreadState.StopRequested)))));
-                    return flag2;
+                    return (this._thread != null) && (this._thread.IsAlive && (!this._thread.ThreadState.HasFlag(System.Threading.ThreadState.Aborted) && (!this._thread.ThreadState.HasFlag(System.Threading.ThreadState.AbortRequested) && (!this._thread.ThreadState.HasFlag(System.Threading.ThreadState.Stopped) && !this._thread.ThreadState.HasFlag(System.Threading.ThreadState.StopRequested)))));
                 }
                 finally
                 {
                     if (lockTaken)
                     {
-                        Monitor.Exit(task);
+                        Monitor.Exit(this);
                     }
                 }
             }
@@ -495,18 +493,17 @@ namespace CysaLiaLib.ThreadMgr
         {
             get
             {
-                ThreadTask task = this;
                 bool lockTaken = false;
                 try
                 {
-                    Monitor.Enter(task, ref lockTaken);
+                    Monitor.Enter(this, ref lockTaken);
                     return ((this._threadContext != null) ? this._threadContext.NeedStop : true);
                 }
                 finally
                 {
                     if (lockTaken)
                     {
-                        Monitor.Exit(task);
+                        Monitor.Exit(this);
                     }
                 }
             }
@@ -594,13 +591,13 @@ namespace CysaLiaLib.ThreadMgr
             /// </summary>
             public void Continue()
             {
-                bool flag = false;
+                bool isPause = false;
                 bool lockTaken = false;
                 try
                 {
                     Monitor.Enter(this, ref lockTaken);
                     this._continue = true;
-                    flag = this._isPause;
+                    isPause = this._isPause;
                 }
                 finally
                 {
@@ -609,7 +606,7 @@ namespace CysaLiaLib.ThreadMgr
                         Monitor.Exit(this);
                     }
                 }
-                if (flag)
+                if (isPause)
                 {
                     this.AutoResetEvent.Set();
                 }

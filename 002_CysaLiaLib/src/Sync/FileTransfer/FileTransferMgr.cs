@@ -238,7 +238,7 @@ namespace CysaLiaLib.Sync.FileTransfer
                 task.OnFail += Task_OnFail;
                 task.OnPaused += Task_OnPaused;
                 task.OnStarted += Task_OnStarted;
-                task.OnStoped += Task_OnStoped;
+                task.OnStopped += Task_OnStopped;
 
                 _uploadTaskList.Add(task);
             }
@@ -267,7 +267,7 @@ namespace CysaLiaLib.Sync.FileTransfer
                 task.OnFail += Task_OnFail;
                 task.OnPaused += Task_OnPaused;
                 task.OnStarted += Task_OnStarted;
-                task.OnStoped += Task_OnStoped;
+                task.OnStopped += Task_OnStopped;
 
                 _downloadTaskList.Add(task);
             }
@@ -300,7 +300,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             task.OnFail -= Task_OnFail;
             task.OnPaused -= Task_OnPaused;
             task.OnStarted -= Task_OnStarted;
-            task.OnStoped -= Task_OnStoped;
+            task.OnStopped -= Task_OnStopped;
 
             // Handlers are detached before Stop, so a stop event from this task no longer reaches
             // the manager.
@@ -333,7 +333,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             task.OnFail -= Task_OnFail;
             task.OnPaused -= Task_OnPaused;
             task.OnStarted -= Task_OnStarted;
-            task.OnStoped -= Task_OnStoped;
+            task.OnStopped -= Task_OnStopped;
 
             task.Stop();
             task.Dispose();
@@ -582,7 +582,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             }
         }
 
-        private void Task_OnStoped(object sender, EventArgs e)
+        private void Task_OnStopped(object sender, EventArgs e)
         {
             Task_OnPaused(sender, e);
         }

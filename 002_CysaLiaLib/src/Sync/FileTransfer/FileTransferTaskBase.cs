@@ -138,7 +138,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         /// <summary>
         /// 任务停止事件（任务停止后再次启动将重新下载文件，相当于取消）
         /// </summary>
-        public event EventHandler<EventArgs> OnStoped;
+        public event EventHandler<EventArgs> OnStopped;
 
         /// <summary>
         /// 任务暂停事件（任务暂停后再次启动将继续从上次进度开始下载）
@@ -327,7 +327,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             }
 
             LogInfo("Stop {0}，云端标识：{1}，传输文件：{2}，临时文件：{3}", TaskType, FileNode.Id, FileNode.Path, TempFileName);
-            CallEvent(this.OnStoped, this, EventArgs.Empty);
+            CallEvent(this.OnStopped, this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace CysaLiaLib.Sync.FileTransfer
 
 		event EventHandler<EventArgs> OnStarted;
 
-		event EventHandler<EventArgs> OnStoped;
+		event EventHandler<EventArgs> OnStopped;
 
 		event EventHandler<EventArgs> OnPaused;
 

@@ -33,7 +33,7 @@ namespace CysaLiaLib.RALRETOWatcher
         void DirectoryTimeUpdate(string fullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc);
         void DirectoryDelete(string fullName);
         void DirectoryRename(string fullName, string newName);
-        void DirectoryMove(string sourFullName, string destFullName);
+        void DirectoryMove(string sourceFullName, string destFullName);
         /// <summary>
         /// The caller owns the returned writer and must dispose it.
         /// </summary>
@@ -45,8 +45,8 @@ namespace CysaLiaLib.RALRETOWatcher
         void FileReadOnly(string fullName, bool readOnly);
         void FileDelete(string fullName);
         void FileRename(string fullName, string newName);
-        void FileCopy(string sourFullName, string destFullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc, bool overwrite);
-        void FileMove(string sourFullName, string destFullName);
+        void FileCopy(string sourceFullName, string destFullName, DateTime creationTimeUtc, DateTime lastWriteTimeUtc, bool overwrite);
+        void FileMove(string sourceFullName, string destFullName);
         void WatcherModified(string fullName);
     }
     /// <summary>
