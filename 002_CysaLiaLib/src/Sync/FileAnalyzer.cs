@@ -101,10 +101,10 @@ namespace CysaLiaLib.Sync
             }
             _thread.RunNow();
         }
-        internal void Remove(INEFSLocalNode localFileNode)
+        internal void Remove(INEFSLocalNode localNode)
         {
-            if (localFileNode.NodeType == NodeType.File)
-                Remove(localFileNode as INEFSLocalFileNode);
+            if (localNode.NodeType == NodeType.File)
+                Remove(localNode as INEFSLocalFileNode);
             else
             {
                 // Remove all file nodes in this folder
@@ -112,7 +112,7 @@ namespace CysaLiaLib.Sync
                 {
                     // Prefix match on the folder path followed by a separator, so a folder "a\b"
                     // does not match files under "a\bc". The comparison is culture-sensitive.
-                    _tasks.RemoveAll(p => p.LocalFileNode.Path.IndexOf(localFileNode.Path + Path.DirectorySeparatorChar) == 0);
+                    _tasks.RemoveAll(p => p.LocalFileNode.Path.IndexOf(localNode.Path + Path.DirectorySeparatorChar) == 0);
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace CysaLiaLib.Sync
         new long LastWriteTimeUtcTicks { get; }
         new INEFSLocalTree Tree { get; }
         INEFSLocalFolderNode Parent { get; }
-        bool FormFileSystem { get; }
+        bool FromFileSystem { get; }
 
         void Rename(string newName);
         void MoveTo(INEFSLocalFolderNode folderNode);

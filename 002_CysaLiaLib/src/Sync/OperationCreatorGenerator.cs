@@ -13,8 +13,8 @@ namespace CysaLiaLib.Sync
     /// </summary>
     class OperationCreatorGenerator
     {
-        private ConcurrentDictionary<OperationType, UnitaryCreator> unitaryOpeartionCreator;
-        private ConcurrentDictionary<OperationType, BinaryCreator> binaryOpeartionCreator;
+        private ConcurrentDictionary<OperationType, UnitaryCreator> unitaryOperationCreator;
+        private ConcurrentDictionary<OperationType, BinaryCreator> binaryOperationCreator;
 
         /// <summary>
         /// Builds the map on the first call and returns the same instance afterwards. The null
@@ -22,14 +22,14 @@ namespace CysaLiaLib.Sync
         /// </summary>
         public ConcurrentDictionary<OperationType, UnitaryCreator> GenerateUnitaryCreators()
         {
-            if (unitaryOpeartionCreator != null)
+            if (unitaryOperationCreator != null)
             {
-                return unitaryOpeartionCreator;
+                return unitaryOperationCreator;
             }
-            unitaryOpeartionCreator = new ConcurrentDictionary<OperationType, UnitaryCreator>();
+            unitaryOperationCreator = new ConcurrentDictionary<OperationType, UnitaryCreator>();
             PrepareUnitaryLocalOperationCreator();
             PrepareUnitaryCloudOperationCreator();
-            return unitaryOpeartionCreator;
+            return unitaryOperationCreator;
         }
 
         /// <summary>
@@ -37,26 +37,26 @@ namespace CysaLiaLib.Sync
         /// </summary>
         public ConcurrentDictionary<OperationType, BinaryCreator> GenerateBinaryCreators()
         {
-            if (binaryOpeartionCreator != null)
+            if (binaryOperationCreator != null)
             {
-                return binaryOpeartionCreator;
+                return binaryOperationCreator;
             }
-            binaryOpeartionCreator = new ConcurrentDictionary<OperationType, BinaryCreator>();
+            binaryOperationCreator = new ConcurrentDictionary<OperationType, BinaryCreator>();
             PrepareBinaryLocalOperationCreator();
             PrepareBinaryCloudOperationCreator();
-            return binaryOpeartionCreator;
+            return binaryOperationCreator;
         }
 
         private void AddToUnitary(OperationType type, Func<INEFSNode, INEFSLocalWatcher, ISyncOperation> func)
         {
             // TryAdd keeps the first creator registered for a type; a later registration for the
             // same type is ignored.
-            unitaryOpeartionCreator.TryAdd(type, new UnitaryCreator(func, type));
+            unitaryOperationCreator.TryAdd(type, new UnitaryCreator(func, type));
         }
 
         private void AddToBinary(OperationType type, Func<INEFSNode, INEFSNode, INEFSLocalWatcher, ISyncOperation> func)
         {
-            binaryOpeartionCreator.TryAdd(type, new BinaryCreator(func, type));
+            binaryOperationCreator.TryAdd(type, new BinaryCreator(func, type));
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace CysaLiaLib.Sync
                 return CreateLocalRenameOperation(CloudOperationFactory.CreateRenameFolderTask(node.Path, newPath, watcher), node);
             });
             AddToUnitary(OperationType.本地移动节点到未同步, (node, watcher) => CreateMoveToNoSyncNodeOperation(node, watcher));
-            AddToUnitary(OperationType.本地节点删除, (node, watcher) => CreateDelelteLocalNodeOperation(node, watcher));
+            AddToUnitary(OperationType.本地节点删除, (node, watcher) => CreateDeleteLocalNodeOperation(node, watcher));
             AddToUnitary(OperationType.锁定本地文件, (node, watcher) => CreateLocalOperation(CloudOperationFactory.CreateLockFileTask(node.Path, watcher), node));
             AddToUnitary(OperationType.解锁本地文件, (node, watcher) => CreateLocalOperation(CloudOperationFactory.CreateUnlockFileTask(node.Path, watcher), node));
         }
@@ -127,8 +127,7 @@ namespace CysaLiaLib.Sync
             AddToUnitary(OperationType.云端文件更新, (node, watcher) =>
             {
                 // The cast yields null for any node that is not a local file node.
-                RALRETOLocalFileNode fileNode = node as RALRETOLocalFileNode;
-                return CreateUpdateCloudNodeOperation(fileNode);
+                return CreateUpdateCloudNodeOperation(node as RALRETOLocalFileNode);
             });
             AddToUnitary(OperationType.获取NOSToken, (node, watcher) => CreateGetNOSTokenOperation(node));
             // The project id comes from the controller's cloud tree, not from the node's own tree.
@@ -216,7 +215,7 @@ namespace CysaLiaLib.Sync
         /// <summary>
         /// Deleting the project root is not supported, because the project factory is null.
         /// </summary>
-        private ISyncOperation CreateDelelteLocalNodeOperation(INEFSNode node, INEFSLocalWatcher watcher)
+        private ISyncOperation CreateDeleteLocalNodeOperation(INEFSNode node, INEFSLocalWatcher watcher)
         {
             string path = node.Path;
             return CreateLocalOperationForFileOrDirectoryOrProject(node,
@@ -268,14 +267,12 @@ namespace CysaLiaLib.Sync
             {
                 RALRETOLocalFileNode fileNode = node1 as RALRETOLocalFileNode;
                 long transferSize = fileNode.TransferSize;
-                ILocalOperation operation = LocalOperationFactory.CreateUploadNewFileTask(node1.Path, node2.Tree.Id, node2.Id, transferSize, fileNode.NOSName, fileNode.CreationTimeUtcTicks, fileNode.LastWriteTimeUtcTicks, fileNode.DirectUpload, fileNode.MD5);
-                return new CloudUpdateNodeOperation(node1, operation as LocalUploadOperation);
+                return new CloudUpdateNodeOperation(node1, LocalOperationFactory.CreateUploadNewFileTask(node1.Path, node2.Tree.Id, node2.Id, transferSize, fileNode.NOSName, fileNode.CreationTimeUtcTicks, fileNode.LastWriteTimeUtcTicks, fileNode.DirectUpload, fileNode.MD5));
             }
             if (node1.NodeType == NodeType.Folder)
             {
                 RALRETOLocalFolderNode folderNode = node1 as RALRETOLocalFolderNode;
-                ILocalOperation operation = LocalOperationFactory.CreateUploadNewFolderTask(node1.Path, node2.Id, node2.Tree.Id, folderNode.CreationTimeUtcTicks, folderNode.LastWriteTimeUtcTicks);
-                return new CloudUpdateNodeOperation(node1, operation as LocalUploadOperation);
+                return new CloudUpdateNodeOperation(node1, LocalOperationFactory.CreateUploadNewFolderTask(node1.Path, node2.Id, node2.Tree.Id, folderNode.CreationTimeUtcTicks, folderNode.LastWriteTimeUtcTicks));
             }
             throw new ArgumentOutOfRangeException("The node to operate is neither a file or a folder. Node name: " + node1.Name);
         }
@@ -289,8 +286,7 @@ namespace CysaLiaLib.Sync
             if (node1.NodeType == NodeType.File)
             {
                 RALRETOLocalFileNode fileNode = node1 as RALRETOLocalFileNode;
-                ILocalOperation operation = LocalOperationFactory.CreateGetUploadTokenTask(fileNode.CloudId, node1.Path, node1.Tree.Controller.CloudTree.Id, fileNode.Parent.CloudId);
-                return new CloudGetNOSTokenOperation(node1, operation as GetUploadTokenOperation);
+                return new CloudGetNOSTokenOperation(node1, LocalOperationFactory.CreateGetUploadTokenTask(fileNode.CloudId, node1.Path, node1.Tree.Controller.CloudTree.Id, fileNode.Parent.CloudId));
             }
             CysaLiaLib.Utility.Log.GetDefaultLog().WarnFormat("The node to operate must be a file.Node: {0}", node1.Name);
             throw new NotSupportedException("The node to operate must be a file.Node. ");
@@ -303,9 +299,8 @@ namespace CysaLiaLib.Sync
         private ISyncOperation CreateUpdateCloudNodeOperation(RALRETOLocalFileNode fileNode)
         {
             long transferSize = fileNode.TransferSize;
-            string parentCloudId = (fileNode.Parent as RALRETOLocalNodeBase).CloudId;
-            ILocalOperation operation = LocalOperationFactory.CreateUpdateFileTask(fileNode.Path, fileNode.CloudId, fileNode.Version, fileNode.ProjectID, parentCloudId, transferSize, fileNode.NOSName, fileNode.CreationTimeUtcTicks, fileNode.LastWriteTimeUtcTicks, fileNode.DirectUpload, fileNode.MD5);
-            return new CloudUpdateNodeOperation(fileNode, operation as LocalUploadOperation);
+            string parentCloudId = fileNode.Parent.CloudId;
+            return new CloudUpdateNodeOperation(fileNode, LocalOperationFactory.CreateUpdateFileTask(fileNode.Path, fileNode.CloudId, fileNode.Version, fileNode.ProjectID, parentCloudId, transferSize, fileNode.NOSName, fileNode.CreationTimeUtcTicks, fileNode.LastWriteTimeUtcTicks, fileNode.DirectUpload, fileNode.MD5));
         }
 
         private ISyncOperation CreateDeleteCloudNodeOperation(INEFSNode node)

@@ -10,8 +10,8 @@ namespace CysaLiaLib.Sync
     /// </summary>
     internal class OperationFactory
     {
-        private static readonly ConcurrentDictionary<OperationType, UnitaryCreator> unitaryOpeartionCreator;
-        private static readonly ConcurrentDictionary<OperationType, BinaryCreator> binaryOpeartionCreator;
+        private static readonly ConcurrentDictionary<OperationType, UnitaryCreator> unitaryOperationCreator;
+        private static readonly ConcurrentDictionary<OperationType, BinaryCreator> binaryOperationCreator;
 
         /// <summary>
         /// Both tables are filled once, before first use, by the static constructor.
@@ -19,8 +19,8 @@ namespace CysaLiaLib.Sync
         static OperationFactory()
         {
             OperationCreatorGenerator generator = new OperationCreatorGenerator();
-            unitaryOpeartionCreator = generator.GenerateUnitaryCreators();
-            binaryOpeartionCreator = generator.GenerateBinaryCreators();
+            unitaryOperationCreator = generator.GenerateUnitaryCreators();
+            binaryOperationCreator = generator.GenerateBinaryCreators();
         }
 
         /// <summary>
@@ -31,21 +31,19 @@ namespace CysaLiaLib.Sync
         {
             if (node2 == null)
             {
-                if (!unitaryOpeartionCreator.ContainsKey(operType))
+                if (!unitaryOperationCreator.ContainsKey(operType))
                 {
                     Log.GetDefaultLog().WarnFormat("Invalid operation type: {0}.", operType);
                     return null;
                 }
-                UnitaryCreator creator = unitaryOpeartionCreator[operType];
-                return creator.Create(node1, fsWatcher);
+                return unitaryOperationCreator[operType].Create(node1, fsWatcher);
             }
-            if (!binaryOpeartionCreator.ContainsKey(operType))
+            if (!binaryOperationCreator.ContainsKey(operType))
             {
                 Log.GetDefaultLog().WarnFormat("Invalid operation type: {0}.", operType);
                 return null;
             }
-            BinaryCreator creator2 = binaryOpeartionCreator[operType];
-            return creator2.Create(node1, node2, fsWatcher);
+            return binaryOperationCreator[operType].Create(node1, node2, fsWatcher);
         }
 
         /// <summary>

@@ -1846,7 +1846,7 @@ namespace CysaLiaLib.Sync
                 {
                     // Only placeholder nodes that do not come from the file system are removed. A
                     // real file on disk is kept.
-                    if (!localFileNode.FormFileSystem)
+                    if (!localFileNode.FromFileSystem)
                     {
                         if (localFileNode.Parent != null)
                             localFileNode.Parent.Remove(localFileNode);
@@ -2120,7 +2120,7 @@ namespace CysaLiaLib.Sync
 
                 // A placeholder whose download never started on disk is only dropped from the
                 // tree, with no file operation.
-                if ((file.SyncStatus == SyncStatus.ToDownload) && !file.FormFileSystem)//下载中被意外删掉导致无法收到下载进度100%的消息从而一直处于下载中的状态
+                if ((file.SyncStatus == SyncStatus.ToDownload) && !file.FromFileSystem)//下载中被意外删掉导致无法收到下载进度100%的消息从而一直处于下载中的状态
                 {
                     if (localNode.Parent != null)
                     {

@@ -138,7 +138,7 @@ namespace CysaLiaLib.Sync
 
         public RALRETOInfo Info { get; private set; }
 
-        public bool FormFileSystem
+        public bool FromFileSystem
         {
             get
             {
@@ -215,13 +215,13 @@ namespace CysaLiaLib.Sync
         {
             if (Tree.FileWatcher.FileTimeUpdate(Path, new DateTime(creationTimeUtcTicks, DateTimeKind.Utc), new DateTime(lastWriteTimeUtcTicks, DateTimeKind.Utc)))
             {
-                bool isChangTime = ((creationTimeUtcTicks != Info.CreationTimeUtc.Ticks) || (lastWriteTimeUtcTicks != Info.LastWriteTimeUtc.Ticks));
+                bool isTimeChanged = ((creationTimeUtcTicks != Info.CreationTimeUtc.Ticks) || (lastWriteTimeUtcTicks != Info.LastWriteTimeUtc.Ticks));
                 Info.CreationTimeUtc = new DateTime(creationTimeUtcTicks, DateTimeKind.Utc);
                 Info.LastWriteTimeUtc = new DateTime(lastWriteTimeUtcTicks, DateTimeKind.Utc);
                 Info.CreationTime = Info.CreationTimeUtc.ToLocalTime();
                 Info.LastWriteTime = Info.LastWriteTimeUtc.ToLocalTime();
                 //更新文件信息入库
-                if (isChangTime)
+                if (isTimeChanged)
                 {
                     DbInsertOrUpdate();
                 }
@@ -437,7 +437,6 @@ namespace CysaLiaLib.Sync
             {
                 throw new ArgumentException("当前节点和目标父节点必须在同一同步目录下", "folderNode");
             }
-            string oldPath = Path;
             folderNode.Add(this);
         }
 
@@ -532,8 +531,8 @@ namespace CysaLiaLib.Sync
                 try
                 {
                     node.BeginUpdate();
-                    INEFSLocalNode fe;
-                    if (node.Parent != null && ((RALRETOLocalFolderNode)(object)node.Parent)._childDic.TryRemove(GetKey(node.Name), out fe))
+                    INEFSLocalNode removedNode;
+                    if (node.Parent != null && ((RALRETOLocalFolderNode)node.Parent)._childDic.TryRemove(GetKey(node.Name), out removedNode))
                     {
                         node.Parent = null;
                         isMoved = true;
@@ -600,8 +599,8 @@ namespace CysaLiaLib.Sync
             {
                 throw new ArgumentNullException("node");
             }
-            INEFSLocalNode fileNode = null;
-            if (_childDic.TryGetValue(GetKey(node), out fileNode) && node == fileNode)
+            INEFSLocalNode childNode = null;
+            if (_childDic.TryGetValue(GetKey(node), out childNode) && node == childNode)
             {
                 // Folders are emptied first so every descendant is unlinked and reported removed
                 // before this node is.
@@ -612,7 +611,7 @@ namespace CysaLiaLib.Sync
                 // Clearing the cloud id here also clears the back link on the cloud node before
                 // the node leaves the tree.
                 node.CloudId = string.Empty;
-                _childDic.TryRemove(GetKey(node), out fileNode);
+                _childDic.TryRemove(GetKey(node), out childNode);
                 node.Parent = null;
                 Tree.OnNodeRemoved(node);
                 return true;
@@ -730,7 +729,7 @@ namespace CysaLiaLib.Sync
         /// </summary>
         private SResource GetSResource()
         {
-            SResource sResource = new SResource()
+            return new SResource()
             {
                 antispamStatus = ResourceAntiSpamStatus.Pass,
                 localCreateTs = CreationTimeUtcTicks,
@@ -739,7 +738,6 @@ namespace CysaLiaLib.Sync
                 resType = ResourceType.Folder,
                 roleCd = 65535
             };
-            return sResource;
         }
 
         public static string GetKey(INEFSNode node)
@@ -989,7 +987,7 @@ namespace CysaLiaLib.Sync
 
         private SResource GetSResource()
         {
-            var newSource = new SResource
+            return new SResource
             {
                 antispamStatus = ResourceAntiSpamStatus.Pass,
                 localCreateTs = CreationTimeUtcTicks,
@@ -1001,7 +999,6 @@ namespace CysaLiaLib.Sync
                 version = (int)Version,
                 size = Length 
             };
-            return newSource;
         }
     }
 

@@ -163,7 +163,7 @@ namespace CysaLiaLib.Sync
                 case WatcherEventType.UnKnow:
                     if (GetNodeByPath(path, out node))
                     {
-                        node.Update(node.NodeType == NodeType.File ? (RALRETOInfo)RALRETOFileInfo.Create(path) : RALRETODirectoryInfo.Create(path));
+                        node.Update(node.NodeType == NodeType.File ? RALRETOFileInfo.Create(path) : RALRETODirectoryInfo.Create(path));
                         if (node.NodeType == NodeType.File && e.EventType != WatcherEventType.UnKnow)
                         {
                             // A file still held open by a program is being edited; the edit is
@@ -192,7 +192,7 @@ namespace CysaLiaLib.Sync
                 || parent.GetNodeByName<INEFSLocalNode>(System.IO.Path.GetFileName(path)) != null)
                 return null;
             RALRETOLocalNodeBase node = isFolder
-                ? (RALRETOLocalNodeBase)new RALRETOLocalFolderNode(this, RALRETODirectoryInfo.Create(path))
+                ? new RALRETOLocalFolderNode(this, RALRETODirectoryInfo.Create(path))
                 : new RALRETOLocalFileNode(this, RALRETOFileInfo.Create(path));
             ((ICollection<INEFSLocalNode>)parent).Add(node);
             node.OperationCode |= isFolder ? OperationCode.Created : LocalChanges;

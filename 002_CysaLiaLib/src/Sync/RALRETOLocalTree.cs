@@ -70,7 +70,7 @@ namespace CysaLiaLib.Sync
         }
 
         /// <summary>
-        /// Subscribes the tree to its watcher's events (written with the upward pass).
+        /// Subscribes the tree to its watcher's events.
         /// </summary>
         partial void AttachWatcher();
 

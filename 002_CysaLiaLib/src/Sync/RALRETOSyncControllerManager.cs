@@ -135,8 +135,7 @@ namespace CysaLiaLib.Sync
                     {
                         // A snapshot so the loop is not affected by the dictionary changing
                         // underneath it.
-                        var cons = controllers.ToArray();
-                        foreach (var con in cons)
+                        foreach (var con in controllers.ToArray())
                             con.Value.Start();
                         Started = true;
                     }
@@ -152,8 +151,7 @@ namespace CysaLiaLib.Sync
                 {
                     if (Started)
                     {
-                        var cons = controllers.ToArray();
-                        foreach (var con in cons)
+                        foreach (var con in controllers.ToArray())
                             con.Value.Stop();
                         Started = false;
                     }

@@ -46,7 +46,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         /// side file and hashed again before being moved into place, so a file that changed after
         /// it was indexed is rejected. Any failure other than a full disk just returns false.
         /// </summary>
-        private bool DownloadFormLocalFile(string fileName, string md5, long length)
+        private bool DownloadFromLocalFile(string fileName, string md5, long length)
         {
             try
             {
@@ -58,7 +58,7 @@ namespace CysaLiaLib.Sync.FileTransfer
                 {
                     // Only files read from disk with the exact length are taken; local files that
                     // are deleted, modified or being modified are skipped.
-                    nodes = nodes.Where(p => p.FormFileSystem 
+                    nodes = nodes.Where(p => p.FromFileSystem 
                         && p.Length == length 
                         && (!p.OperationCode.HasFlag(OperationCode.Deleted))
                         && (!p.OperationCode.HasFlag(OperationCode.Modified))
@@ -103,7 +103,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         /// Looks in the index folder for entries named "md5|length|tempName" and copies the largest
         /// matching temp file, which must hold at least one byte.
         /// </summary>
-        private bool DownloadFormTempFile(string fileName, string md5, long length)
+        private bool DownloadFromTempFile(string fileName, string md5, long length)
         {
             try
             {
@@ -236,10 +236,10 @@ namespace CysaLiaLib.Sync.FileTransfer
                     throw new Exception("本地文件操作状态：" + localFileNode.OperationCode);
                 }
 
-                string targePath = localFileNode.Path;
+                string targetPath = localFileNode.Path;
 
                 //从文件系统产生的节点，如果原始属性为ReadOnly，这里先临时移除属性
-                if (localFileNode.FormFileSystem
+                if (localFileNode.FromFileSystem
                     && FileSystem.FileExists(localFileNode.Path)
                     && localFileNode.Info.Attributes.HasFlag(FileAttributes.ReadOnly))
                 {
@@ -250,7 +250,7 @@ namespace CysaLiaLib.Sync.FileTransfer
                 // A download of a new file normally does not overwrite, but an existing file with
                 // the same name is overwritten anyway, with a warning.
                 bool overWrite = this.TransferType != TransferOperationType.DownloadNew;
-                if (!overWrite && File.Exists(targePath))
+                if (!overWrite && File.Exists(targetPath))
                 {
                     LogWarn("新文件下载，但本地已存在同名文件，覆盖之，云端标识：{0}，本地路径：{1}", FileNode.Id, localFileNode.Path);
                     overWrite = true;
@@ -258,13 +258,13 @@ namespace CysaLiaLib.Sync.FileTransfer
 
                 // The copy goes through the folder's watcher and uses the cloud timestamps, held
                 // as UTC ticks.
-                localFileNode.Tree.FileWatcher.FileCopy(TempFileName, targePath,
+                localFileNode.Tree.FileWatcher.FileCopy(TempFileName, targetPath,
                     new DateTime(this._currentCreationTime, DateTimeKind.Utc),
                     new DateTime(this._currentLastWriteTime, DateTimeKind.Utc),
                     overWrite);
 
                 //拷贝成功后，更新本地节点文件信息
-                localFileNode.Update(RALRETOWatcher.RALRETOFileInfo.Create(targePath));
+                localFileNode.Update(RALRETOWatcher.RALRETOFileInfo.Create(targetPath));
 
                 if (restoreReadOnly)
                 {
@@ -349,7 +349,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             // because matching depends on both.
             if (!downComplete && !string.IsNullOrEmpty(this._currentMD5) && this._currentLength > 0)
             {
-                downComplete = DownloadFormLocalFile(FileNode.Path, this._currentMD5, this._currentLength);
+                downComplete = DownloadFromLocalFile(FileNode.Path, this._currentMD5, this._currentLength);
             }
 
             #endregion
@@ -361,7 +361,7 @@ namespace CysaLiaLib.Sync.FileTransfer
 
             if (!downComplete && !string.IsNullOrEmpty(this._currentMD5) && this._currentLength > 0)
             {
-                downComplete = DownloadFormTempFile(FileNode.Path, this._currentMD5, this._currentLength);
+                downComplete = DownloadFromTempFile(FileNode.Path, this._currentMD5, this._currentLength);
             }
 
             #endregion

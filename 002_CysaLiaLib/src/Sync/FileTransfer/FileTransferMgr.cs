@@ -45,11 +45,11 @@ namespace CysaLiaLib.Sync.FileTransfer
         /// <summary>
         /// 获取或者设置同时上传的任务个数
         /// </summary>
-        public int UploadThreadsCound { get; set; }
+        public int UploadThreadsCount { get; set; }
         /// <summary>
         /// 获取或设置同时下载的任务个数
         /// </summary>
-        public int DownloadThreadsCound { get; set; }
+        public int DownloadThreadsCount { get; set; }
         /// <summary>
         /// 获取或设置文件传输重试时间
         /// <remarks>毫秒</remarks>
@@ -137,8 +137,8 @@ namespace CysaLiaLib.Sync.FileTransfer
         {
             // Each setting falls back to its constant when missing, for example 2 concurrent
             // uploads and 1000 ms retry.
-            UploadThreadsCound = UtilityHelper.GetAppSettingIntValue("MaxUploadTasksCount", CNS_MaxUploadTasksCount);
-            DownloadThreadsCound = UtilityHelper.GetAppSettingIntValue("MaxDownloadTasksCount", CNS_MaxDownloadTasksCount);
+            UploadThreadsCount = UtilityHelper.GetAppSettingIntValue("MaxUploadTasksCount", CNS_MaxUploadTasksCount);
+            DownloadThreadsCount = UtilityHelper.GetAppSettingIntValue("MaxDownloadTasksCount", CNS_MaxDownloadTasksCount);
             FileTransferRetryTimeout = UtilityHelper.GetAppSettingIntValue("FileTransferRetryTimeout", CNS_FileTransferRetryTimeout);
             // Both threads repeat every 500 ms; RunNow triggers a pass early.
             _uploadMgrThread = ThreadManager.Instance.CreateThread("上传任务管理线程", ThreadTaskType.主动重复任务, 500, HandleUpload);
@@ -429,14 +429,13 @@ namespace CysaLiaLib.Sync.FileTransfer
                 INEFSLocalFolderNode folder;
                 while (queue.TryDequeue(out folder))
                 {
-                    var nodes = folder.ToArray();
-                    foreach (var n in nodes)
+                    foreach (var n in folder.ToArray())
                     {
                         if (n is INEFSLocalFileNode)
                         {
-                            if (!string.IsNullOrEmpty((n as INEFSLocalFileNode).CloudId))
+                            if (!string.IsNullOrEmpty(n.CloudId))
                             {
-                                cloudIds.Add((n as INEFSLocalFileNode).CloudId);
+                                cloudIds.Add(n.CloudId);
                             }
                         }
                         else if (n is INEFSLocalFolderNode)
@@ -658,7 +657,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             {
                 return;
             }
-            HandleTasks(taskList, DownloadThreadsCound);
+            HandleTasks(taskList, DownloadThreadsCount);
         }
 
         private void HandleUpload(object state)
@@ -672,7 +671,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             {
                 return;
             }
-            HandleTasks(taskList, UploadThreadsCound);
+            HandleTasks(taskList, UploadThreadsCount);
         }
 
         /// <summary>
@@ -786,7 +785,7 @@ namespace CysaLiaLib.Sync.FileTransfer
             try
             {
                 // Upload size is read from disk; a missing or unreadable file gives 0.
-                return (ulong)new FileInfo((task.FileNode as INEFSLocalFileNode).Path).Length;
+                return (ulong)new FileInfo(task.FileNode.Path).Length;
             }
             catch
             {

@@ -17,7 +17,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         /// <summary>
         /// 默认的分块大小，4M
         /// </summary>
-        public const int CNS_DEfaultBlockSize = 4 << 20;
+        public const int CNS_DefaultBlockSize = 4 << 20;
 
         #region 基础属性
 
@@ -160,7 +160,7 @@ namespace CysaLiaLib.Sync.FileTransfer
         /// <summary>
         /// 文件传输的分块大小
         /// </summary>
-        private int _blockSize = CNS_DEfaultBlockSize;
+        private int _blockSize = CNS_DefaultBlockSize;
         
         /// <summary>
         /// 任务线程
