@@ -20,7 +20,6 @@ namespace CysaLiaLib.Sync
 
         protected override void InternalRun()
         {
-            string str = this.localTree.Name;
             this.localTree.Rename(this.cloudTree.Name);
             // Uses the path after Rename, so the icon is applied to the renamed folder.
             IconOperation.ChangeFolderIcon(this.localTree.Path, BIMObjectType.Project);

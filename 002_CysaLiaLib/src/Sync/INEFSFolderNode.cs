@@ -5,7 +5,7 @@ namespace CysaLiaLib.Sync
     /// <summary>
     /// A folder node that is also a collection of its child nodes.
     /// </summary>
-    internal interface INEFSFolderNode<TFileNode> : ICollection<TFileNode>, INEFSNode where TFileNode : INEFSNode
+    internal interface INEFSFolderNode<TChildNode> : ICollection<TChildNode>, INEFSNode where TChildNode : INEFSNode
     {
         TNode GetNodeByName<TNode>(string name) where TNode : INEFSNode;
     }

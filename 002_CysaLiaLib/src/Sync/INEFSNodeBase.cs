@@ -186,8 +186,7 @@ namespace CysaLiaLib.Sync
             var dict = new ConcurrentDictionary<string, DbColumnInfo>();
             // Non-public properties are included so protected columns are mapped too. If two
             // properties share a column name, the first one found wins.
-            var props = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            foreach(var prop in props)
+            foreach(var prop in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 var attrs = Attribute.GetCustomAttributes(prop, typeof(DbColumnAttribute), true) as DbColumnAttribute[];
                 if(attrs.Count() > 0)
@@ -272,8 +271,7 @@ namespace CysaLiaLib.Sync
         {
             bool changed = false;
             result = new T();
-            var props = result.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            foreach(var prop in props)
+            foreach(var prop in result.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 var attrs = Attribute.GetCustomAttributes(prop, typeof(DbColumnAttribute), true) as DbColumnAttribute[];
                 if(attrs.Length > 0)
@@ -281,8 +279,7 @@ namespace CysaLiaLib.Sync
                     DbColumnAttribute attr = attrs[0];
                     if(columnDict.ContainsKey(attr.Column))
                     {
-                        var column = columnDict[attr.Column];
-                        var columnValue = column.GetValue();
+                        var columnValue = columnDict[attr.Column].GetValue();
                         prop.SetValue(result, columnValue);
                         // Values are compared as strings, with null equal to an empty string; so a
                         // value going from null to "" counts as unchanged.

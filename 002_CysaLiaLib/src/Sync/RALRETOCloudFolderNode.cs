@@ -528,8 +528,7 @@ namespace CysaLiaLib.Sync
         INEFSLocalFolderNode INEFSCloudFolderNode.ToLocalNode()
         {
 
-            var localTree = this.Tree.LocalTree;
-            return new RALRETOLocalFolderNode(localTree, CommonFunction.GetGUID(), GetRALRETODirectoryInfo());
+            return new RALRETOLocalFolderNode(this.Tree.LocalTree, CommonFunction.GetGUID(), GetRALRETODirectoryInfo());
         }
 
         private RALRETODirectoryInfo GetRALRETODirectoryInfo()

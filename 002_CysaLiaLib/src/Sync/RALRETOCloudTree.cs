@@ -69,13 +69,13 @@ namespace CysaLiaLib.Sync
         public bool Updating { get; private set; }
         protected internal bool NeedCompare { get; set; }
         public override bool Visible => true;
-        public override bool AllowCreateFolder => ProjectRole == ProjectRole.Hoster || ProjectRole == ProjectRole.Hoster;
+        public override bool AllowCreateFolder => ProjectRole == ProjectRole.Hoster || ProjectRole == ProjectRole.Admin;
         public override bool AllowDelete => false;
-        public override bool AllowDownload => ProjectRole == ProjectRole.Hoster || ProjectRole == ProjectRole.Hoster;
+        public override bool AllowDownload => ProjectRole == ProjectRole.Hoster || ProjectRole == ProjectRole.Admin;
         public override bool AllowMoveIn => AllowCreateFolder && AllowUpload;
         public override bool AllowMoveOut => false;
         public override bool AllowRename => false;
-        public override bool AllowUpload => ProjectRole == ProjectRole.Hoster || ProjectRole == ProjectRole.Hoster;
+        public override bool AllowUpload => ProjectRole == ProjectRole.Hoster || ProjectRole == ProjectRole.Admin;
         public Project ProjectInfo { get; private set; }
         public ProjectRole ProjectRole { get; private set; }
 
@@ -129,7 +129,7 @@ namespace CysaLiaLib.Sync
         public static SResource GetSResourceFromProject(Project info)
         {
             var roleCd = ConvertProjectRoleToResRole(info.memberInfo.roleCd);
-            var result = new SResource()
+            return new SResource()
             {
                 resId = info.prjId,
                 antispamStatus = ResourceAntiSpamStatus.Pass,
@@ -138,10 +138,8 @@ namespace CysaLiaLib.Sync
                 pResId = string.Empty,
                 resName = info.prjTitle,
                 resType = ResourceType.Folder,
-                roleCd = (roleCd == ProjectRole.Hoster || roleCd == ProjectRole.Hoster) ? 65535 : 0
+                roleCd = (roleCd == ProjectRole.Hoster || roleCd == ProjectRole.Admin) ? 65535 : 0
             };
-
-            return result;
         }
 
         public void Update(Project project)
@@ -390,7 +388,7 @@ namespace CysaLiaLib.Sync
                     {
                         // Every OnFileAnalyzing is paired with OnFileAnalyzed in the finally,
                         // including on cancel, filter and continue.
-                        if (resInfo.type == 4)
+                        if (resInfo.type == (int)NodeType.File)
                             this.Controller.OnFileAnalyzing(resInfo.path);
                         if (e.Token.IsCancellationRequested)
                         {
@@ -399,7 +397,7 @@ namespace CysaLiaLib.Sync
 
                         // A saved file that is now filtered is removed from the database, so it is
                         // not loaded again.
-                        if (resInfo.type == 4 && FileFilter.Instance.ShallFilter(resInfo.path))
+                        if (resInfo.type == (int)NodeType.File && FileFilter.Instance.ShallFilter(resInfo.path))
                         {
                             this.LogInfo("出现需要过滤的节点，删除之，父标识：{0}，标识：{1}，名称：{2}", resInfo.parentId, resInfo.id, resInfo.name);
                             this.DbHelper.DeleteCloudResourceByID(resInfo.id);
@@ -423,7 +421,7 @@ namespace CysaLiaLib.Sync
                         }
 
                         INEFSCloudNode node;
-                        if (resInfo.type == 4)
+                        if (resInfo.type == (int)NodeType.File)
                         {
                             node = new RALRETOCloudFileNode(this, GetSResource(resInfo));
                             node.BeginUpdate();
@@ -459,7 +457,7 @@ namespace CysaLiaLib.Sync
                     }
                     finally
                     {
-                        if (resInfo.type == 4)
+                        if (resInfo.type == (int)NodeType.File)
                             this.Controller.OnFileAnalyzed(resInfo.path);
                     }
                 }
@@ -594,7 +592,7 @@ namespace CysaLiaLib.Sync
             INEFSCloudNode sameNameNode;
             INEFSCloudFileNode cloudFileNode;
             INEFSLocalFileNode localFileNode;
-            INEFSCloudFolderNode parentFromListNode;
+            INEFSCloudFolderNode cloudFolderNode;
             INEFSLocalFolderNode localFolderNode;
             INEFSCloudFolderNode newParent;
             foreach (var res in resList.Values)
@@ -663,19 +661,19 @@ namespace CysaLiaLib.Sync
                                 }
                                 else
                                 {
-                                    parentFromListNode = new RALRETOCloudFolderNode(this, res);
-                                    parentFromListNode.OperationCode = OperationCode.Created;
-                                    parent.Add(parentFromListNode);
+                                    cloudFolderNode = new RALRETOCloudFolderNode(this, res);
+                                    cloudFolderNode.OperationCode = OperationCode.Created;
+                                    parent.Add(cloudFolderNode);
                                     //用于断点续传使用
-                                    if (this.LocalTree.GetNodeByCloudId(parentFromListNode.Id, out localFolderNode))
+                                    if (this.LocalTree.GetNodeByCloudId(cloudFolderNode.Id, out localFolderNode))
                                     {
-                                        if (!object.ReferenceEquals(localFolderNode.CloudNode, parentFromListNode))
+                                        if (!object.ReferenceEquals(localFolderNode.CloudNode, cloudFolderNode))
                                         {
                                             localFolderNode.BeginUpdate();
                                             try
                                             {
                                                 localFolderNode.CloudId = string.Empty;
-                                                localFolderNode.CloudId = parentFromListNode.Id;
+                                                localFolderNode.CloudId = cloudFolderNode.Id;
                                             }
                                             finally
                                             {
@@ -684,7 +682,7 @@ namespace CysaLiaLib.Sync
                                         }
                                     }
                                     if (this.Controller.Created && this.Controller.Running)
-                                        success &= this.CompareFolder(parentFromListNode);
+                                        success &= this.CompareFolder(cloudFolderNode);
                                     else
                                         success = false;
                                 }
@@ -1104,7 +1102,6 @@ namespace CysaLiaLib.Sync
                         }
                         else if (cloudFolderNode.ParentId == localFolderNode.Parent.CloudId)
                         {
-                            result = result;
                             this.LogInfo("检测到云端文件夹移动，但本地节点已移动到对应位置，云端标识：{0}，原路径：{1}，新路径：{2}", cloudFolderNode.Id, localFolderNode.Path, cloudFolderNode.Path);
                             cloudFolderNode.OperationCode &= ~OperationCode.Moved;
                         }
@@ -1143,7 +1140,6 @@ namespace CysaLiaLib.Sync
                         }
                         else if (cloudFolderNode.Name.Equals(localFolderNode.Name, StringComparison.OrdinalIgnoreCase))
                         {
-                            result = result;
                             this.LogInfo("检测到云端文件改名，但本地节点名称与云端已经一致，云端标识：{0}，原路径：{1}，新路径：{2}", cloudFolderNode.Id, localFolderNode.Path, cloudFolderNode.Path);
                             cloudFolderNode.OperationCode &= ~OperationCode.Renamed;
                         }
@@ -1175,7 +1171,6 @@ namespace CysaLiaLib.Sync
             {
                 this.LogInfo("检测到云端垃圾文件夹，还未下载，未与本地关联，云端标识：{0}，云端路径：{1}", cloudFolderNode.Id, cloudFolderNode.Path);
                 cloudFolderNode.OperationCode = OperationCode.None;
-                result = result;
             }
             else if (cloudFolderNode.AntiSpamStatus != ResourceAntiSpamStatus.Junk)
             {
@@ -1257,7 +1252,6 @@ namespace CysaLiaLib.Sync
                             }
                             else if (cloudFileNode.ParentId == localFileNode.Parent.CloudId)
                             {
-                                result = result;
                                 this.LogInfo("检测到云端文件移动，但本地节点已移动到对应位置，云端标识：{0}，原路径：{1}，新路径：{2}", cloudFileNode.Id, localFileNode.Path, cloudFileNode.Path);
                                 cloudFileNode.OperationCode &= ~OperationCode.Moved;
                             }
@@ -1288,7 +1282,6 @@ namespace CysaLiaLib.Sync
                             }
                             else if (cloudFileNode.Name.Equals(localFileNode.Name, StringComparison.OrdinalIgnoreCase))
                             {
-                                result = result;
                                 this.LogInfo("检测到云端文件改名，但本地节点名称与云端已经一致，云端标识：{0}，原路径：{1}，新路径：{2}", cloudFileNode.Id, localFileNode.Path, cloudFileNode.Path);
                                 cloudFileNode.OperationCode &= ~OperationCode.Renamed;
                             }
@@ -1379,7 +1372,6 @@ namespace CysaLiaLib.Sync
                 {
                     this.LogInfo("检测到云端垃圾文件，还未下载，未与本地关联，云端标识：{0}，云端路径：{1}", cloudFileNode.Id, cloudFileNode.Path);
                     cloudFileNode.OperationCode = OperationCode.None;
-                    result = result;
                 }
                 else if (cloudFileNode.AntiSpamStatus != ResourceAntiSpamStatus.Junk)
                 {
@@ -1412,9 +1404,8 @@ namespace CysaLiaLib.Sync
             var localParent = cloudNode.Parent.LocalNode;
             if (localParent != null)
             {
-                var localFolderParent = localParent as INEFSLocalFolderNode;
                 //新路径上创建了新的节点
-                var newPathNode = ((INEFSFolderNode<INEFSLocalNode>)localFolderParent).GetNodeByName<INEFSLocalNode>(localNode.Name);
+                var newPathNode = localParent.GetNodeByName<INEFSLocalNode>(localNode.Name);
                 if (newPathNode != null)
                 {
                     if (this.CheckModifying(newPathNode))
@@ -1435,26 +1426,26 @@ namespace CysaLiaLib.Sync
                             {
                                 result &= LocalRenameConflict(newPathNode);
                                 if (result)
-                                    result &= this.LocalMove(localNode, localFolderParent);
+                                    result &= this.LocalMove(localNode, localParent);
                             }
                             else if (newPathNode.OperationCode.HasFlag(OperationCode.Moved))
                             {
                                 result &= LocalRenameConflict(newPathNode);
                                 if (result)
-                                    result &= this.LocalMove(localNode, localFolderParent);
+                                    result &= this.LocalMove(localNode, localParent);
                             }
                             //云端节点有改动时，修改新路径上的节点为系统默认命名
                             else if (newPathCloudNode.OperationCode.HasFlag(OperationCode.Renamed))
                             {
                                 result &= LocalRenameNew(newPathNode);
                                 if (result)
-                                    result &= this.LocalMove(localNode, localFolderParent);
+                                    result &= this.LocalMove(localNode, localParent);
                             }
                             else if (newPathCloudNode.OperationCode.HasFlag(OperationCode.Moved))
                             {
                                 result &= LocalRenameNew(newPathNode);
                                 if (result)
-                                    result &= this.LocalMove(localNode, localFolderParent);
+                                    result &= this.LocalMove(localNode, localParent);
                             }
                             else
                             {
@@ -1466,7 +1457,7 @@ namespace CysaLiaLib.Sync
                             this.LogInfo("移动_目标父文件夹存在同名节点，且已关联云端节点，但云端已删除该节点，先删除本地节点，再移动，云端标识：{0}，本地路径：{1}", newPathNode.CloudId, newPathNode.Path);
                             result &= this.LocalDelete(newPathNode);
                             if (result)
-                                result &= this.LocalMove(localNode, localFolderParent);
+                                result &= this.LocalMove(localNode, localParent);
                         }
                         else
                         {
@@ -1478,14 +1469,14 @@ namespace CysaLiaLib.Sync
                                 this.LogInfo("移动_目标父文件夹存在同名节点，为新建节点，将重命名为冲突名称，再执行移动操作，本地路径：{0}", newPathNode.Path);
                                 result &= LocalRenameConflict(newPathNode);
                                 if (result)
-                                    result &= this.LocalMove(localNode, localFolderParent);
+                                    result &= this.LocalMove(localNode, localParent);
                             }
                             else
                             {
                                 this.LogInfo("移动_目标父文件夹存在同名节点，为新建节点，但无上传权限，将移动到未同步文件夹，再执行移动操作，本地路径：{0}", newPathNode.Path);
                                 result &= LocalMoveToNoSync(newPathNode, MoveToNoSyncReason.NoCreatePermission);
                                 if (result)
-                                    result &= this.LocalMove(localNode, localFolderParent);
+                                    result &= this.LocalMove(localNode, localParent);
                             }
                         }
                     }
@@ -1493,7 +1484,7 @@ namespace CysaLiaLib.Sync
                 else
                 {
                     this.LogInfo("移动_移动文件或文件夹，云端标识：{0}，原路径：{1}，新路径：{2}", cloudNode.Id, localNode.Path, cloudNode.Path);
-                    result &= this.LocalMove(localNode, localFolderParent);
+                    result &= this.LocalMove(localNode, localParent);
                 }
             }
             else
@@ -1510,7 +1501,7 @@ namespace CysaLiaLib.Sync
             var result = true;
             // The name check is against the local node's current parent, using the new cloud name.
             // The handling of a name already taken is the same as in MoveNode.
-            var newNameNode = ((INEFSFolderNode<INEFSLocalNode>)localNode.Parent).GetNodeByName<INEFSLocalNode>(cloudNode.Name);
+            var newNameNode = localNode.Parent.GetNodeByName<INEFSLocalNode>(cloudNode.Name);
             if (newNameNode != null)
             {
                 if (this.CheckModifying(newNameNode))
@@ -1599,9 +1590,9 @@ namespace CysaLiaLib.Sync
             // Collect every linked, undeleted cloud node under the local folder, breadth first,
             // before the local copy is deleted.
             INEFSLocalFolderNode folder = null;
-            var allIngoreFolders = new ConcurrentQueue<INEFSLocalFolderNode>();
-            allIngoreFolders.Enqueue(localFolderNode);
-            while (allIngoreFolders.TryDequeue(out folder))
+            var pendingFolders = new ConcurrentQueue<INEFSLocalFolderNode>();
+            pendingFolders.Enqueue(localFolderNode);
+            while (pendingFolders.TryDequeue(out folder))
             {
                 if (folder.CloudNode != null && !folder.CloudNode.OperationCode.HasFlag(OperationCode.Deleted))
                 {
@@ -1611,7 +1602,7 @@ namespace CysaLiaLib.Sync
                 {
                     if (child.NodeType == NodeType.Folder)
                     {
-                        allIngoreFolders.Enqueue(child as INEFSLocalFolderNode);
+                        pendingFolders.Enqueue(child as INEFSLocalFolderNode);
                     }
                     else if (child.CloudNode != null && !child.CloudNode.OperationCode.HasFlag(OperationCode.Deleted))
                     {
@@ -1651,7 +1642,7 @@ namespace CysaLiaLib.Sync
             var localParent = cloudFolderNode.Parent.LocalNode;
             if (localParent != null)
             {
-                var newPathNode = ((INEFSFolderNode<INEFSLocalNode>)localParent).GetNodeByName<INEFSLocalNode>(cloudFolderNode.Name);
+                var newPathNode = localParent.GetNodeByName<INEFSLocalNode>(cloudFolderNode.Name);
                 if (newPathNode != null)
                 {
                     if (this.CheckModifying(newPathNode))
@@ -1726,7 +1717,7 @@ namespace CysaLiaLib.Sync
             var localParent = cloudFileNode.Parent.LocalNode;
             if (localParent != null)
             {
-                var newPathNode = ((INEFSFolderNode<INEFSLocalNode>)localParent).GetNodeByName<INEFSLocalNode>(cloudFileNode.Name);
+                var newPathNode = localParent.GetNodeByName<INEFSLocalNode>(cloudFileNode.Name);
                 if (newPathNode == null)
                 {
                     this.LogInfo("云端新文件下载，云端标识：{0}，云端路径：{1}", cloudFileNode.Id, cloudFileNode.Path);
@@ -1735,7 +1726,6 @@ namespace CysaLiaLib.Sync
                 //以下情况属于暂停恢复后出现的情况，但已经关联云端节点一定是与服务器进行过一次同步
                 else
                 {
-                    result = result;
                     this.LogInfo("云端新文件需要下载，但在本地检测到同名文件或目录，待上行同步处理，云端标识：{0}，云端路径：{1}", cloudFileNode.Id, cloudFileNode.Path);
                 }
             }
@@ -1770,8 +1760,7 @@ namespace CysaLiaLib.Sync
                 return false;
             }
 
-            var info = new System.IO.FileInfo(localFileNode.Path);
-            return info.IsReadOnly;
+            return new System.IO.FileInfo(localFileNode.Path).IsReadOnly;
         }
 
         private bool LocalLockFile(INEFSLocalFileNode localFileNode)
@@ -1797,10 +1786,10 @@ namespace CysaLiaLib.Sync
             {
                 try
                 {
-                    var localFileNode = cloudNode.ToLocalNode();
-                    pNode.Add(localFileNode);
-                    cloudNode.LocalId = localFileNode.Id;
-                    return localFileNode;
+                    var localNode = cloudNode.ToLocalNode();
+                    pNode.Add(localNode);
+                    cloudNode.LocalId = localNode.Id;
+                    return localNode;
                 }
                 catch (Exception ex)
                 {

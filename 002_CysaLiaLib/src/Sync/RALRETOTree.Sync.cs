@@ -7,7 +7,6 @@ using CysaLiaLib.Connection.BIM;
 using CysaLiaLib.Common;
 using CysaLiaLib.Utility;
 using CysaLiaLib.RALRETOWatcher;
-using CException = CysaLiaLib.Connection.BIM.BIMException;
 using static CysaLiaLib.Entity.FactorySet;
 
 namespace CysaLiaLib.Sync
@@ -189,25 +188,25 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
 	}
 	else if (string.IsNullOrEmpty(cloudNodeByName.LocalId))
 	{
-		INEFSCloudFileNode iRALRETOCloudFileNode = cloudNodeByName as INEFSCloudFileNode;
+		INEFSCloudFileNode cloudFileNode = cloudNodeByName as INEFSCloudFileNode;
 		// 判断本地文件和云端文件是否其实是同一个，可能是当时上传的时候因为某些原因没有拿到接口返回的标记内容 = 暂时是本地文件却找不到关联的云端文件，需要使用MD5作为判断（因为MD5值一样就可能是同一个文件，几乎不会重复）
 		string fileMD = UtilityHelper.GetFileMD5(localFileNode.Path);
 		// Matches either on MD5 plus length, or, when the cloud has no MD5, on length and both UTC
 		// timestamps.
-		if ((fileMD == iRALRETOCloudFileNode.MD5 && localFileNode.Length == iRALRETOCloudFileNode.Length) || (string.IsNullOrEmpty(iRALRETOCloudFileNode.MD5) && localFileNode.Length == iRALRETOCloudFileNode.Length && localFileNode.CreationTimeUtcTicks == cloudNodeByName.CreationTimeUtcTicks && localFileNode.LastWriteTimeUtcTicks == cloudNodeByName.LastWriteTimeUtcTicks))
+		if ((fileMD == cloudFileNode.MD5 && localFileNode.Length == cloudFileNode.Length) || (string.IsNullOrEmpty(cloudFileNode.MD5) && localFileNode.Length == cloudFileNode.Length && localFileNode.CreationTimeUtcTicks == cloudNodeByName.CreationTimeUtcTicks && localFileNode.LastWriteTimeUtcTicks == cloudNodeByName.LastWriteTimeUtcTicks))
 		{	// 本地和云端的文件HASH值一样，再合并
-			Callback(iRALRETOCloudFileNode, FileAnalyzeResult.合并, string.Empty, iRALRETOCloudFileNode.Version);
+			Callback(cloudFileNode, FileAnalyzeResult.合并, string.Empty, cloudFileNode.Version);
 			return;
 		}
 		// A cloud copy flagged as junk is not merged or compared with history; the local file is
 		// uploaded as new with no cloud node passed.
-		if (iRALRETOCloudFileNode.AntiSpamStatus == CysaLiaLib.Connection.BIM.ResourceAntiSpamStatus.Junk)
+		if (cloudFileNode.AntiSpamStatus == CysaLiaLib.Connection.BIM.ResourceAntiSpamStatus.Junk)
 		{	// 文件标记为垃圾，直接上传
 			Callback(null, FileAnalyzeResult.直接上传, string.Empty, 0);
 			return;
 		}
 		// 从云端获取文件的版本历史版本，看是否有匹配的历史版本，匹配上则合并，否则
-		FileVersionInfo hisFileVersion = GetHisFileVersion(iRALRETOCloudFileNode, fileMD, localFileNode.Length);
+		FileVersionInfo hisFileVersion = GetHisFileVersion(cloudFileNode, fileMD, localFileNode.Length);
 		if (hisFileVersion != null)
 		{
 			// 有匹配的历史版本，合并
@@ -215,13 +214,13 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
 			return;
 		}
 		// 当时上传却没能拿到版本，上次操作人为本人还是其他用户，文件HASH值又不匹配
-		if (FileLastOperatorIsMe(iRALRETOCloudFileNode))
+		if (FileLastOperatorIsMe(cloudFileNode))
 		{ // 云端的上次操作人是自己，直接上传，覆盖
-			Callback(iRALRETOCloudFileNode, FileAnalyzeResult.直接上传, string.Empty, iRALRETOCloudFileNode.Version);
+			Callback(cloudFileNode, FileAnalyzeResult.直接上传, string.Empty, cloudFileNode.Version);
 		}
 		else
 		{	// 上次操作人为其他用户，与云端有冲突
-			Callback(iRALRETOCloudFileNode, FileAnalyzeResult.冲突, fileMD, 0);
+			Callback(cloudFileNode, FileAnalyzeResult.冲突, fileMD, 0);
 		}
 	}
 	else
@@ -239,8 +238,7 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
         /// <returns>true：文件版本信息的最后操作人是用户本人；false：文件版本信息的最后操作人不是用户本人</returns>
         private bool FileLastOperatorIsMe(INEFSCloudFileNode cloudFileNode)
         {
-            IBIMSession session = ComFactory.CreateSession();
-            Resource resource = session.GetResourceSync(cloudFileNode.Tree.Id, cloudFileNode.Id);
+            Resource resource = ComFactory.CreateSession().GetResourceSync(cloudFileNode.Tree.Id, cloudFileNode.Id);
             return resource.lastOptUser != null && resource.lastOptUser.userId == GlobalResources.CurrentUser.user_id;
         }
 
@@ -253,9 +251,7 @@ internal void Analyze(INEFSLocalFileNode localFileNode)
         /// <returns>匹配MD5值和长度的文件版本信息；如果都不匹配，则返回 <code>null</code>。</returns>
         private FileVersionInfo GetHisFileVersion(INEFSCloudFileNode cloudFileNode, string md5, long length)
         {
-            IBIMSession session = ComFactory.CreateSession();
-            List<FileVersionInfo> lisHistory = session.GetFileHistory(cloudFileNode.Tree.Id, cloudFileNode.Id);
-            return lisHistory?.FirstOrDefault(p => p.md5 == md5 && p.size == length);
+            return ComFactory.CreateSession().GetFileHistory(cloudFileNode.Tree.Id, cloudFileNode.Id)?.FirstOrDefault(p => p.md5 == md5 && p.size == length);
         }
 
 		private void Callback(INEFSCloudFileNode cloudNode, FileAnalyzeResult result, string md5, long version, Exception exception = null)
