@@ -3,7 +3,7 @@
 # build/config.json chooses the server, build/CysaLia.exe.config sends uploads to its /nos path,
 # and config.db (in the client's app-data folder) holds the first user of the seed file signed in,
 # with its tokens and the root folder ROOT (created unless NOROOT is set).
-# usage: sh 001_CysaLia/prepare-run.sh [PORT] [ROOT] [SEED]
+# usage: sh CysaLia/prepare-run.sh [PORT] [ROOT] [SEED]
 PORT=${1:-8080}
 ROOT=${2:-$HOME/CYSALIA}
 SEED=${3:-stubs/BimServer/seed.json}
